@@ -1,0 +1,8 @@
+// Stand-in for MonoGame's Android activity (Microsoft.Xna.Framework.AndroidGameActivity): the
+// game's activity derives from it; the game itself runs in the CocosSharp stand-in.
+namespace Microsoft.Xna.Framework
+{
+	public class AndroidGameActivity : Android.App.Activity
+	{
+	}
+}

@@ -1,0 +1,472 @@
+// Stand-in for the CocosSharp engine (a renderer): the node tree with its transforms, opacity,
+// z-order and visibility, actions and schedules run each frame, and touch listeners. Nothing is
+// drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace CocosSharp
+{
+	public class CCCamera
+	{
+		public CCPoint3 CenterInWorldspace { get; set; }
+		public CCPoint3 TargetInWorldspace { get; set; }
+	}
+
+	public class CCNode
+	{
+		readonly List<CCNode> children = new List<CCNode>();
+		readonly List<CCEventListener> listeners = new List<CCEventListener>();
+		int zOrder;
+		long arrival;
+		static long arrivals;
+		CCCamera camera;
+
+		public CCNode Parent { get; private set; }
+
+		public virtual CCPoint Position { get; set; }
+
+		public virtual CCPoint AnchorPoint { get; set; }
+
+		public virtual CCSize ContentSize { get; set; }
+
+		public virtual float Rotation { get; set; }
+
+		public float ScaleX { get; set; } = 1;
+
+		public float ScaleY { get; set; } = 1;
+
+		/// <summary>
+		/// Reads the X scale; sets both.
+		/// </summary>
+		public float Scale
+		{
+			get => ScaleX;
+			set
+			{
+				ScaleX = value;
+				ScaleY = value;
+			}
+		}
+
+		public float SkewX { get; set; }
+
+		public float SkewY { get; set; }
+
+		public bool Visible { get; set; } = true;
+
+		public virtual byte Opacity { get; set; } = 255;
+
+		public bool IsOpacityCascaded { get; set; }
+
+		public int Tag { get; set; }
+
+		public object UserObject { get; set; }
+
+		public CCCamera Camera
+		{
+			get => camera ??= new CCCamera();
+			set => camera = value;
+		}
+
+		public int ZOrder
+		{
+			get => zOrder;
+			set
+			{
+				zOrder = value;
+				arrival = ++arrivals;
+			}
+		}
+
+		/// <summary>
+		/// The opacity shown: the node's own, times its parent's where the parent cascades it.
+		/// </summary>
+		public byte DisplayedOpacity => Parent != null && Parent.IsOpacityCascaded ? (byte)(Opacity * Parent.DisplayedOpacity / 255) : Opacity;
+
+		/// <summary>
+		/// The children in drawing order: by z-order, then by the order they came in.
+		/// </summary>
+		public CCRawList<CCNode> Children => new CCRawList<CCNode>(children.OrderBy(c => c.zOrder).ThenBy(c => c.arrival), false);
+
+		public int ChildrenCount => children.Count;
+
+		public void AddChild(CCNode child)
+		{
+			AddChild(child, child.zOrder);
+		}
+
+		public void AddChild(CCNode child, int zOrder)
+		{
+			if (child.Parent != null)
+				throw new InvalidOperationException("child already added to another node");
+			child.Parent = this;
+			child.ZOrder = zOrder;
+			children.Add(child);
+		}
+
+		public void RemoveChild(CCNode child, bool cleanup = true)
+		{
+			if (children.Remove(child))
+			{
+				child.Parent = null;
+				if (cleanup)
+					child.Cleanup();
+			}
+		}
+
+		public void RemoveFromParent(bool cleanup = true)
+		{
+			Parent?.RemoveChild(this, cleanup);
+		}
+
+		public void RemoveAllChildren(bool cleanup = true)
+		{
+			foreach (var child in children.ToList())
+				RemoveChild(child, cleanup);
+		}
+
+		/// <summary>
+		/// Stops the node's actions and schedules, and its children's.
+		/// </summary>
+		public void Cleanup()
+		{
+			StopAllActions();
+			UnscheduleAll();
+			foreach (var child in children)
+				child.Cleanup();
+		}
+
+		/// <summary>
+		/// True while the node hangs in the scene the window shows.
+		/// </summary>
+		public bool IsRunning
+		{
+			get
+			{
+				CCNode n = this;
+				while (n.Parent != null)
+					n = n.Parent;
+				return n is CCScene scene && scene.Window?.RunningScene == scene;
+			}
+		}
+
+		/// <summary>
+		/// Maps the node's space (origin bottom left of its content) into its parent's.
+		/// </summary>
+		public CCAffineTransform AffineLocalTransform
+		{
+			get
+			{
+				double r = Rotation * Math.PI / 180;
+				float cos = (float)Math.Cos(r), sin = (float)Math.Sin(r);
+				var t = new CCAffineTransform(cos * ScaleX, -sin * ScaleX, sin * ScaleY, cos * ScaleY, Position.X, Position.Y);
+				float ax = AnchorPoint.X * ContentSize.Width, ay = AnchorPoint.Y * ContentSize.Height;
+				t.Tx -= t.A * ax + t.C * ay;
+				t.Ty -= t.B * ax + t.D * ay;
+				return t;
+			}
+		}
+
+		public CCAffineTransform AffineWorldTransform => Parent == null ? AffineLocalTransform : Parent.AffineWorldTransform.Concat(AffineLocalTransform);
+
+		public CCPoint ConvertToWorldspace(CCPoint p)
+		{
+			return AffineWorldTransform.Transform(p);
+		}
+
+		public CCPoint ConvertToNodeSpace(CCPoint worldPoint)
+		{
+			return AffineWorldTransform.Inverse.Transform(worldPoint);
+		}
+
+		public CCActionState RunAction(CCAction action)
+		{
+			return CCScheduler.Shared.RunAction(action, this);
+		}
+
+		public void StopAllActions()
+		{
+			CCScheduler.Shared.StopAllActions(this);
+		}
+
+		public int NumberOfRunningActions => CCScheduler.Shared.ActionCount(this);
+
+		/// <summary>
+		/// Calls the selector every frame with the frame's time.
+		/// </summary>
+		public void Schedule(Action<float> selector)
+		{
+			Schedule(selector, 0);
+		}
+
+		public void Schedule(Action<float> selector, float interval)
+		{
+			CCScheduler.Shared.Schedule(selector, this, interval);
+		}
+
+		public void Unschedule(Action<float> selector)
+		{
+			CCScheduler.Shared.Unschedule(selector, this);
+		}
+
+		public void UnscheduleAll()
+		{
+			CCScheduler.Shared.UnscheduleAll(this);
+		}
+
+		public void AddEventListener(CCEventListener listener)
+		{
+			listener.Node = this;
+			listeners.Add(listener);
+		}
+
+		public void RemoveEventListener(CCEventListener listener)
+		{
+			listeners.Remove(listener);
+		}
+
+		internal IEnumerable<CCEventListener> EventListeners => listeners;
+
+		/// <summary>
+		/// Draws the node; nothing is drawn here.
+		/// </summary>
+		public virtual void Visit()
+		{
+		}
+	}
+
+	public class CCScene : CCNode
+	{
+		public CCWindow Window { get; }
+
+		public CCScene(CCWindow window)
+		{
+			Window = window;
+			ContentSize = window.WindowSizeInPixels;
+		}
+	}
+
+	/// <summary>
+	/// A picture's size and, where the game made it from pixels, MonoGame's texture. Art read
+	/// from a file is a blank placeholder of the file's size.
+	/// </summary>
+	public class CCTexture2D
+	{
+		public Microsoft.Xna.Framework.Graphics.Texture2D XNATexture { get; }
+
+		public string Name { get; }
+
+		public CCSize ContentSizeInPixels { get; }
+
+		public int PixelsWide => (int)ContentSizeInPixels.Width;
+
+		public int PixelsHigh => (int)ContentSizeInPixels.Height;
+
+		public bool IsAntialiased { get; set; }
+
+		public CCTexture2D(Microsoft.Xna.Framework.Graphics.Texture2D texture)
+		{
+			XNATexture = texture;
+			Name = texture.Name;
+			ContentSizeInPixels = new CCSize(texture.Width, texture.Height);
+		}
+
+		public CCTexture2D(byte[] data, CCSurfaceFormat format, bool mipMap)
+		{
+			ContentSizeInPixels = ImageSize.Of(data);
+		}
+
+		/// <summary>
+		/// The file is looked up under Assets/Content; a missing one gives an empty texture.
+		/// </summary>
+		public CCTexture2D(string file)
+		{
+			Name = file;
+			var path = System.IO.Path.Combine(Android.App.AndroidHost.AppRoot, "Assets", "Content", file);
+			if (System.IO.File.Exists(path))
+				ContentSizeInPixels = ImageSize.Of(System.IO.File.ReadAllBytes(path));
+		}
+
+		internal CCTexture2D(CCSize size, string name)
+		{
+			ContentSizeInPixels = size;
+			Name = name;
+		}
+	}
+
+	public class CCSpriteFrame
+	{
+		public CCTexture2D Texture { get; }
+
+		public CCSize ContentSize { get; }
+
+		public CCSpriteFrame(CCTexture2D texture)
+		{
+			Texture = texture;
+			ContentSize = texture.ContentSizeInPixels;
+		}
+	}
+
+	/// <summary>
+	/// Frames by name; the game adds none from sheets, so a name it lacks gives null.
+	/// </summary>
+	public class CCSpriteFrameCache
+	{
+		readonly Dictionary<string, CCSpriteFrame> frames = new Dictionary<string, CCSpriteFrame>();
+
+		public static CCSpriteFrameCache SharedSpriteFrameCache { get; } = new CCSpriteFrameCache();
+
+		public CCSpriteFrame this[string name]
+		{
+			get
+			{
+				frames.TryGetValue(name, out var frame);
+				return frame;
+			}
+		}
+
+		public void AddSpriteFrame(CCSpriteFrame frame, string name)
+		{
+			frames[name] = frame;
+		}
+	}
+
+	public class CCSprite : CCNode
+	{
+		CCSpriteFrame spriteFrame;
+
+		public CCSprite()
+		{
+			AnchorPoint = new CCPoint(0.5f, 0.5f);
+		}
+
+		public CCSprite(CCTexture2D texture) : this(new CCSpriteFrame(texture))
+		{
+		}
+
+		public CCSprite(CCSpriteFrame frame) : this()
+		{
+			SpriteFrame = frame;
+		}
+
+		public CCSprite(string fileName) : this(new CCTexture2D(fileName))
+		{
+		}
+
+		public CCSpriteFrame SpriteFrame
+		{
+			get => spriteFrame;
+			set
+			{
+				spriteFrame = value;
+				ContentSize = value?.ContentSize ?? CCSize.Zero;
+			}
+		}
+
+		public CCTexture2D Texture
+		{
+			get => spriteFrame?.Texture;
+			set => SpriteFrame = value == null ? null : new CCSpriteFrame(value);
+		}
+
+		public bool FlipX { get; set; }
+
+		public bool FlipY { get; set; }
+
+		public bool IsAntialiased { get; set; }
+
+		public CCBlendFunc BlendFunc { get; set; }
+	}
+
+	/// <summary>
+	/// A sprite the engine can turn in depth; here it is a plain sprite.
+	/// </summary>
+	public class CCSprite3D : CCSprite
+	{
+		public CCSprite3D()
+		{
+		}
+
+		public CCSprite3D(CCTexture2D texture) : base(texture)
+		{
+		}
+
+		public CCSprite3D(CCSpriteFrame frame) : base(frame)
+		{
+		}
+
+		public CCSprite3D(string fileName) : base(fileName)
+		{
+		}
+	}
+
+	/// <summary>
+	/// Keeps the polygons it is given; nothing is drawn.
+	/// </summary>
+	public class CCDrawNode : CCNode
+	{
+		public List<CCPoint[]> Polygons { get; } = new List<CCPoint[]>();
+
+		public void Clear()
+		{
+			Polygons.Clear();
+		}
+
+		public void DrawPolygon(CCPoint[] verts, int count, CCColor4F fillColor, float borderWidth, CCColor4F borderColor, bool closePolygon = true)
+		{
+			Polygons.Add(verts.Take(count).ToArray());
+		}
+	}
+
+	/// <summary>
+	/// A texture that nodes are drawn into; its sprite shows a blank texture of its size.
+	/// </summary>
+	public class CCRenderTexture : CCNode
+	{
+		public CCSprite Sprite { get; }
+
+		public CCRenderTexture(CCSize contentSize, CCSize textureSizeInPixels, CCSurfaceFormat colorFormat)
+		{
+			ContentSize = contentSize;
+			Sprite = new CCSprite(new CCTexture2D(textureSizeInPixels, "render texture"));
+		}
+
+		public void BeginWithClear(float r, float g, float b, float a)
+		{
+		}
+
+		public void End()
+		{
+		}
+
+		public void ForceRender()
+		{
+		}
+	}
+
+	/// <summary>
+	/// Reads a PNG's or JPEG's size from its header.
+	/// </summary>
+	static class ImageSize
+	{
+		public static CCSize Of(byte[] d)
+		{
+			if (d.Length >= 24 && d[0] == 0x89 && d[1] == 'P' && d[2] == 'N' && d[3] == 'G')
+				return new CCSize(d[16] << 24 | d[17] << 16 | d[18] << 8 | d[19], d[20] << 24 | d[21] << 16 | d[22] << 8 | d[23]);
+			if (d.Length >= 4 && d[0] == 0xFF && d[1] == 0xD8)
+			{
+				int i = 2;
+				while (i + 9 < d.Length && d[i] == 0xFF)
+				{
+					int marker = d[i + 1];
+					int length = d[i + 2] << 8 | d[i + 3];
+					if (marker >= 0xC0 && marker <= 0xCF && marker != 0xC4 && marker != 0xC8 && marker != 0xCC)
+						return new CCSize(d[i + 7] << 8 | d[i + 8], d[i + 5] << 8 | d[i + 6]);
+					i += 2 + length;
+				}
+			}
+			return CCSize.Zero;
+		}
+	}
+}
