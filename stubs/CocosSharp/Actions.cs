@@ -206,7 +206,7 @@ namespace CocosSharp
 		class Entry
 		{
 			public Action<float> Selector;
-			public CCNode Target;
+			public object Target;
 			public float Interval;
 			public float Elapsed;
 		}
@@ -237,7 +237,11 @@ namespace CocosSharp
 			return actions.Count(a => a.Target == target);
 		}
 
-		internal void Schedule(Action<float> selector, CCNode target, float interval)
+		/// <summary>
+		/// Calls the selector each interval; a target that is no node runs whether or not
+		/// anything is on screen.
+		/// </summary>
+		public void Schedule(Action<float> selector, object target, float interval)
 		{
 			var entry = entries.FirstOrDefault(e => e.Target == target && e.Selector == selector);
 			if (entry != null)
@@ -246,12 +250,12 @@ namespace CocosSharp
 				entries.Add(new Entry { Selector = selector, Target = target, Interval = interval });
 		}
 
-		internal void Unschedule(Action<float> selector, CCNode target)
+		public void Unschedule(Action<float> selector, object target)
 		{
 			entries.RemoveAll(e => e.Target == target && e.Selector == selector);
 		}
 
-		internal void UnscheduleAll(CCNode target)
+		internal void UnscheduleAll(object target)
 		{
 			entries.RemoveAll(e => e.Target == target);
 		}
@@ -263,7 +267,7 @@ namespace CocosSharp
 		{
 			foreach (var e in entries.ToList())
 			{
-				if (!entries.Contains(e) || !e.Target.IsRunning)
+				if (!entries.Contains(e) || (e.Target is CCNode node && !node.IsRunning))
 					continue;
 				e.Elapsed += dt;
 				if (e.Elapsed >= e.Interval)

@@ -32,14 +32,14 @@ namespace CocosSharp
 
 		public virtual float Rotation { get; set; }
 
-		public float ScaleX { get; set; } = 1;
+		public virtual float ScaleX { get; set; } = 1;
 
-		public float ScaleY { get; set; } = 1;
+		public virtual float ScaleY { get; set; } = 1;
 
 		/// <summary>
 		/// Reads the X scale; sets both.
 		/// </summary>
-		public float Scale
+		public virtual float Scale
 		{
 			get => ScaleX;
 			set
@@ -53,7 +53,7 @@ namespace CocosSharp
 
 		public float SkewY { get; set; }
 
-		public bool Visible { get; set; } = true;
+		public virtual bool Visible { get; set; } = true;
 
 		public virtual byte Opacity { get; set; } = 255;
 
@@ -77,6 +77,15 @@ namespace CocosSharp
 				zOrder = value;
 				arrival = ++arrivals;
 			}
+		}
+
+		/// <summary>
+		/// Among children of the same z-order, the later arrival is drawn on top.
+		/// </summary>
+		public long OrderOfArrival
+		{
+			get => arrival;
+			set => arrival = value;
 		}
 
 		/// <summary>

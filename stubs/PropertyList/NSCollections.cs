@@ -156,12 +156,18 @@ namespace Claunia.PropertyList
 		}
 
 		/// <summary>
-		/// A missing key reads as NSNull.
+		/// A missing key reads as NSNull; setting null removes the key.
 		/// </summary>
 		public NSObject this[string key]
 		{
 			get => ObjectForKey(key);
-			set => dict[key] = value;
+			set
+			{
+				if (value == null)
+					dict.Remove(key);
+				else
+					dict[key] = value;
+			}
 		}
 
 		public NSObject ObjectForKey(string key)

@@ -1,0 +1,8 @@
+namespace BriroVia
+{
+	public enum UIControlEvent
+	{
+		TouchDown,
+		TouchUpInside
+	}
+}

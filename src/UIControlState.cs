@@ -1,0 +1,7 @@
+namespace BriroVia
+{
+	public enum UIControlState
+	{
+		Normal
+	}
+}
