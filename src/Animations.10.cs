@@ -593,7 +593,7 @@ namespace BriroVia
 						holder.Center = new CCPoint(holder.Center.X, holder.Center.Y + 10);
 					});
 					
-					cup.Superview.PlaySound();
+					((ObjectView)cup.Superview).PlaySound();
 					
 					var list = cup.RoomView.Room.FindObjectsWithName(cup.Object.Name).OrderBy(a => a.ObjectValue("last_time").ToObject()).ToList();
 					foreach(var item in new List<DHObject>(list))

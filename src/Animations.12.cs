@@ -157,7 +157,7 @@ namespace BriroVia
 
 				if (stethoscope.Object.Held_by.PersonType.IsEqualToString("baby"))
 				{
-					stethoscope.Superview.Drop(stethoscope);
+					((ObjectView)stethoscope.Superview).Drop(stethoscope);
 					stethoscope.Center = stethoscope.Object.Center;
 					return;
 				}

@@ -209,7 +209,7 @@ namespace BriroVia
 		/* xray */
 		public static void Xray_bed (ObjectView bed)
 		{
-			var ct = bed.FindObjectView (bed.Object.GetObjectsOn ("blanket") [0]); // this mus be the blanket
+			var ct = bed.FindObjectView (bed.Object.GetObjectOn ("blanket")); // this mus be the blanket
 			var darkness = bed.RoomView.FindObjectViewWithName ("darkness");
 			var flash = bed.RoomView.FindObjectViewWithName ("button flash");
 			var light = bed.RoomView.FindObjectViewWithName ("red light");

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Box2D.Dynamics.Joints;
 using CocosSharp;
+using ExtensionMethods;
 
 namespace BriroVia
 {

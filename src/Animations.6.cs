@@ -725,7 +725,7 @@ namespace BriroVia
 			{
 				candle.Object.State = "";
 				candle.UpdateImage();
-				ParticleView p = CreateSmokePuff(candle);
+				DHObject p = CreateSmokePuff(candle);
 				p.Vector_y /= 2;
 				p = CreateSmokePuff(candle);
 				p.Vector_y /= 2;

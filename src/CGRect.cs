@@ -4,9 +4,10 @@ using CocosSharp;
 namespace BriroVia
 {
 	/// <summary>
-	/// A rectangle as UIKit has it: origin at the top left corner, y growing downward.
+	/// A rectangle as UIKit has it: origin at the top left corner, y growing downward. A class,
+	/// as callers test a missing rectangle against null.
 	/// </summary>
-	public struct CGRect
+	public class CGRect
 	{
 		public CCPoint origin;
 		public CCSize size;
@@ -35,6 +36,7 @@ namespace BriroVia
 
 		public float GetMidX() => GetMidX(this);
 		public float GetMidY() => GetMidY(this);
+		public float GetMaxY() => GetMaxY(this);
 
 		public static bool ContainsPoint(CGRect r, CCPoint p)
 		{

@@ -566,7 +566,7 @@ namespace BriroVia
 			
 			// Held objects are reset before the holder itself. Movable rubbish is destroyed
 			// instead of reset.
-			foreach (var h in ob.AllHeldObjects()) {
+			foreach (DHObject h in ob.AllHeldObjects()) {
 				if (h.BoolValue("movable")) {
 					if (h.BoolValue("rubbish"))
 						h.Destroy();
@@ -908,7 +908,7 @@ namespace BriroVia
 		}
 		
 
-		public DHRoom GetRoomAlongRightUp(DHRoom room, int right, int up ) {
+		public DHRoom GetRoomAlongRightUp(DHRoom room, int right, int up = 0) {
 			if (right == 1 && room.BlockRight)
 				return null;
 			if (right == -1 && room.BlockLeft)

@@ -13,7 +13,7 @@ namespace BriroVia
 		readonly DHView view;
 		readonly CCNode node;
 		CCSprite contentSprite;
-		CGRect frame;
+		CGRect frame = CGRect.Make(0, 0, 0, 0);
 
 		public DHLayer()
 		{
@@ -161,7 +161,7 @@ namespace BriroVia
 					view.Bounds = value;
 				else
 				{
-					frame.size = value.size;
+					frame = CGRect.Make(frame.origin.X, frame.origin.Y, value.size.Width, value.size.Height);
 					Relayout();
 				}
 			}

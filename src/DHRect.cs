@@ -42,7 +42,7 @@ namespace BriroVia
 
 		public override bool Equals(NSObject obj)
 		{
-			return obj is DHRect r && r.rect.Equals(rect);
+			return ReferenceEquals(this, obj);
 		}
 	}
 }

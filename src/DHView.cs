@@ -17,7 +17,7 @@ namespace BriroVia
 		readonly List<DHAnimationState> animations = new List<DHAnimationState>();
 		DHView parentView;
 		CCPoint center;
-		CGRect bounds;
+		CGRect bounds = CGRect.Make(0, 0, 0, 0);
 		CCPoint anchor = new CCPoint(0.5f, 0.5f);
 		float alpha = 1;
 		bool hidden;
@@ -330,6 +330,14 @@ namespace BriroVia
 		public CCPoint ConvertPointFromView(CCPoint point, DHView view)
 		{
 			return FromWorld(view == null ? WindowToWorld(point) : view.ToWorld(point));
+		}
+
+		/// <summary>
+		/// A point in the superview's bounds, in this view's.
+		/// </summary>
+		public CCPoint ConvertPointFromParentView(CCPoint point)
+		{
+			return ConvertPointFromView(point, parentView);
 		}
 
 		public CGRect ConvertRectToView(CGRect rect, DHView view)

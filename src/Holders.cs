@@ -1,7 +1,7 @@
 using System;
 using CocosSharp;
 using Claunia.PropertyList;
-using BriroVia.ExtensionMethods;
+using ExtensionMethods;
 
 
 namespace BriroVia

@@ -68,7 +68,7 @@ namespace BriroVia
 		{
 		}
 
-    public void StartAtParticle(CCPoint start, Type particle, int max, float maxrate, String soundfile)
+    public void StartAtParticle(CCPoint start, Type particle, int max, float maxrate, String soundfile = null)
     {
       StartAtParticle (start,particle,max,maxrate,soundfile, null);
     }

@@ -39,10 +39,10 @@ namespace BriroVia
 			}
 		}
 
-		public static uint arc4random()
+		public static int arc4random()
 		{
 			lock (random)
-				return (uint)random.NextInt64(0, 1L << 32);
+				return random.Next();
 		}
 
 		/// <summary>

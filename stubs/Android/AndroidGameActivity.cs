@@ -4,5 +4,12 @@ namespace Microsoft.Xna.Framework
 {
 	public class AndroidGameActivity : Android.App.Activity
 	{
+		/// <summary>
+		/// The back key goes to the game, as its Back key.
+		/// </summary>
+		internal override void PerformBack()
+		{
+			CocosSharp.CCApplication.Current?.KeyPressed(CocosSharp.CCKeys.Back);
+		}
 	}
 }

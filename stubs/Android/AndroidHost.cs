@@ -73,7 +73,7 @@ namespace Android.App
 
 		public static void Back(Activity activity)
 		{
-			activity.OnBackPressed();
+			activity.PerformBack();
 		}
 
 		public static void NewIntent(Activity activity, Intent intent)

@@ -85,6 +85,11 @@ namespace Android.App
 		internal void PerformNewIntent(Intent intent) => OnNewIntent(intent);
 		internal void PerformActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
 
+		/// <summary>
+		/// The back key: the activity goes back, unless it hands the key on.
+		/// </summary>
+		internal virtual void PerformBack() => OnBackPressed();
+
 		public void SetContentView(View view)
 		{
 			ContentView = view;

@@ -85,6 +85,21 @@ namespace CocosSharp
 		public Action<List<CCTouch>, CCEvent> OnTouchesCancelled { get; set; }
 	}
 
+	public enum CCKeys
+	{
+		Back
+	}
+
+	public class CCEventKeyboard : CCEvent
+	{
+		public CCKeys Keys { get; internal set; }
+	}
+
+	public class CCEventListenerKeyboard : CCEventListener
+	{
+		public Action<CCEventKeyboard> OnKeyPressed { get; set; }
+	}
+
 	public class CCApplication
 	{
 		readonly Dictionary<int, CCTouch> touches = new Dictionary<int, CCTouch>();
@@ -101,6 +116,11 @@ namespace CocosSharp
 		public static CCApplication Current { get; private set; }
 
 		public CCApplicationDelegate ApplicationDelegate { get; set; }
+
+		/// <summary>
+		/// Folders under Content where art is looked for.
+		/// </summary>
+		public List<string> ContentSearchPaths { get; } = new List<string>();
 
 		public Android.Views.View AndroidContentView { get; } = new Android.Views.View();
 
@@ -167,6 +187,23 @@ namespace CocosSharp
 			touch.Location = ToWorld(x, y);
 			touch.LocationOnScreen = new CCPoint(x, y);
 			Dispatch(touch, l => l.OnTouchesEnded);
+		}
+
+		/// <summary>
+		/// A key of the device, such as Back, goes to the keyboard listeners on screen.
+		/// </summary>
+		public void KeyPressed(CCKeys key)
+		{
+			var scene = MainWindow?.RunningScene;
+			if (scene == null)
+				return;
+			var order = new List<CCNode>();
+			Collect(scene, order);
+			foreach (var node in order)
+			{
+				foreach (var listener in node.EventListeners.OfType<CCEventListenerKeyboard>().ToList())
+					listener.OnKeyPressed?.Invoke(new CCEventKeyboard { Keys = key });
+			}
 		}
 
 		CCPoint ToWorld(float x, float y)

@@ -287,21 +287,28 @@ namespace CocosSharp
 		}
 
 		/// <summary>
-		/// The file is looked up under Assets/Content; a missing one gives an empty texture.
+		/// The file is looked up under Assets/Content and the application's search paths there;
+		/// a missing one gives an empty texture.
 		/// </summary>
 		public CCTexture2D(string file)
 		{
 			Name = file;
-			var path = System.IO.Path.Combine(Android.App.AndroidHost.AppRoot, "Assets", "Content", file);
-			if (System.IO.File.Exists(path))
+			var content = System.IO.Path.Combine(Android.App.AndroidHost.AppRoot, "Assets", "Content");
+			var paths = new List<string> { "" };
+			paths.AddRange(CCApplication.Current?.ContentSearchPaths ?? new List<string>());
+			var path = paths.Select(p => System.IO.Path.Combine(content, p, file)).FirstOrDefault(System.IO.File.Exists);
+			if (path != null)
 				ContentSizeInPixels = ImageSize.Of(System.IO.File.ReadAllBytes(path));
 		}
 
-		internal CCTexture2D(CCSize size, string name)
+		/// <summary>
+		/// A blank texture of the given size, to be drawn into.
+		/// </summary>
+		public CCTexture2D(int pixelsWide, int pixelsHigh, CCSurfaceFormat pixelFormat = CCSurfaceFormat.Color, bool premultipliedAlpha = true, bool mipMap = false)
 		{
-			ContentSizeInPixels = size;
-			Name = name;
+			ContentSizeInPixels = new CCSize(pixelsWide, pixelsHigh);
 		}
+
 	}
 
 	public class CCSpriteFrame
@@ -438,7 +445,7 @@ namespace CocosSharp
 		public CCRenderTexture(CCSize contentSize, CCSize textureSizeInPixels, CCSurfaceFormat colorFormat)
 		{
 			ContentSize = contentSize;
-			Sprite = new CCSprite(new CCTexture2D(textureSizeInPixels, "render texture"));
+			Sprite = new CCSprite(new CCTexture2D((int)textureSizeInPixels.Width, (int)textureSizeInPixels.Height));
 		}
 
 		public void BeginWithClear(float r, float g, float b, float a)

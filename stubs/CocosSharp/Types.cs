@@ -202,6 +202,8 @@ namespace CocosSharp
 
 		public void Add(T item) => list.Add(item);
 
+		public void AddRange(IEnumerable<T> items) => list.AddRange(items);
+
 		/// <summary>
 		/// Removes the item by moving the last one into its place.
 		/// </summary>

@@ -1,0 +1,6 @@
+namespace CocosSharp_Extensions
+{
+	public static class CCNodeExtensions
+	{
+	}
+}

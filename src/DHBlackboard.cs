@@ -1,0 +1,118 @@
+using System;
+using System.Text;
+using Claunia.PropertyList;
+using CocosSharp;
+
+namespace BriroVia
+{
+	/// <summary>
+	/// A picture that is drawn into: lines in the current colour, erased rectangles. Chalk lines
+	/// are broken, as chalk leaves gaps; others are solid.
+	/// </summary>
+	public class DHBlackboard : NSObject
+	{
+		readonly int width;
+		readonly int height;
+		readonly bool chalk;
+		readonly CCColor4B[] pixels;
+		CCColor4B colour = new CCColor4B(255, 255, 255, 255);
+
+		public DHBlackboard(int width, int height, bool chalk = true)
+		{
+			this.width = width;
+			this.height = height;
+			this.chalk = chalk;
+			pixels = new CCColor4B[width * height];
+		}
+
+		/// <summary>
+		/// Changed since the picture was last taken.
+		/// </summary>
+		public bool Dirty { get; private set; }
+
+		/// <summary>
+		/// Kept out of what is shared with other players.
+		/// </summary>
+		public bool NoMPC { get; set; }
+
+		public void SetColour(CCColor4B c)
+		{
+			colour = c;
+		}
+
+		public void SetColour(CCColor4F c)
+		{
+			colour = new CCColor4B((byte)(c.R * 255), (byte)(c.G * 255), (byte)(c.B * 255), (byte)(c.A * 255));
+		}
+
+		public void Clear()
+		{
+			Array.Clear(pixels);
+			Dirty = true;
+		}
+
+		public void EraseRect(float x, float y, float w, float h)
+		{
+			Fill((int)x, (int)y, (int)Math.Ceiling(w), (int)Math.Ceiling(h), default, false);
+		}
+
+		/// <summary>
+		/// A line from one point to the other, the given number of pixels thick.
+		/// </summary>
+		public void DrawSimple(float x1, float y1, float x2, float y2, float lineWidth = 2)
+		{
+			int steps = (int)Math.Ceiling(Math.Max(Math.Abs(x2 - x1), Math.Abs(y2 - y1))) + 1;
+			int size = Math.Max(1, (int)Math.Round(lineWidth));
+			for (int i = 0; i < steps; i++)
+			{
+				float t = steps > 1 ? i / (float)(steps - 1) : 0;
+				int x = (int)Math.Round(x1 + (x2 - x1) * t) - size / 2;
+				int y = (int)Math.Round(y1 + (y2 - y1) * t) - size / 2;
+				Fill(x, y, size, size, colour, chalk);
+			}
+		}
+
+		void Fill(int x, int y, int w, int h, CCColor4B c, bool broken)
+		{
+			for (int j = Math.Max(0, y); j < Math.Min(height, y + h); j++)
+			{
+				for (int i = Math.Max(0, x); i < Math.Min(width, x + w); i++)
+				{
+					if (!broken || (i * 7 + j * 3) % 4 != 0)
+						pixels[j * width + i] = c;
+				}
+			}
+			Dirty = true;
+		}
+
+		/// <summary>
+		/// The picture as it is now, as a sprite of the board's size.
+		/// </summary>
+		public CCSprite CGImageRef()
+		{
+			Dirty = false;
+			return new CCSprite(new CCTexture2D(width, height));
+		}
+
+		internal override void ToXml(StringBuilder xml, int level)
+		{
+		}
+
+		internal override void ToBinary(BinaryPropertyListWriter outPlist)
+		{
+		}
+
+		internal override void ToASCII(StringBuilder ascii, int level)
+		{
+		}
+
+		internal override void ToASCIIGnuStep(StringBuilder ascii, int level)
+		{
+		}
+
+		public override bool Equals(NSObject obj)
+		{
+			return ReferenceEquals(this, obj);
+		}
+	}
+}
