@@ -231,7 +231,7 @@ namespace CocosSharp
 
 		static void Collect(CCNode node, List<CCNode> order)
 		{
-			if (!node.Visible)
+			if (!node.Shown)
 				return;
 			order.Add(node);
 			foreach (var child in node.Children)

@@ -53,7 +53,18 @@ namespace CocosSharp
 
 		public float SkewY { get; set; }
 
-		public virtual bool Visible { get; set; } = true;
+		bool visible = true;
+
+		public virtual bool Visible
+		{
+			get => visible;
+			set => visible = value;
+		}
+
+		/// <summary>
+		/// Whether the engine draws the node, whatever a subclass reports as Visible.
+		/// </summary>
+		internal bool Shown => visible;
 
 		public virtual byte Opacity { get; set; } = 255;
 
@@ -156,7 +167,7 @@ namespace CocosSharp
 				CCNode n = this;
 				while (n.Parent != null)
 					n = n.Parent;
-				return n is CCScene scene && scene.Window?.RunningScene == scene;
+				return n is CCScene scene && scene.Window?.RunningScene == scene && CCApplication.Current?.MainWindow == scene.Window;
 			}
 		}
 
