@@ -15,6 +15,24 @@ namespace BriroVia
 	{
 		readonly Dictionary<DHRoom, RoomView> roomViews = new Dictionary<DHRoom, RoomView>();
 		readonly Dictionary<int, DHButton> pressed = new Dictionary<int, DHButton>();
+		readonly Dictionary<int, Finger> fingers = new Dictionary<int, Finger>();
+
+		/// <summary>
+		/// A finger on an object: where it came down, and the object's centre less the finger's
+		/// place, kept while it drags.
+		/// </summary>
+		class Finger
+		{
+			public ObjectView View;
+			public CCPoint Start;
+			public CCPoint Offset;
+			public bool Dragging;
+		}
+
+		/// <summary>
+		/// How far a finger goes before a touch is a drag and no longer a tap.
+		/// </summary>
+		const float DragDistance = 10;
 
 		public DollHouseViewController(CCSize screen)
 		{
@@ -34,10 +52,14 @@ namespace BriroVia
 			Stage = new StageView(CGRect.Make(0, 0, 1024, 768));
 			Stage.ClipsToBounds = true;
 			StartViewController.Appview.AddSubview(Stage);
+			DHHouse.FetcherView = new FetcherView(CGRect.Make(0, 0, 1024, 768));
+			StartViewController.Appview.AddSubview(DHHouse.FetcherView);
 
 			var listener = new CCEventListenerTouchAllAtOnce();
 			listener.OnTouchesBegan = (touches, e) => touches.ForEach(TouchBegan);
+			listener.OnTouchesMoved = (touches, e) => touches.ForEach(TouchMoved);
 			listener.OnTouchesEnded = (touches, e) => touches.ForEach(TouchEnded);
+			listener.OnTouchesCancelled = (touches, e) => touches.ForEach(TouchEnded);
 			Window.AddEventListener(listener);
 		}
 
@@ -80,6 +102,7 @@ namespace BriroVia
 				if (reset)
 					Utils.SetBoolPref("force_reset", false);
 			}
+			DHHouse.FetcherView.Reset();
 			GotoRoomOffset(house.GetRoomAtPositionLeftHeight(0, 0), 0);
 			StartViewController.DoneLoading();
 			if (NoTitleScreen)
@@ -121,6 +144,7 @@ namespace BriroVia
 			view.LayoutContents();
 			view.Animating = true;
 			CurrentRoomView = view;
+			DHHouse.FetcherView.SetRoom(view);
 			Utils.Log("showing room " + room.RoomNumFromLeft + "," + room.RoomNumFromGround + " " + room.Image);
 		}
 
@@ -146,6 +170,8 @@ namespace BriroVia
 		/// </summary>
 		public void FingerRemovedFor(ObjectView view)
 		{
+			foreach (var id in fingers.Where(f => f.Value.View == view).Select(f => f.Key).ToList())
+				fingers.Remove(id);
 		}
 
 		/// <summary>
@@ -163,11 +189,41 @@ namespace BriroVia
 
 		void TouchBegan(CCTouch touch)
 		{
-			if (Window.HitTest(OnWindow(touch)) is DHButton button)
+			var hit = Window.HitTest(OnWindow(touch));
+			if (hit is DHButton button)
 			{
 				pressed[touch.Id] = button;
 				button.SendActionsForControlEvents(UIControlEvent.TouchDown);
 			}
+			else if (hit is ObjectView view)
+			{
+				fingers[touch.Id] = new Finger { View = view, Start = OnWindow(touch) };
+			}
+		}
+
+		/// <summary>
+		/// A finger that has gone far enough drags its object, if the object moves: the object
+		/// follows it, leaves a trail, and meets what it passes over.
+		/// </summary>
+		void TouchMoved(CCTouch touch)
+		{
+			if (!fingers.TryGetValue(touch.Id, out var finger))
+				return;
+			var view = finger.View;
+			var p = OnWindow(touch);
+			if (!finger.Dragging)
+			{
+				if (Math.Abs(p.X - finger.Start.X) + Math.Abs(p.Y - finger.Start.Y) < DragDistance || !view.Object.Movable)
+					return;
+				finger.Dragging = true;
+				view.StartMoving();
+				finger.Offset = view.Center - view.superview.ConvertPointFromView(touch.LocationOnScreen, null);
+			}
+			var center = view.superview.ConvertPointFromView(touch.LocationOnScreen, null) + finger.Offset;
+			view.Center = center;
+			view.Object.Center = center;
+			view.Object.StoreMovingPosition(center);
+			view.DoInteractions(true);
 		}
 
 		void TouchEnded(CCTouch touch)
@@ -178,6 +234,50 @@ namespace BriroVia
 				if (CGRect.ContainsPoint(CGRect.Make(0, 0, button.Bounds.size.Width, button.Bounds.size.Height), p))
 					button.SendActionsForControlEvents(UIControlEvent.TouchUpInside);
 			}
+			else if (fingers.Remove(touch.Id, out var finger))
+			{
+				if (finger.Dragging)
+					Release(finger.View);
+				else
+					Tap(finger.View);
+			}
+		}
+
+		/// <summary>
+		/// A tap runs the object's action, plays its sound, opens or closes a door and starts or
+		/// stops a video.
+		/// </summary>
+		void Tap(ObjectView view)
+		{
+			var action = view.Object.StringValue("action");
+			if (action != null)
+				Animations.GetAction(action)?.Invoke(view);
+			view.PlaySound();
+			if (view.Object.door)
+			{
+				view.Object.Open = !view.Object.Open;
+				view.DoCocosDoorTransform();
+				view.UpdateImage();
+			}
+			if (view.Object.StringValue("video") != null)
+				view.ToggleVideo();
+		}
+
+		/// <summary>
+		/// A dragged object let go keeps the speed it was moving at; what it was dropped on may
+		/// take it, or else it is put down on the surface below.
+		/// </summary>
+		void Release(ObjectView view)
+		{
+			var thing = view.Object;
+			var direction = thing.MovingVector();
+			var speed = thing.MovingSpeed() * Animator.Interval();
+			thing.Vector_x = (float)(direction.dx * speed);
+			thing.Vector_y = (float)(direction.dy * speed);
+			if (!view.DoInteractions(false))
+				view.PutDown();
+			if (thing.Moving && !thing.held)
+				thing.StopMoving();
 		}
 	}
 }

@@ -135,6 +135,8 @@ namespace ExtensionMethods
 
 		public static NSDictionary Copy(this NSDictionary d)
 		{
+			if (d == null)
+				return null;
 			var copy = new NSDictionary();
 			copy.AddEntriesFromDictionary(d);
 			return copy;
@@ -142,6 +144,8 @@ namespace ExtensionMethods
 
 		public static void AddEntriesFromDictionary(this NSDictionary d, NSDictionary other)
 		{
+			if (d == null || other == null)
+				return;
 			foreach (var e in other)
 				d[e.Key] = e.Value;
 		}
@@ -153,7 +157,7 @@ namespace ExtensionMethods
 
 		public static NSArray Copy(this NSArray a)
 		{
-			return new NSArray(a.ToArray());
+			return a == null ? null : new NSArray(a.ToArray());
 		}
 
 		public static void AddAll(this NSArray a, NSArray other)

@@ -76,12 +76,26 @@ namespace Android.Content
 		}
 
 		/// <summary>
-		/// Only this app's package is installed.
+		/// The context of an installed package, with its own files.
 		/// </summary>
 		public Context CreatePackageContext(string packageName, PackageContextFlags flags)
 		{
 			PackageManager.GetPackageInfo(packageName, 0);
-			return this;
+			return packageName == PackageName ? this : new PackageContext(packageName);
+		}
+
+		class PackageContext : ContextWrapper
+		{
+			readonly string package;
+
+			public PackageContext(string package) : base(null)
+			{
+				this.package = package;
+			}
+
+			public override string PackageName => package;
+
+			public override Java.IO.File FilesDir => new Java.IO.File(Path.Combine(AndroidHost.DataDir, "..", package, "files"));
 		}
 
 		public object GetSystemService(string name)

@@ -35,7 +35,23 @@ namespace Android.Content.PM
 
 	public class PackageManager
 	{
+		readonly System.Collections.Generic.Dictionary<string, string> others = new System.Collections.Generic.Dictionary<string, string>();
+
 		public static PackageManager Shared { get; } = new PackageManager();
+
+		/// <summary>
+		/// Installs another app, by name and version; only a test calls this. Nothing else is
+		/// installed here.
+		/// </summary>
+		public void Install(string packageName, string versionName)
+		{
+			others[packageName] = versionName;
+		}
+
+		public void Uninstall(string packageName)
+		{
+			others.Remove(packageName);
+		}
 
 		public class NameNotFoundException : Java.Lang.Exception
 		{
@@ -54,9 +70,11 @@ namespace Android.Content.PM
 
 		public PackageInfo GetPackageInfo(string packageName, int flags)
 		{
-			if (packageName != Manifest.Package)
-				throw new NameNotFoundException(packageName);
-			return new PackageInfo { PackageName = packageName, VersionName = Manifest.VersionName, VersionCode = Manifest.VersionCode };
+			if (packageName == Manifest.Package)
+				return new PackageInfo { PackageName = packageName, VersionName = Manifest.VersionName, VersionCode = Manifest.VersionCode };
+			if (others.TryGetValue(packageName, out var version))
+				return new PackageInfo { PackageName = packageName, VersionName = version };
+			throw new NameNotFoundException(packageName);
 		}
 
 		public Intent GetLaunchIntentForPackage(string packageName)

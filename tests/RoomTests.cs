@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using Android.Content.PM;
+using BriroVia;
+using CocosSharp;
+using Xunit;
+
+namespace BriroVia.Tests
+{
+	public class RoomTests
+	{
+		static Game Playing()
+		{
+			var game = new Game();
+			game.Tap(824, 438);
+			game.Frames(1.5f);
+			return game;
+		}
+
+		[Fact]
+		public void TheArrowLeadsToTheNextRoomOnlyThroughAnOpenDoor()
+		{
+			var game = Playing();
+			var livingroom = game.Controller.CurrentRoomView;
+			var apple = livingroom.FindObjectViewWithName("apple");
+			apple.StartMoving();
+
+			game.Tap(830, 450);
+			Assert.Same(livingroom, game.Controller.CurrentRoomView);
+
+			game.Tap(850, 360);
+			Assert.True(livingroom.FindObjectViewWithName("front door").Object.Open);
+			game.Tap(830, 450);
+			game.Frames(0.3f);
+
+			var kitchen = game.Controller.CurrentRoomView;
+			Assert.Equal(1, kitchen.Room.RoomNumFromLeft);
+			Assert.True(game.Controller.IsDisplayingRoom(kitchen.Room));
+			Assert.False(game.Controller.IsDisplayingRoom(livingroom.Room));
+			Assert.False(apple.Object.Moving);
+		}
+
+		[Fact]
+		public void TheStoresRoomStaysLockedWithoutTheStoresApp()
+		{
+			var game = Playing();
+			var house = DHHouse.SharedDHHouse();
+			game.Controller.GotoRoomOffset(house.GetRoomAtPositionLeftHeight(1, 0), 0);
+			var kitchen = game.Controller.CurrentRoomView;
+			Assert.Equal("icon", kitchen.FindObjectViewWithName("stores arrow").Object.State);
+
+			game.Tap(970, 450);
+			game.Frames(0.5f);
+
+			Assert.Same(kitchen, game.Controller.CurrentRoomView);
+			var advert = kitchen.FindObjectViewWithName("advert");
+			Assert.False(advert.Hidden);
+			Assert.Equal(1, advert.Alpha);
+		}
+
+		[Fact]
+		public void AStoresAppOfAnotherDataVersionBlocksTheArrowAndTellsTheUser()
+		{
+			var game = Playing();
+			PackageManager.Shared.Install("com.brirovia.stores", "1.0.0.23");
+			var log = new StringWriter();
+			var stdout = Console.Out;
+			try
+			{
+				BriroViaAppDelegate.ProviderFinished();
+				Utils.SetBoolPref("show_update_warning", true);
+				var house = DHHouse.SharedDHHouse();
+				game.Controller.GotoRoomOffset(house.GetRoomAtPositionLeftHeight(1, 0), 0);
+				Assert.Equal("blocked", game.Controller.CurrentRoomView.FindObjectViewWithName("stores arrow").Object.State);
+
+				Console.SetOut(log);
+				game.Tap(970, 450);
+			}
+			finally
+			{
+				Console.SetOut(stdout);
+				PackageManager.Shared.Uninstall("com.brirovia.stores");
+				BriroViaAppDelegate.ProviderFinished();
+			}
+			Assert.Contains("another app of the family", log.ToString());
+			Assert.Equal(1, game.Controller.CurrentRoomView.Room.RoomNumFromLeft);
+		}
+
+		[Fact]
+		public void TheLiftTakesWhatStandsInItAndTheViewerUpstairs()
+		{
+			var game = Playing();
+			var livingroom = game.Controller.CurrentRoomView;
+			var apple = livingroom.FindObjectViewWithName("apple").Object;
+			apple.Center = new CCPoint(920, 585);
+
+			game.Tap(1000, 465);
+			game.Frames(4.2f);
+
+			var bedroom = DHHouse.SharedDHHouse().GetRoomAtPositionLeftHeight(0, 1);
+			Assert.Same(bedroom, apple.Room);
+			Assert.Same(bedroom, game.Controller.CurrentRoomView.Room);
+			Assert.NotNull(game.Controller.CurrentRoomView.FindObjectView(apple));
+		}
+	}
+}
