@@ -49,10 +49,14 @@ foreach (var raw in script)
 			int steps = Math.Max(1, (int)(duration / FrameTime));
 			app.TouchBegan(1, n[0], n[1]);
 			Frames(FrameTime);
-			for (int i = 1; i <= steps; i++)
+			// The finger moves a frame at a time in real time, as a hand does, and comes to rest
+			// before it lifts.
+			for (int i = 1; i <= steps + 6; i++)
 			{
-				app.TouchMoved(1, n[0] + (n[2] - n[0]) * i / steps, n[1] + (n[3] - n[1]) * i / steps);
+				float t = Math.Min(1, (float)i / steps);
+				app.TouchMoved(1, n[0] + (n[2] - n[0]) * t + (i > steps ? (i % 2) * 0.5f : 0), n[1] + (n[3] - n[1]) * t);
 				Frames(FrameTime);
+				System.Threading.Thread.Sleep((int)(FrameTime * 1000));
 			}
 			app.TouchEnded(1, n[2], n[3]);
 			Frames(FrameTime);

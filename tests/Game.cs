@@ -42,6 +42,26 @@ namespace BriroVia.Tests
 			Frames(0.1f);
 		}
 
+		/// <summary>
+		/// A finger slides from one point to the other as a hand does, a frame at a time in real
+		/// time, and slows to a stop at the end, so the object is not thrown.
+		/// </summary>
+		public void Slide(int id, float x1, float y1, float x2, float y2)
+		{
+			for (int i = 1; i <= 20; i++)
+			{
+				App.TouchMoved(id, x1 + (x2 - x1) * i / 20, y1 + (y2 - y1) * i / 20);
+				App.Frame(1 / 60f);
+				System.Threading.Thread.Sleep(16);
+			}
+			for (int i = 1; i <= 6; i++)
+			{
+				App.TouchMoved(id, x2 + (i % 2) * 0.5f, y2);
+				App.Frame(1 / 60f);
+				System.Threading.Thread.Sleep(16);
+			}
+		}
+
 		public void Back()
 		{
 			AndroidHost.Back(Activity);

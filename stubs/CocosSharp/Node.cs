@@ -320,6 +320,11 @@ namespace CocosSharp
 			ContentSizeInPixels = new CCSize(pixelsWide, pixelsHigh);
 		}
 
+		internal CCTexture2D(int pixelsWide, int pixelsHigh, string name) : this(pixelsWide, pixelsHigh)
+		{
+			Name = name;
+		}
+
 	}
 
 	public class CCSpriteFrame
@@ -404,6 +409,14 @@ namespace CocosSharp
 		public bool IsAntialiased { get; set; }
 
 		public CCBlendFunc BlendFunc { get; set; }
+
+		/// <summary>
+		/// Draws the sprite into the render texture begun, if any.
+		/// </summary>
+		public override void Visit()
+		{
+			CCRenderTexture.Drawing?.Drawn(Texture);
+		}
 	}
 
 	/// <summary>
@@ -451,20 +464,39 @@ namespace CocosSharp
 	/// </summary>
 	public class CCRenderTexture : CCNode
 	{
-		public CCSprite Sprite { get; }
+		readonly List<string> drawn = new List<string>();
+		readonly CCSize size;
+
+		internal static CCRenderTexture Drawing { get; private set; }
+
+		public CCSprite Sprite { get; private set; }
 
 		public CCRenderTexture(CCSize contentSize, CCSize textureSizeInPixels, CCSurfaceFormat colorFormat)
 		{
 			ContentSize = contentSize;
-			Sprite = new CCSprite(new CCTexture2D((int)textureSizeInPixels.Width, (int)textureSizeInPixels.Height));
+			size = textureSizeInPixels;
+			Sprite = new CCSprite(new CCTexture2D((int)size.Width, (int)size.Height));
 		}
 
 		public void BeginWithClear(float r, float g, float b, float a)
 		{
+			drawn.Clear();
+			Drawing = this;
 		}
 
+		internal void Drawn(CCTexture2D texture)
+		{
+			if (texture?.Name != null)
+				drawn.Add(texture.Name);
+		}
+
+		/// <summary>
+		/// The texture is named after the pictures drawn into it.
+		/// </summary>
 		public void End()
 		{
+			Drawing = null;
+			Sprite = new CCSprite(new CCTexture2D((int)size.Width, (int)size.Height, string.Join("+", drawn)));
 		}
 
 		public void ForceRender()
