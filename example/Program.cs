@@ -2,7 +2,7 @@
 // frames at 60 a second and feeds it a script, a command a line:
 //   tap x y                 a finger down and up at a screen point (pixels, origin top left)
 //   drag x1 y1 x2 y2 [s]    a finger from one point to the other, over s seconds (0.5)
-//   wait s                  let s seconds of frames pass
+//   wait s                  let s seconds pass, at 60 frames a second
 //   back                    the back button
 //   screen                  print what is on screen: each visible picture, where, how big
 //   intent text             a new launch intent, its "launchData" set to the text
@@ -21,10 +21,17 @@ var script = args.Length > 0 ? File.ReadAllLines(args[0]) : Console.In.ReadToEnd
 var activity = AndroidHost.Launch<AndroidActivity>();
 var app = CCApplication.Current;
 
+// Frames come at 60 a second of real time, as on the device: much of the game reads the clock.
 void Frames(float seconds)
 {
 	for (int i = 0; i < Math.Max(1, (int)Math.Round(seconds / FrameTime)); i++)
+	{
+		var started = DateTime.Now;
 		app.Frame(FrameTime);
+		var left = FrameTime - (DateTime.Now - started).TotalSeconds;
+		if (left > 0)
+			System.Threading.Thread.Sleep(TimeSpan.FromSeconds(left));
+	}
 }
 
 Frames(0.1f);
@@ -49,14 +56,13 @@ foreach (var raw in script)
 			int steps = Math.Max(1, (int)(duration / FrameTime));
 			app.TouchBegan(1, n[0], n[1]);
 			Frames(FrameTime);
-			// The finger moves a frame at a time in real time, as a hand does, and comes to rest
-			// before it lifts.
+			// The finger moves a frame at a time, as a hand does, and comes to rest before it
+			// lifts.
 			for (int i = 1; i <= steps + 6; i++)
 			{
 				float t = Math.Min(1, (float)i / steps);
 				app.TouchMoved(1, n[0] + (n[2] - n[0]) * t + (i > steps ? (i % 2) * 0.5f : 0), n[1] + (n[3] - n[1]) * t);
 				Frames(FrameTime);
-				System.Threading.Thread.Sleep((int)(FrameTime * 1000));
 			}
 			app.TouchEnded(1, n[2], n[3]);
 			Frames(FrameTime);

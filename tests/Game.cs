@@ -28,10 +28,17 @@ namespace BriroVia.Tests
 
 		public StartViewController Title => DHHouse.Controller.StartViewController;
 
-		public void Frames(float seconds)
+		/// <summary>
+		/// Runs the frames of that many seconds; in real time where the game reads the clock.
+		/// </summary>
+		public void Frames(float seconds, bool realTime = false)
 		{
 			for (int i = 0; i < (int)(seconds * 60); i++)
+			{
 				App.Frame(1 / 60f);
+				if (realTime)
+					System.Threading.Thread.Sleep(16);
+			}
 		}
 
 		public void Tap(float x, float y)
