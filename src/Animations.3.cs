@@ -98,6 +98,8 @@ namespace BriroVia
 		// oscilloscope
 		public static void Init_oscilloscope(ObjectView view)
 		{
+			if(DHHouse.SharedDHHouse().MicData == null)
+				DHHouse.SharedDHHouse().SetupMicDevice();
 			DHBlackboard blackboard=(DHBlackboard)view.Object.ObjectValue("board").ToObject();
 			if(blackboard==null)
 			{

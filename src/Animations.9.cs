@@ -37,6 +37,8 @@ namespace BriroVia
 
 		public static void Record_announcement(ObjectView mic)
 		{
+			if(DHHouse.SharedDHHouse().MicData == null)
+				DHHouse.SharedDHHouse().SetupMicDevice();
 			if((DHHouse.SharedDHHouse()).Recording)
 			{
 				return;

@@ -1,0 +1,100 @@
+using System;
+using System.IO;
+using System.Threading;
+using Android.App;
+using Android.OS;
+using BriroVia;
+using Xunit;
+
+namespace BriroVia.Tests
+{
+	public class SoundTests
+	{
+		static Game InBedroom()
+		{
+			var game = new Game();
+			game.Tap(824, 438);
+			game.Frames(1.5f);
+			game.Controller.GotoRoomOffset(DHHouse.SharedDHHouse().GetRoomAtPositionLeftHeight(0, 1), 0);
+			game.Frames(0.1f);
+			return game;
+		}
+
+		[Fact]
+		public void ObjectSoundsAreDecodedCachedAndPlayed()
+		{
+			var game = new Game();
+			game.Tap(824, 438);
+			game.Frames(1.5f);
+			var tv = game.Controller.CurrentRoomView.FindObjectViewWithName("tv");
+
+			game.Tap(700, 345);
+			var sound = tv.PlaySound();
+
+			Assert.True(sound.IsPlaying);
+			Assert.True(File.Exists(Path.Combine(new Android.Content.ContextWrapper(game.Activity).CacheDir.AbsolutePath, "tvsound.ogg.zip")));
+			tv.ChangeSound("silence");
+			Assert.Null(tv.PlaySound());
+		}
+
+		[Fact]
+		public void TheSinksWaterPlaysAsRoomSoundWhileItRuns()
+		{
+			var game = InBedroom();
+			var sink = game.Controller.CurrentRoomView.FindObjectViewWithName("sink");
+
+			game.Tap(530, 440);
+			game.Frames(1);
+			var water = sink.BackgroundSound;
+
+			Assert.True(water.IsPlaying);
+			Assert.Equal(0.5f, water.Duration, 2);
+			Assert.Equal(1, water.Volume);
+			game.Tap(530, 440);
+			game.Frames(3);
+			Assert.False(water.IsPlaying);
+		}
+
+		[Fact]
+		public void OlderDevicesLoopRoomSoundWithoutAGap()
+		{
+			var sdk = Build.VERSION.SdkInt;
+			Build.VERSION.SdkInt = BuildVersionCodes.JellyBeanMr1;
+			try
+			{
+				var game = InBedroom();
+				var music = ((StageView)game.Controller.CurrentRoomView.superview).PlayBackgroundSound("water.wav");
+				Thread.Sleep(700);
+
+				Assert.True(music.IsPlaying);
+				Assert.Equal(0.5f, music.Duration, 2);
+				Assert.InRange(music.CurrentTime, 0, 0.5f);
+			}
+			finally
+			{
+				Build.VERSION.SdkInt = sdk;
+			}
+		}
+
+		[Fact]
+		public void TheMicrophoneStartsWithTheObjectsThatListen()
+		{
+			Environment.SetEnvironmentVariable("ANDROID_MIC", Path.Combine(AppContext.BaseDirectory, "data", "mic.wav"));
+			try
+			{
+				var game = InBedroom();
+				var house = DHHouse.SharedDHHouse();
+				for (int i = 0; i < 50 && house.MicLevel == 0; i++)
+					Thread.Sleep(20);
+
+				Assert.Equal(8000, house.MicSampleRate);
+				Assert.NotNull(house.MicData);
+				Assert.InRange(house.MicLevel, 0.3f, 0.4f);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("ANDROID_MIC", null);
+			}
+		}
+	}
+}
