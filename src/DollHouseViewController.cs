@@ -216,6 +216,8 @@ namespace BriroVia
 				if (Math.Abs(p.X - finger.Start.X) + Math.Abs(p.Y - finger.Start.Y) < DragDistance || !view.Object.Movable)
 					return;
 				finger.Dragging = true;
+				if (view.ForFetcher)
+					finger.View = view = TakeFromFetcher(view, touch);
 				view.StartMoving();
 				finger.Offset = view.Center - view.superview.ConvertPointFromView(touch.LocationOnScreen, null);
 			}
@@ -223,7 +225,32 @@ namespace BriroVia
 			view.Center = center;
 			view.Object.Center = center;
 			view.Object.StoreMovingPosition(center);
+			view.Object.OverFetcher = OverFetcher(p);
 			view.DoInteractions(true);
+		}
+
+		/// <summary>
+		/// A person dragged out of the panel comes into the room on show, under the finger.
+		/// </summary>
+		ObjectView TakeFromFetcher(ObjectView panelView, CCTouch touch)
+		{
+			var person = panelView.Object;
+			var room = CurrentRoomView.Room;
+			if (person.Room != room)
+				person.Room.MoveObjectToRoom(person, room);
+			person.Center = CurrentRoomView.ConvertPointFromView(touch.LocationOnScreen, null);
+			CurrentRoomView.LayoutContents();
+			DHHouse.FetcherView.SetNeedsLayout();
+			return CurrentRoomView.FindObjectView(person);
+		}
+
+		/// <summary>
+		/// Whether the point is over the panel's background.
+		/// </summary>
+		bool OverFetcher(CCPoint p)
+		{
+			var panel = DHHouse.FetcherView.Subviews.OfType<DHImageView>().FirstOrDefault();
+			return panel != null && CGRect.ContainsPoint(panel.Bounds, panel.ConvertPointFromView(p, Window));
 		}
 
 		void TouchEnded(CCTouch touch)
