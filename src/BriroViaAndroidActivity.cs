@@ -271,12 +271,14 @@ namespace BriroVia
 				}
 				data.PutExtra("launchData", launchData);
 				Utils.Log("launching to " + packs[1]);
+				StartActivity(data);
 			}
             else
             {
                 // With two or fewer parts, the last part is taken as the package to return to.
                 Utils.Log("returning to " + packs[packs.Length - 1]);
                 var intent = this.PackageManager.GetLaunchIntentForPackage(packs[packs.Length - 1]);
+                StartActivity(intent);
             }
 
             Finish();

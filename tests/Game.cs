@@ -19,6 +19,8 @@ namespace BriroVia.Tests
 		{
 			if (freshData)
 				Environment.SetEnvironmentVariable("ANDROID_DATA", Path.Combine(Path.GetTempPath(), "brirovia-tests", Guid.NewGuid().ToString()));
+			// Each launch stands for a new process: the house starts again.
+			typeof(DHHouse).GetField("_dhhouse", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
 			Activity = AndroidHost.Launch<AndroidActivity>();
 			App = CCApplication.Current;
 			Frames(3);

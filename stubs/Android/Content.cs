@@ -115,15 +115,29 @@ namespace Android.Content
 		}
 
 		/// <summary>
-		/// Records the intent. No store app is installed, and no other app of the family: an
-		/// intent for a market address or for another package's action finds no activity.
+		/// Records the intent. No store app is installed: a market address finds no activity,
+		/// and nor does the action of a package that is not installed.
 		/// </summary>
 		public void StartActivity(Intent intent)
 		{
-			if (intent.Data?.Scheme == "market" || (intent.Action != null && intent.Data == null && intent.Action.Contains('.') && !intent.Action.StartsWith(PackageName + ".") && !intent.Action.StartsWith("android.")))
+			var package = intent.Action != null && !intent.Action.StartsWith("android.") && intent.Action.Contains('.') ? intent.Action.Substring(0, intent.Action.LastIndexOf('.')) : null;
+			if (intent.Data?.Scheme == "market" || (package != null && !Installed(package)))
 				throw new ActivityNotFoundException("No Activity found to handle " + intent);
 			AndroidHost.StartedActivities.Add(intent);
 			Console.Error.WriteLine("Android: started " + intent);
+		}
+
+		bool Installed(string package)
+		{
+			try
+			{
+				PackageManager.GetPackageInfo(package, 0);
+				return true;
+			}
+			catch (PackageManager.NameNotFoundException)
+			{
+				return false;
+			}
 		}
 	}
 
@@ -135,6 +149,11 @@ namespace Android.Content
 		readonly Dictionary<string, string> extras = new Dictionary<string, string>();
 
 		public string Action { get; set; }
+
+		/// <summary>
+		/// The package the intent is for, where it names one.
+		/// </summary>
+		public string Package { get; set; }
 
 		public Android.Net.Uri Data { get; private set; }
 
@@ -175,7 +194,7 @@ namespace Android.Content
 
 		public override string ToString()
 		{
-			return "Intent { act=" + Action + (Data != null ? " dat=" + Data : "") + " }";
+			return "Intent { act=" + Action + (Data != null ? " dat=" + Data : "") + (Package != null ? " pkg=" + Package : "") + " }";
 		}
 	}
 

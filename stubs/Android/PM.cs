@@ -79,7 +79,7 @@ namespace Android.Content.PM
 
 		public Intent GetLaunchIntentForPackage(string packageName)
 		{
-			return packageName == Manifest.Package ? new Intent(Intent.ActionMain) : null;
+			return packageName == Manifest.Package || others.ContainsKey(packageName) ? new Intent(Intent.ActionMain) { Package = packageName } : null;
 		}
 	}
 }
