@@ -59,8 +59,6 @@ namespace Android.Media
 
 		public bool IsPlaying => clock.IsRunning && CurrentPosition < Duration;
 
-		public float LeftVolume { get; private set; } = 1;
-
 		public static MediaPlayer Create(Context context, int resourceId)
 		{
 			return new MediaPlayer();
@@ -122,9 +120,11 @@ namespace Android.Media
 			timer?.Dispose();
 		}
 
+		/// <summary>
+		/// Nothing is heard here, so the volume changes nothing.
+		/// </summary>
 		public void SetVolume(float left, float right)
 		{
-			LeftVolume = left;
 		}
 
 		public void SetNextMediaPlayer(MediaPlayer player)

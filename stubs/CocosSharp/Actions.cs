@@ -232,11 +232,6 @@ namespace CocosSharp
 			}
 		}
 
-		internal int ActionCount(CCNode target)
-		{
-			return actions.Count(a => a.Target == target);
-		}
-
 		/// <summary>
 		/// Calls the selector each interval; a target that is no node runs whether or not
 		/// anything is on screen.

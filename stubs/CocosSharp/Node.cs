@@ -70,10 +70,6 @@ namespace CocosSharp
 
 		public bool IsOpacityCascaded { get; set; }
 
-		public int Tag { get; set; }
-
-		public object UserObject { get; set; }
-
 		public CCCamera Camera
 		{
 			get => camera ??= new CCCamera();
@@ -140,12 +136,6 @@ namespace CocosSharp
 			Parent?.RemoveChild(this, cleanup);
 		}
 
-		public void RemoveAllChildren(bool cleanup = true)
-		{
-			foreach (var child in children.ToList())
-				RemoveChild(child, cleanup);
-		}
-
 		/// <summary>
 		/// Stops the node's actions and schedules, and its children's.
 		/// </summary>
@@ -190,16 +180,6 @@ namespace CocosSharp
 
 		public CCAffineTransform AffineWorldTransform => Parent == null ? AffineLocalTransform : Parent.AffineWorldTransform.Concat(AffineLocalTransform);
 
-		public CCPoint ConvertToWorldspace(CCPoint p)
-		{
-			return AffineWorldTransform.Transform(p);
-		}
-
-		public CCPoint ConvertToNodeSpace(CCPoint worldPoint)
-		{
-			return AffineWorldTransform.Inverse.Transform(worldPoint);
-		}
-
 		public CCActionState RunAction(CCAction action)
 		{
 			return CCScheduler.Shared.RunAction(action, this);
@@ -209,8 +189,6 @@ namespace CocosSharp
 		{
 			CCScheduler.Shared.StopAllActions(this);
 		}
-
-		public int NumberOfRunningActions => CCScheduler.Shared.ActionCount(this);
 
 		/// <summary>
 		/// Calls the selector every frame with the frame's time.
@@ -239,11 +217,6 @@ namespace CocosSharp
 		{
 			listener.Node = this;
 			listeners.Add(listener);
-		}
-
-		public void RemoveEventListener(CCEventListener listener)
-		{
-			listeners.Remove(listener);
 		}
 
 		internal IEnumerable<CCEventListener> EventListeners => listeners;

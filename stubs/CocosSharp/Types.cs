@@ -130,8 +130,6 @@ namespace CocosSharp
 	{
 		public float A, B, C, D, Tx, Ty;
 
-		public static readonly CCAffineTransform Identity = new CCAffineTransform(1, 0, 0, 1, 0, 0);
-
 		public CCAffineTransform(float a, float b, float c, float d, float tx, float ty)
 		{
 			A = a;

@@ -44,24 +44,9 @@ namespace Claunia.PropertyList
 			return doubleValue != 0;
 		}
 
-		public long ToLong()
-		{
-			return longValue;
-		}
-
-		public int ToInt()
-		{
-			return (int)longValue;
-		}
-
 		public double ToDouble()
 		{
 			return doubleValue;
-		}
-
-		public float floatValue()
-		{
-			return (float)doubleValue;
 		}
 
 		public override object ToObject()
