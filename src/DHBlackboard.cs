@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 using Claunia.PropertyList;
 using CocosSharp;
 
@@ -9,7 +8,7 @@ namespace BriroVia
 	/// A picture that is drawn into: lines in the current colour, erased rectangles. Chalk lines
 	/// are broken, as chalk leaves gaps; others are solid.
 	/// </summary>
-	public class DHBlackboard : NSObject
+	public class DHBlackboard : DHValue
 	{
 		readonly int width;
 		readonly int height;
@@ -92,27 +91,6 @@ namespace BriroVia
 		{
 			Dirty = false;
 			return new CCSprite(new CCTexture2D(width, height));
-		}
-
-		internal override void ToXml(StringBuilder xml, int level)
-		{
-		}
-
-		internal override void ToBinary(BinaryPropertyListWriter outPlist)
-		{
-		}
-
-		internal override void ToASCII(StringBuilder ascii, int level)
-		{
-		}
-
-		internal override void ToASCIIGnuStep(StringBuilder ascii, int level)
-		{
-		}
-
-		public override bool Equals(NSObject obj)
-		{
-			return ReferenceEquals(this, obj);
 		}
 	}
 }

@@ -1,4 +1,3 @@
-using System.Text;
 using Claunia.PropertyList;
 using CocosSharp;
 
@@ -7,7 +6,7 @@ namespace BriroVia
 	/// <summary>
 	/// A CCPoint that can sit in a property list value; Plist and InitWithPlist save and load it.
 	/// </summary>
-	public class DHPoint : NSObject
+	public class DHPoint : DHValue
 	{
 		CCPoint point;
 
@@ -36,22 +35,6 @@ namespace BriroVia
 		public void InitWithPlist(NSDictionary p)
 		{
 			point = new CCPoint((float)((NSNumber)p["x"]).ToDouble(), (float)((NSNumber)p["y"]).ToDouble());
-		}
-
-		internal override void ToXml(StringBuilder xml, int level)
-		{
-		}
-
-		internal override void ToBinary(BinaryPropertyListWriter outPlist)
-		{
-		}
-
-		internal override void ToASCII(StringBuilder ascii, int level)
-		{
-		}
-
-		internal override void ToASCIIGnuStep(StringBuilder ascii, int level)
-		{
 		}
 
 		public override bool Equals(NSObject obj)

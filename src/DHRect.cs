@@ -1,4 +1,3 @@
-using System.Text;
 using Claunia.PropertyList;
 
 namespace BriroVia
@@ -6,13 +5,9 @@ namespace BriroVia
 	/// <summary>
 	/// A CGRect that can sit in a property list value.
 	/// </summary>
-	public class DHRect : NSObject
+	public class DHRect : DHValue
 	{
 		CGRect rect;
-
-		public DHRect()
-		{
-		}
 
 		public DHRect(CGRect rect)
 		{
@@ -22,27 +17,6 @@ namespace BriroVia
 		public CGRect CGRectValue()
 		{
 			return rect;
-		}
-
-		internal override void ToXml(StringBuilder xml, int level)
-		{
-		}
-
-		internal override void ToBinary(BinaryPropertyListWriter outPlist)
-		{
-		}
-
-		internal override void ToASCII(StringBuilder ascii, int level)
-		{
-		}
-
-		internal override void ToASCIIGnuStep(StringBuilder ascii, int level)
-		{
-		}
-
-		public override bool Equals(NSObject obj)
-		{
-			return ReferenceEquals(this, obj);
 		}
 	}
 }

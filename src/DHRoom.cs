@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using Claunia.PropertyList;
 using CocosSharp;
 using ExtensionMethods;
@@ -20,7 +19,7 @@ namespace BriroVia
 	/// One room of the house, built from its dictionary: its values (image, size, place in the
 	/// house, the app it belongs to, the ways out that are blocked) and its objects.
 	/// </summary>
-	public class DHRoom : NSObject
+	public class DHRoom : DHValue
 	{
 		readonly List<DHObject> objects = new List<DHObject>();
 		List<DHObject> objectCache;
@@ -213,27 +212,6 @@ namespace BriroVia
 				if (o.OnSurface == surface && !o.Moving && !o.held)
 					o.MoveToSurface();
 			}
-		}
-
-		internal override void ToXml(StringBuilder xml, int level)
-		{
-		}
-
-		internal override void ToBinary(BinaryPropertyListWriter outPlist)
-		{
-		}
-
-		internal override void ToASCII(StringBuilder ascii, int level)
-		{
-		}
-
-		internal override void ToASCIIGnuStep(StringBuilder ascii, int level)
-		{
-		}
-
-		public override bool Equals(NSObject obj)
-		{
-			return ReferenceEquals(this, obj);
 		}
 	}
 }

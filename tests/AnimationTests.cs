@@ -8,24 +8,12 @@ namespace BriroVia.Tests
 {
 	public class AnimationTests
 	{
-		static Game InBedroom()
-		{
-			var game = new Game();
-			game.Tap(824, 438);
-			game.Frames(1.5f);
-			game.Controller.GotoRoomOffset(DHHouse.SharedDHHouse().GetRoomAtPositionLeftHeight(0, 1), 0);
-			game.Frames(0.1f);
-			return game;
-		}
-
-		static ObjectView View(Game game, string name) => game.Controller.CurrentRoomView.FindObjectViewWithName(name);
-
 		[Fact]
 		public void AnimatorsRunEveryFrame()
 		{
-			var game = InBedroom();
-			var mobile = View(game, "cot_mobile").Object;
-			var smoke = View(game, "smoke");
+			var game = Game.InRoom(0, 1);
+			var mobile = game.View("cot_mobile").Object;
+			var smoke = game.View("smoke");
 
 			float angle = mobile.Value("angle"), scale = smoke.Scale, alpha = smoke.Alpha;
 			game.Frames(0.5f);
@@ -39,8 +27,8 @@ namespace BriroVia.Tests
 		[Fact]
 		public void TheSinksTapRunsAndStopsItsStreamOfDrops()
 		{
-			var game = InBedroom();
-			var sink = View(game, "sink");
+			var game = Game.InRoom(0, 1);
+			var sink = game.View("sink");
 			var emitter = sink.Subviews.OfType<ParticleEmitter>().Single();
 
 			game.Tap(530, 440);
@@ -57,8 +45,8 @@ namespace BriroVia.Tests
 		[Fact]
 		public void TheCradlesBallsSwingOnTheirStrings()
 		{
-			var game = InBedroom();
-			var ball = View(game, "cradle ball");
+			var game = Game.InRoom(0, 1);
+			var ball = game.View("cradle ball");
 			var body = ball.B2Body;
 
 			game.Tap(805, 510);
@@ -74,10 +62,8 @@ namespace BriroVia.Tests
 		[Fact]
 		public void TheTvShowsTheFramesOfItsVideo()
 		{
-			var game = new Game();
-			game.Tap(824, 438);
-			game.Frames(1.5f);
-			var tv = View(game, "tv");
+			var game = Game.Playing();
+			var tv = game.View("tv");
 			var picture = (DHView)tv.Object.ObjectValue("vidview").ToObject();
 
 			game.Tap(700, 345);
@@ -94,8 +80,8 @@ namespace BriroVia.Tests
 		[Fact]
 		public void TheEcgDrawsItsTraceAsTimeGoesOn()
 		{
-			var game = InBedroom();
-			var ecg = View(game, "ecg").Object;
+			var game = Game.InRoom(0, 1);
+			var ecg = game.View("ecg").Object;
 			var board = (DHBlackboard)ecg.ObjectValue("board");
 			float time = ecg.Value("time");
 
@@ -103,7 +89,7 @@ namespace BriroVia.Tests
 
 			Assert.True(ecg.Value("time") > time);
 			Assert.False(board.Dirty);
-			Assert.NotNull(View(game, "ecg").Subviews[0].Layer.Contents);
+			Assert.NotNull(game.View("ecg").Subviews[0].Layer.Contents);
 		}
 	}
 }

@@ -7,16 +7,6 @@ namespace BriroVia.Tests
 {
 	public class FetcherTests
 	{
-		static Game InKitchen()
-		{
-			var game = new Game();
-			game.Tap(824, 438);
-			game.Frames(1.5f);
-			game.Controller.GotoRoomOffset(DHHouse.SharedDHHouse().GetRoomAtPositionLeftHeight(1, 0), 0);
-			game.Frames(0.5f);
-			return game;
-		}
-
 		static ObjectView InPanel(string name) =>
 			FetcherView.SharedFetcherView.AllSubViews.OfType<ObjectView>().First(v => v.Object.Name == name && v.Alpha > 0);
 
@@ -26,7 +16,7 @@ namespace BriroVia.Tests
 		[Fact]
 		public void ThePanelShowsTheFamilyThatIsNotInTheRoom()
 		{
-			var game = InKitchen();
+			var game = Game.InRoom(1, 0);
 			Assert.Same(DHHouse.FetcherView, FetcherView.SharedFetcherView);
 			foreach (var name in new[] { "daddy1", "mummy1", "girl1", "boy1", "baby1" })
 				Assert.Equal(1, InPanel(name).Alpha);
@@ -39,7 +29,7 @@ namespace BriroVia.Tests
 		[Fact]
 		public void ThereIsOnlyTheFamilySetSoSwitchingWrapsToIt()
 		{
-			var game = InKitchen();
+			var game = Game.InRoom(1, 0);
 			FetcherView.SharedFetcherView.SwitchSet(3);
 			game.Frames(0.1f);
 			Assert.Equal(1, InPanel("girl1").Alpha);
@@ -48,7 +38,7 @@ namespace BriroVia.Tests
 		[Fact]
 		public void APersonIsDraggedFromThePanelIntoTheRoomAndBack()
 		{
-			var game = InKitchen();
+			var game = Game.InRoom(1, 0);
 			var girl = InPanel("girl1").Object;
 			var kitchen = game.Controller.CurrentRoomView;
 			var from = OnScreen(InPanel("girl1"));

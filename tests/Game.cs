@@ -26,6 +26,30 @@ namespace BriroVia.Tests
 			Frames(3);
 		}
 
+		/// <summary>
+		/// Launched and started: the house is on show and takes touches.
+		/// </summary>
+		public static Game Playing(bool freshData = true)
+		{
+			var game = new Game(freshData);
+			game.Tap(824, 438);
+			game.Frames(1.5f);
+			return game;
+		}
+
+		/// <summary>
+		/// Playing, in the room at that place in the house.
+		/// </summary>
+		public static Game InRoom(int fromLeft, int fromGround)
+		{
+			var game = Playing();
+			game.Controller.GotoRoomOffset(DHHouse.SharedDHHouse().GetRoomAtPositionLeftHeight(fromLeft, fromGround), 0);
+			game.Frames(0.5f);
+			return game;
+		}
+
+		public ObjectView View(string name) => Controller.CurrentRoomView.FindObjectViewWithName(name);
+
 		public DollHouseViewController Controller => DHHouse.Controller;
 
 		public StartViewController Title => DHHouse.Controller.StartViewController;

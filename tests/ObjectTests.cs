@@ -6,14 +6,6 @@ namespace BriroVia.Tests
 {
 	public class ObjectTests
 	{
-		static Game Playing()
-		{
-			var game = new Game();
-			game.Tap(824, 438);
-			game.Frames(1.5f);
-			return game;
-		}
-
 		static void Drag(Game game, float x1, float y1, float x2, float y2)
 		{
 			game.App.TouchBegan(1, x1, y1);
@@ -23,21 +15,19 @@ namespace BriroVia.Tests
 			game.Frames(0.05f);
 		}
 
-		static ObjectView View(Game game, string name) => game.Controller.CurrentRoomView.FindObjectViewWithName(name);
-
 		[Fact]
 		public void ATapRunsTheObjectsAction()
 		{
-			var game = Playing();
+			var game = Game.Playing();
 			game.Tap(700, 345);
-			Assert.True(View(game, "tv").Object.BoolValue("on"));
+			Assert.True(game.View("tv").Object.BoolValue("on"));
 		}
 
 		[Fact]
 		public void ADroppedObjectFallsOntoTheSurfaceBelow()
 		{
-			var game = Playing();
-			var apple = View(game, "apple");
+			var game = Game.Playing();
+			var apple = game.View("apple");
 
 			Drag(game, 615, 525, 300, 300);
 			Assert.False(apple.Object.Moving);
@@ -51,8 +41,8 @@ namespace BriroVia.Tests
 		[Fact]
 		public void TouchingAnObjectThatCannotMoveMovesNothing()
 		{
-			var game = Playing();
-			var table = View(game, "table");
+			var game = Game.Playing();
+			var table = game.View("table");
 			var before = table.Center;
 
 			Drag(game, 660, 620, 660, 300);
@@ -64,9 +54,9 @@ namespace BriroVia.Tests
 		[Fact]
 		public void AnObjectDroppedOnAHandIsHeld()
 		{
-			var game = Playing();
-			var apple = View(game, "apple").Object;
-			var girl = View(game, "girl1").Object;
+			var game = Game.Playing();
+			var apple = game.View("apple").Object;
+			var girl = game.View("girl1").Object;
 
 			Drag(game, 615, 525, 430, 520);
 
@@ -77,14 +67,14 @@ namespace BriroVia.Tests
 		[Fact]
 		public void ClothesAreTriedOnWhileDraggedAndWornWhenDropped()
 		{
-			var game = Playing();
-			var dress = View(game, "dress").Object;
-			var girl = View(game, "girl1");
+			var game = Game.Playing();
+			var dress = game.View("dress").Object;
+			var girl = game.View("girl1");
 
 			game.App.TouchBegan(1, 880, 590);
 			game.Frames(0.05f);
 			game.Slide(1, 880, 590, 470, 520);
-			Assert.Same(girl, View(game, "dress").InteractingWith);
+			Assert.Same(girl, game.View("dress").InteractingWith);
 			game.App.TouchEnded(1, 470, 520);
 			game.Frames(0.05f);
 
@@ -94,36 +84,36 @@ namespace BriroVia.Tests
 		[Fact]
 		public void AHatGoesOnTheHead()
 		{
-			var game = Playing();
-			var hat = View(game, "hat").Object;
+			var game = Game.Playing();
+			var hat = game.View("hat").Object;
 
 			Drag(game, 970, 605, 470, 455);
 
-			Assert.Equal("head", View(game, "girl1").Object.WhereHolding(hat));
+			Assert.Equal("head", game.View("girl1").Object.WhereHolding(hat));
 		}
 
 		[Fact]
 		public void APersonDroppedOnASeatSits()
 		{
-			var game = Playing();
-			var girl = View(game, "girl1").Object;
+			var game = Game.Playing();
+			var girl = game.View("girl1").Object;
 
 			Drag(game, 470, 520, 250, 480);
 
-			Assert.Equal("seat", View(game, "sofa").Object.WhereHolding(girl));
+			Assert.Equal("seat", game.View("sofa").Object.WhereHolding(girl));
 			Assert.Equal("sitting-right", girl.Position_state);
 		}
 
 		[Fact]
 		public void FoodDroppedOnAPersonIsEatenAndAlwaysInteractionsRunEachFrame()
 		{
-			var game = Playing();
-			var cookie = View(game, "cookie").Object;
+			var game = Game.Playing();
+			var cookie = game.View("cookie").Object;
 
 			Drag(game, 712, 527, 470, 600);
 			Assert.Equal("eaten1", cookie.State);
 
-			var sweet = View(game, "sweet");
+			var sweet = game.View("sweet");
 			sweet.Object.Center = new CCPoint(470, 600);
 			sweet.Center = sweet.Object.Center;
 			game.Frames(0.2f);

@@ -9,18 +9,10 @@ namespace BriroVia.Tests
 {
 	public class RoomTests
 	{
-		static Game Playing()
-		{
-			var game = new Game();
-			game.Tap(824, 438);
-			game.Frames(1.5f);
-			return game;
-		}
-
 		[Fact]
 		public void TheArrowLeadsToTheNextRoomOnlyThroughAnOpenDoor()
 		{
-			var game = Playing();
+			var game = Game.Playing();
 			var livingroom = game.Controller.CurrentRoomView;
 			var apple = livingroom.FindObjectViewWithName("apple");
 			apple.StartMoving();
@@ -43,7 +35,7 @@ namespace BriroVia.Tests
 		[Fact]
 		public void TheStoresRoomStaysLockedWithoutTheStoresApp()
 		{
-			var game = Playing();
+			var game = Game.Playing();
 			var house = DHHouse.SharedDHHouse();
 			game.Controller.GotoRoomOffset(house.GetRoomAtPositionLeftHeight(1, 0), 0);
 			var kitchen = game.Controller.CurrentRoomView;
@@ -61,7 +53,7 @@ namespace BriroVia.Tests
 		[Fact]
 		public void AStoresAppOfAnotherDataVersionBlocksTheArrowAndTellsTheUser()
 		{
-			var game = Playing();
+			var game = Game.Playing();
 			PackageManager.Shared.Install("com.brirovia.stores", "1.0.0.23");
 			var log = new StringWriter();
 			var stdout = Console.Out;
@@ -71,7 +63,7 @@ namespace BriroVia.Tests
 				Utils.SetBoolPref("show_update_warning", true);
 				var house = DHHouse.SharedDHHouse();
 				game.Controller.GotoRoomOffset(house.GetRoomAtPositionLeftHeight(1, 0), 0);
-				Assert.Equal("blocked", game.Controller.CurrentRoomView.FindObjectViewWithName("stores arrow").Object.State);
+				Assert.Equal("blocked", game.View("stores arrow").Object.State);
 
 				Console.SetOut(log);
 				game.Tap(970, 450);
@@ -89,7 +81,7 @@ namespace BriroVia.Tests
 		[Fact]
 		public void TheLiftTakesWhatStandsInItAndTheViewerUpstairs()
 		{
-			var game = Playing();
+			var game = Game.Playing();
 			var livingroom = game.Controller.CurrentRoomView;
 			var apple = livingroom.FindObjectViewWithName("apple").Object;
 			apple.Center = new CCPoint(920, 585);

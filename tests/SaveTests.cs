@@ -14,15 +14,7 @@ namespace BriroVia.Tests
 {
 	public class SaveTests
 	{
-		static Game Playing(bool freshData = true)
-		{
-			var game = new Game(freshData);
-			game.Tap(824, 438);
-			game.Frames(1.5f);
-			return game;
-		}
-
-		static ObjectView Apple(Game game) => game.Controller.CurrentRoomView.FindObjectViewWithName("apple");
+		static ObjectView Apple(Game game) => game.View("apple");
 
 		static string SaveFile(Game game, string name) => Path.Combine(game.Activity.FilesDir.AbsolutePath, "savegame", name);
 
@@ -31,7 +23,7 @@ namespace BriroVia.Tests
 		/// </summary>
 		static Game MoveTheAppleAndLeave()
 		{
-			var game = Playing();
+			var game = Game.Playing();
 			var apple = Apple(game);
 			apple.Object.PlaceAt(new CCPoint(300, 400));
 			game.Back();
@@ -60,7 +52,7 @@ namespace BriroVia.Tests
 		public void TheNextLaunchRestoresTheHouseAsItWasLeft()
 		{
 			MoveTheAppleAndLeave();
-			var game = Playing(freshData: false);
+			var game = Game.Playing(freshData: false);
 			var apple = Apple(game).Object;
 
 			Assert.Equal(300, apple.Center.X);
@@ -73,7 +65,7 @@ namespace BriroVia.Tests
 		{
 			var game = MoveTheAppleAndLeave();
 			File.WriteAllText(SaveFile(game, "d24.plist"), "not a save");
-			game = Playing(freshData: false);
+			game = Game.Playing(freshData: false);
 
 			Assert.Equal(615, Apple(game).Object.Center.X);
 		}
@@ -81,7 +73,7 @@ namespace BriroVia.Tests
 		[Fact]
 		public void TidyHousePutsEverythingBackAndPlaysOn()
 		{
-			var game = Playing();
+			var game = Game.Playing();
 			Apple(game).Object.PlaceAt(new CCPoint(300, 400));
 			game.Back();
 			game.Frames(1);

@@ -10,23 +10,11 @@ namespace BriroVia.Tests
 {
 	public class SoundTests
 	{
-		static Game InBedroom()
-		{
-			var game = new Game();
-			game.Tap(824, 438);
-			game.Frames(1.5f);
-			game.Controller.GotoRoomOffset(DHHouse.SharedDHHouse().GetRoomAtPositionLeftHeight(0, 1), 0);
-			game.Frames(0.1f);
-			return game;
-		}
-
 		[Fact]
 		public void ObjectSoundsAreDecodedCachedAndPlayed()
 		{
-			var game = new Game();
-			game.Tap(824, 438);
-			game.Frames(1.5f);
-			var tv = game.Controller.CurrentRoomView.FindObjectViewWithName("tv");
+			var game = Game.Playing();
+			var tv = game.View("tv");
 
 			game.Tap(700, 345);
 			var sound = tv.PlaySound();
@@ -40,8 +28,8 @@ namespace BriroVia.Tests
 		[Fact]
 		public void TheSinksWaterPlaysAsRoomSoundWhileItRuns()
 		{
-			var game = InBedroom();
-			var sink = game.Controller.CurrentRoomView.FindObjectViewWithName("sink");
+			var game = Game.InRoom(0, 1);
+			var sink = game.View("sink");
 
 			game.Tap(530, 440);
 			game.Frames(1);
@@ -62,7 +50,7 @@ namespace BriroVia.Tests
 			Build.VERSION.SdkInt = BuildVersionCodes.JellyBeanMr1;
 			try
 			{
-				var game = InBedroom();
+				var game = Game.InRoom(0, 1);
 				var music = ((StageView)game.Controller.CurrentRoomView.superview).PlayBackgroundSound("water.wav");
 				Thread.Sleep(700);
 
@@ -82,7 +70,7 @@ namespace BriroVia.Tests
 			Environment.SetEnvironmentVariable("ANDROID_MIC", Path.Combine(AppContext.BaseDirectory, "data", "mic.wav"));
 			try
 			{
-				var game = InBedroom();
+				var game = Game.InRoom(0, 1);
 				var house = DHHouse.SharedDHHouse();
 				for (int i = 0; i < 50 && house.MicLevel == 0; i++)
 					Thread.Sleep(20);
