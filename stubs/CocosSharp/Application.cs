@@ -171,22 +171,22 @@ namespace CocosSharp
 
 		public void TouchMoved(int id, float x, float y)
 		{
-			if (!touches.TryGetValue(id, out var touch))
-				return;
-			touch.PreviousLocation = touch.Location;
-			touch.Location = ToWorld(x, y);
-			touch.LocationOnScreen = new CCPoint(x, y);
-			Dispatch(touch, l => l.OnTouchesMoved);
+			if (touches.TryGetValue(id, out var touch))
+				Dispatch(MoveTo(touch, x, y), l => l.OnTouchesMoved);
 		}
 
 		public void TouchEnded(int id, float x, float y)
 		{
-			if (!touches.Remove(id, out var touch))
-				return;
+			if (touches.Remove(id, out var touch))
+				Dispatch(MoveTo(touch, x, y), l => l.OnTouchesEnded);
+		}
+
+		CCTouch MoveTo(CCTouch touch, float x, float y)
+		{
 			touch.PreviousLocation = touch.Location;
 			touch.Location = ToWorld(x, y);
 			touch.LocationOnScreen = new CCPoint(x, y);
-			Dispatch(touch, l => l.OnTouchesEnded);
+			return touch;
 		}
 
 		/// <summary>
