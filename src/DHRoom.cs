@@ -170,7 +170,7 @@ namespace BriroVia
 
 		/// <summary>
 		/// Where something dropped at the point comes to rest: the top of the nearest surface
-		/// below it in front of minz, or the foot of the room. Gives the resting point and the
+		/// below it in front of minz, a floor where it is, or the foot of the room. Gives the resting point and the
 		/// surface, or NSNull when it rests on none.
 		/// </summary>
 		public NSArray FindNearestSurfaceAtPointMinZ(DHObject thing, CCPoint point, float minz)
@@ -180,12 +180,16 @@ namespace BriroVia
 			float bestTop = 0;
 			foreach (var s in objects)
 			{
-				if (!s.Surface || s == thing || s.Hidden || s.Destroyed || carried.Contains(s) || s.Z < minz)
+				if (!s.Surface || s == thing || s.Hidden || s.Destroyed || carried.Contains(s) || (s.Z < minz && !s.BoolValue("floor")))
 					continue;
 				var r = s.Rect;
-				if (point.X < CGRect.GetMinX(r) || point.X > CGRect.GetMaxX(r) || point.Y > CGRect.GetMaxY(r))
-					continue;
 				float top = CGRect.GetMinY(r);
+				// A floor is a band whose depth is the thing's own bottom: what is let go over it
+				// rests where it is, no further back than minz.
+				if (s.BoolValue("floor"))
+					top = System.Math.Max(top, System.Math.Max(point.Y, minz));
+				if (point.X < CGRect.GetMinX(r) || point.X > CGRect.GetMaxX(r) || point.Y > CGRect.GetMaxY(r) || top > CGRect.GetMaxY(r))
+					continue;
 				bool below = top >= point.Y;
 				bool bestBelow = best != null && bestTop >= point.Y;
 				// A surface below the point wins over one the point is inside; among those below

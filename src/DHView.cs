@@ -24,6 +24,7 @@ namespace BriroVia
 		bool visible = true;
 		CCColor4B backgroundColor;
 		DHLayer layer;
+		CCSprite3D sprite;
 
 		static readonly HashSet<DHView> needsLayout = new HashSet<DHView>();
 		static readonly HashSet<DHView> needsDisplay = new HashSet<DHView>();
@@ -48,7 +49,19 @@ namespace BriroVia
 
 		public DHLayer Layer => layer ??= new DHLayer(this);
 
-		public CCSprite3D Sprite { get; set; }
+		/// <summary>
+		/// The view's picture, centred in its bounds whatever the anchor.
+		/// </summary>
+		public CCSprite3D Sprite
+		{
+			get => sprite;
+			set
+			{
+				sprite = value;
+				if (value != null)
+					value.Position = new CCPoint((0.5f - anchor.X) * bounds.size.Width, (0.5f - anchor.Y) * bounds.size.Height);
+			}
+		}
 
 		public string Uuid { get; set; }
 
@@ -67,11 +80,11 @@ namespace BriroVia
 		public DHView superview => parentView;
 
 		/// <summary>
-		/// The subviews, back to front.
+		/// The subviews, back to front: a copy, as in UIKit, so they can be restacked while walked.
 		/// </summary>
-		public List<DHView> Subviews => subviewList;
+		public List<DHView> Subviews => new List<DHView>(subviewList);
 
-		public List<DHView> subviews => subviewList;
+		public List<DHView> subviews => Subviews;
 
 		/// <summary>
 		/// Every view below this one, depth first.

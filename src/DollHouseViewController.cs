@@ -219,7 +219,7 @@ namespace BriroVia
 				if (view.ForFetcher)
 					finger.View = view = TakeFromFetcher(view, touch);
 				view.StartMoving();
-				finger.Offset = view.Center - view.superview.ConvertPointFromView(touch.LocationOnScreen, null);
+				finger.Offset = view.Center - view.superview.ConvertPointFromView(finger.Start, Window);
 			}
 			var center = view.superview.ConvertPointFromView(touch.LocationOnScreen, null) + finger.Offset;
 			view.Center = center;
@@ -292,7 +292,7 @@ namespace BriroVia
 
 		/// <summary>
 		/// A dragged object let go keeps the speed it was moving at; what it was dropped on may
-		/// take it, or else it is put down on the surface below.
+		/// take it, or else it is put down on the surface below. Then it stops moving, held or not.
 		/// </summary>
 		void Release(ObjectView view)
 		{
@@ -303,8 +303,7 @@ namespace BriroVia
 			thing.Vector_y = (float)(direction.dy * speed);
 			if (!view.DoInteractions(false))
 				view.PutDown();
-			if (thing.Moving && !thing.held)
-				thing.StopMoving();
+			thing.StopMoving();
 		}
 	}
 }

@@ -51,13 +51,32 @@ namespace BriroVia
 		}
 
 		/// <summary>
+		/// Clothing dragged on past the person it was tried on is taken off her again.
+		/// </summary>
+		public static void TryOn_stop(ObjectView clothes)
+		{
+			clothes.InteractingWith?.StopTryingOn(clothes);
+		}
+
+		/// <summary>
+		/// A person dragged on past a seat loses the sitting pose the seat gave her.
+		/// </summary>
+		public static void Sitting_stop(ObjectView sitter)
+		{
+			if (sitter.Object.held || !sitter.Object.Position_state.StartsWith("sitting-"))
+				return;
+			sitter.Object.Position_state = sitter.Object.Moving ? "moving" : "";
+			sitter.UpdateImage();
+		}
+
+		/// <summary>
 		/// The tray takes the item onto itself.
 		/// </summary>
 		public static bool Hold_on_tray(ObjectView item, ObjectView tray)
 		{
 			if (item == null || tray == null)
 				return false;
-			tray.Hold(item, "default");
+			tray.Hold(item, "tray");
 			return true;
 		}
 
@@ -68,7 +87,7 @@ namespace BriroVia
 		{
 			if (tray == null || holder == null)
 				return false;
-			holder.Hold(tray, "default");
+			holder.Hold(tray, "traystack");
 			return true;
 		}
 	}

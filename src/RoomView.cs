@@ -78,7 +78,11 @@ namespace BriroVia
 					AddSubview(v);
 					added.Add(v);
 				}
-				v.Center = o.Center;
+				// A door stands on its hinge, open or shut, as a tap leaves it.
+				if (o.door)
+					v.DoCocosDoorTransform();
+				else
+					v.Center = o.Center;
 				v.Layer.ZPosition = (int)(o.Z * 200);
 			}
 			foreach (var v in added)

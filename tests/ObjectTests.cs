@@ -82,6 +82,65 @@ namespace BriroVia.Tests
 		}
 
 		[Fact]
+		public void WhatIsDraggedOnPastAPersonOrASeatLeavesThemAsTheyWere()
+		{
+			var game = Game.Playing();
+			var dress = game.View("dress");
+			var girl = game.View("girl1");
+
+			game.App.TouchBegan(1, 880, 590);
+			game.Slide(1, 880, 590, 470, 520);
+			Assert.Same(girl, dress.InteractingWith);
+			game.Slide(1, 470, 520, 200, 700);
+			game.App.TouchEnded(1, 200, 700);
+			game.Frames(0.5f);
+			Assert.Empty(girl.TryWearing);
+			Assert.Equal(1, dress.Alpha);
+			Assert.DoesNotContain(dress.Object, girl.Object.AllWornObjects());
+
+			game.App.TouchBegan(1, 470, 520);
+			game.Slide(1, 470, 520, 250, 480);
+			Assert.Equal("sitting-right", girl.Object.Position_state);
+			game.Slide(1, 250, 480, 650, 680);
+			game.App.TouchEnded(1, 650, 680);
+			game.Frames(0.1f);
+			Assert.Equal("", girl.Object.Position_state);
+		}
+
+		[Fact]
+		public void APersonHoldingSomethingSitsDownWithIt()
+		{
+			var game = Game.Playing();
+			var apple = game.View("apple").Object;
+			var girl = game.View("girl1").Object;
+
+			Drag(game, 615, 525, 430, 520);
+			Assert.False(apple.Moving);
+			Drag(game, 470, 580, 250, 540);
+
+			Assert.Equal("seat", game.View("sofa").Object.WhereHolding(girl));
+			Assert.Equal("lefthand", girl.WhereHolding(apple));
+		}
+
+		[Fact]
+		public void AThingLetGoOverTheFloorRestsWhereItIsInFrontOfWhatIsBehind()
+		{
+			var game = Game.Playing();
+			var cookie = game.View("cookie").Object;
+			var hat = game.View("hat").Object;
+
+			Drag(game, 712, 527, 400, 700);
+			Assert.Equal(400, cookie.Center.X, 0);
+			Assert.Equal(700, cookie.Center.Y, 0);
+			Assert.Equal("", cookie.Position_state);
+
+			// Over the sofa's foot the hat is put just in front of the sofa.
+			Drag(game, 970, 605, 250, 615);
+			Assert.Equal(250, hat.Center.X, 0);
+			Assert.InRange(hat.Z, game.View("sofa").Object.Z, game.View("sofa").Object.Z + 30);
+		}
+
+		[Fact]
 		public void AHatGoesOnTheHead()
 		{
 			var game = Game.Playing();
