@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CocosSharp;
+using ExtensionMethods;
 
 namespace BriroVia
 {
@@ -15,7 +16,7 @@ namespace BriroVia
 		static float interval = 1 / 60f;
 
 		readonly Dictionary<ObjectView, Action<ObjectView>> animators = new Dictionary<ObjectView, Action<ObjectView>>();
-		readonly HashSet<ObjectView> interacting = new HashSet<ObjectView>();
+		readonly Dictionary<ObjectView, List<DHInteraction>> interacting = new Dictionary<ObjectView, List<DHInteraction>>();
 
 		public static Animator SharedAnimator => sharedAnimator ??= new Animator();
 
@@ -41,7 +42,10 @@ namespace BriroVia
 
 		public void AnimateInteraction(ObjectView view, DHInteraction interaction)
 		{
-			interacting.Add(view);
+			if (!interacting.TryGetValue(view, out var list))
+				interacting[view] = list = new List<DHInteraction>();
+			if (!list.Contains(interaction))
+				list.Add(interaction);
 		}
 
 		public void StopAnimating(ObjectView view)
@@ -74,10 +78,32 @@ namespace BriroVia
 					StopAnimating(e.Key);
 				}
 			}
-			foreach (var view in interacting.ToList())
+			foreach (var e in interacting.ToList())
 			{
-				if (view.IsRunning && view.RoomView != null)
-					view.DoInteractions(false);
+				if (e.Key.IsRunning && e.Key.RoomView != null)
+				{
+					foreach (var interaction in e.Value)
+						RunInteraction(e.Key, interaction);
+				}
+			}
+		}
+
+		/// <summary>
+		/// The interaction runs with the first view it meets that is of its "for_type" or named
+		/// its "for_object", as when that view meets it in a drag: the other view first, then the
+		/// view that has the interaction.
+		/// </summary>
+		static void RunInteraction(ObjectView view, DHInteraction interaction)
+		{
+			var carried = view.AllSubViews;
+			foreach (var other in view.RoomView.GetAllObjectViewsForInteraction())
+			{
+				var o = other.Object;
+				bool fits = (interaction.For_type == null && interaction.For_object == null) || (interaction.For_type != null && o.IsType(interaction.For_type)) || (interaction.For_object != null && o.Name.IsEqualToString(interaction.For_object));
+				if (other == view || carried.Contains(other) || o.Hidden || !fits)
+					continue;
+				if (view.IntersectsWith(other) && Interactions.Invoke(interaction.Action, other, view))
+					return;
 			}
 		}
 	}

@@ -241,13 +241,17 @@ namespace BriroVia
 			}
 		}
 
+		/// <summary>
+		/// UIKit's: positive turns clockwise on screen, where y grows downward (the node's own
+		/// rotation, inside the flipped root, turns the other way).
+		/// </summary>
 		public override float Rotation
 		{
-			get => base.Rotation;
+			get => -base.Rotation;
 			set
 			{
-				Record(DHAnimationProperty.Rotation, base.Rotation);
-				base.Rotation = value;
+				Record(DHAnimationProperty.Rotation, Rotation);
+				base.Rotation = -value;
 			}
 		}
 

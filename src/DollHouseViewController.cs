@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Claunia.PropertyList;
 using CocosSharp;
+using ExtensionMethods;
 
 namespace BriroVia
 {
@@ -27,6 +28,7 @@ namespace BriroVia
 			public CCPoint Start;
 			public CCPoint Offset;
 			public bool Dragging;
+			public bool Pulling;
 		}
 
 		/// <summary>
@@ -203,7 +205,8 @@ namespace BriroVia
 
 		/// <summary>
 		/// A finger that has gone far enough drags its object, if the object moves: the object
-		/// follows it, leaves a trail, and meets what it passes over.
+		/// follows it, leaves a trail, and meets what it passes over. A swing swings to the finger
+		/// and a curtain's free edge follows it instead; neither leaves its place.
 		/// </summary>
 		void TouchMoved(CCTouch touch)
 		{
@@ -216,17 +219,47 @@ namespace BriroVia
 				if (Math.Abs(p.X - finger.Start.X) + Math.Abs(p.Y - finger.Start.Y) < DragDistance || !view.Object.Movable)
 					return;
 				finger.Dragging = true;
-				if (view.ForFetcher)
+				finger.Pulling = view.Object.Animator_method.IsEqualToString("swing") || view.Object.StringValue("fixed_side") != null;
+				if (finger.Pulling)
+					view.Object.StartMoving();
+				else if (view.ForFetcher)
 					finger.View = view = TakeFromFetcher(view, touch);
-				view.StartMoving();
+				if (!finger.Pulling)
+					view.StartMoving();
 				finger.Offset = view.Center - view.superview.ConvertPointFromView(finger.Start, Window);
 			}
-			var center = view.superview.ConvertPointFromView(touch.LocationOnScreen, null) + finger.Offset;
+			var at = view.superview.ConvertPointFromView(touch.LocationOnScreen, null);
+			if (finger.Pulling)
+			{
+				Pull(view, at);
+				return;
+			}
+			var center = at + finger.Offset;
 			view.Center = center;
 			view.Object.Center = center;
 			view.Object.StoreMovingPosition(center);
-			view.Object.OverFetcher = OverFetcher(p);
+			// Only people and wheelchairs go into the panel; it shows the one over it faded.
+			bool over = OverFetcher(p) && (view.Object.IsType("person") || view.Object.IsType("wheelchair"));
+			if (over != view.Object.OverFetcher)
+			{
+				view.Object.OverFetcher = over;
+				DHHouse.FetcherView.SetNeedsLayout();
+			}
 			view.DoInteractions(true);
+		}
+
+		void Pull(ObjectView view, CCPoint at)
+		{
+			if (view.Object.StringValue("fixed_side") != null)
+			{
+				view.Object.NumberValue("open_at_x", at.X);
+				view.Object.NumberValue("open_at_y", at.Y);
+				view.SetFixedSideFrame(at);
+			}
+			else
+			{
+				view.SwingToPoint(at);
+			}
 		}
 
 		/// <summary>
@@ -263,7 +296,9 @@ namespace BriroVia
 			}
 			else if (fingers.Remove(touch.Id, out var finger))
 			{
-				if (finger.Dragging)
+				if (finger.Pulling)
+					finger.View.Object.StopMoving();
+				else if (finger.Dragging)
 					Release(finger.View);
 				else
 					Tap(finger.View);

@@ -31,8 +31,9 @@ namespace BriroVia
 		}
 
 		/// <summary>
-		/// The eater takes a bite: the food goes on to its next "eatenN" state, up to its
-		/// "eaten-states" (3 when unset). Food marked "dont_eat", or eaten up, is left alone.
+		/// The eater takes a bite, and is less hungry: the food goes on to its next "eatenN"
+		/// state, up to its "eaten-states" (3 when unset). Food marked "dont_eat", or eaten up, is
+		/// left alone.
 		/// </summary>
 		public static bool Eat(ObjectView eater, ObjectView food)
 		{
@@ -47,6 +48,7 @@ namespace BriroVia
 				return false;
 			food.Object.State = "eaten" + (eaten + 1);
 			food.UpdateImage();
+			eater.Object.UpdateHunger(food.Object);
 			return true;
 		}
 

@@ -49,6 +49,7 @@ namespace BriroVia.Tests
 			game.Frames(0.5f);
 			Assert.Same(kitchen.Room, girl.Room);
 			Assert.NotNull(kitchen.FindObjectView(girl));
+			Assert.DoesNotContain(FetcherView.SharedFetcherView.AllSubViews.OfType<ObjectView>(), v => v.Object == girl && v.Alpha > 0);
 
 			var back = OnScreen(kitchen.FindObjectView(girl));
 			game.App.TouchBegan(1, back.X, back.Y);
@@ -57,6 +58,22 @@ namespace BriroVia.Tests
 			game.Frames(0.5f);
 			Assert.Equal(1000, girl.Room.RoomNumFromLeft);
 			Assert.Equal(1, InPanel("girl1").Alpha);
+		}
+
+		[Fact]
+		public void AThingThatIsNoPersonLetGoOverThePanelStaysInTheRoom()
+		{
+			var game = Game.Playing();
+			var apple = game.View("apple").Object;
+			var room = apple.Room;
+
+			game.App.TouchBegan(1, 615, 525);
+			game.Slide(1, 615, 525, 900, 100);
+			game.App.TouchEnded(1, 900, 100);
+			game.Frames(0.5f);
+
+			Assert.Same(room, apple.Room);
+			Assert.NotNull(game.View("apple"));
 		}
 	}
 }

@@ -141,6 +141,24 @@ namespace BriroVia.Tests
 		}
 
 		[Fact]
+		public void ASwingPulledAsideSwingsAndACurtainStaysWherePulled()
+		{
+			var game = Game.InRoom(1, 0);
+			var swing = game.View("swing");
+			var curtain = game.View("curtain");
+
+			Drag(game, 230, 300, 330, 300);
+			Assert.Equal(swing.Object.Rect.origin.Y, swing.Center.Y, 0);
+			Assert.InRange(swing.Rotation, -40, -25);
+			game.Frames(1.2f);
+			Assert.InRange(swing.Rotation, 10, 40);
+
+			Drag(game, 740, 230, 660, 230);
+			Assert.Equal(130, curtain.Frame.size.Width, 0);
+			Assert.Equal(560, curtain.Frame.origin.X, 0);
+		}
+
+		[Fact]
 		public void AHatGoesOnTheHead()
 		{
 			var game = Game.Playing();
@@ -171,12 +189,15 @@ namespace BriroVia.Tests
 
 			Drag(game, 712, 527, 470, 600);
 			Assert.Equal("eaten1", cookie.State);
+			Assert.Equal(70, game.View("girl1").Object.NumberValue("hunger"), 0);
 
+			// An always-interaction runs alone: the sweet at her hand is eaten, not held.
 			var sweet = game.View("sweet");
-			sweet.Object.Center = new CCPoint(470, 600);
+			sweet.Object.Center = new CCPoint(440, 520);
 			sweet.Center = sweet.Object.Center;
 			game.Frames(0.2f);
 			Assert.Equal("eaten3", sweet.Object.State);
+			Assert.Null(sweet.Object.Held_by);
 		}
 	}
 }

@@ -30,7 +30,12 @@ namespace CocosSharp
 
 		public virtual CCSize ContentSize { get; set; }
 
-		public virtual float Rotation { get; set; }
+		float rotation;
+
+		/// <summary>
+		/// Degrees clockwise; the transform reads what was set here, whatever a subclass shows.
+		/// </summary>
+		public virtual float Rotation { get => rotation; set => rotation = value; }
 
 		public virtual float ScaleX { get; set; } = 1;
 
@@ -168,7 +173,7 @@ namespace CocosSharp
 		{
 			get
 			{
-				double r = Rotation * Math.PI / 180;
+				double r = rotation * Math.PI / 180;
 				float cos = (float)Math.Cos(r), sin = (float)Math.Sin(r);
 				var t = new CCAffineTransform(cos * ScaleX, -sin * ScaleX, sin * ScaleY, cos * ScaleY, Position.X, Position.Y);
 				float ax = AnchorPoint.X * ContentSize.Width, ay = AnchorPoint.Y * ContentSize.Height;
