@@ -2,6 +2,7 @@
 // frames at 60 a second and feeds it a script, a command a line:
 //   tap x y                 a finger down and up at a screen point (pixels, origin top left)
 //   drag x1 y1 x2 y2 [s]    a finger from one point to the other, over s seconds (0.5)
+//   fling x1 y1 x2 y2 [s]   the same, but the finger lifts while still moving: a throw
 //   wait s                  let s seconds pass, at 60 frames a second
 //   back                    the back button
 //   screen                  print what is on screen: each visible picture, where, how big
@@ -52,13 +53,14 @@ foreach (var raw in script)
 			Frames(FrameTime);
 			break;
 		case "drag":
+		case "fling":
 			float duration = n.Length > 4 ? n[4] : 0.5f;
 			int steps = Math.Max(1, (int)(duration / FrameTime));
 			app.TouchBegan(1, n[0], n[1]);
 			Frames(FrameTime);
-			// The finger moves a frame at a time, as a hand does, and comes to rest before it
-			// lifts.
-			for (int i = 1; i <= steps + 6; i++)
+			// The finger moves a frame at a time, as a hand does; in a drag it comes to rest
+			// before it lifts.
+			for (int i = 1; i <= steps + (word[0] == "drag" ? 6 : 0); i++)
 			{
 				float t = Math.Min(1, (float)i / steps);
 				app.TouchMoved(1, n[0] + (n[2] - n[0]) * t + (i > steps ? (i % 2) * 0.5f : 0), n[1] + (n[3] - n[1]) * t);
@@ -80,7 +82,7 @@ foreach (var raw in script)
 			app.DescribeScreen(Console.Out);
 			break;
 		case "intent":
-			AndroidHost.NewIntent(activity, new Intent().PutExtra("launchData", line.Substring(7)));
+			AndroidHost.NewIntent(activity, new Intent().PutExtra("launchData", line.Length > 7 ? line.Substring(7) : ""));
 			break;
 		default:
 			Console.WriteLine("host: unknown command " + word[0]);

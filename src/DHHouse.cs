@@ -446,6 +446,11 @@ namespace BriroVia
                 DHRoom room = new DHRoom (rd, this);
 				rooms.Add (room);
 			}
+			// What the data says each object holds is put in it, once every room is there.
+			foreach (DHRoom room in rooms) {
+				foreach (DHObject ob in room.AllObjects ())
+					ob.initHeldObjects ();
+			}
 
             LastDrawTime = new NSDate((DateTime)DateTime.MinValue);
             LoadDefaultFamily();

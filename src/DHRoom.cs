@@ -53,7 +53,22 @@ namespace BriroVia
 		{
 			Values = (NSDictionary)DHHouse.LoadPlist(p["values"]);
 			foreach (DHObject ob in (NSArray)DHHouse.LoadPlist(p["objects"]))
+			{
 				AddObject(ob);
+				TakeIn(ob);
+			}
+		}
+
+		/// <summary>
+		/// What the object holds or wears, at any depth, is in its room too.
+		/// </summary>
+		void TakeIn(DHObject ob)
+		{
+			ob.Room = this;
+			foreach (DHObject h in ob.AllHeldObjects())
+				TakeIn(h);
+			foreach (DHObject w in ob.AllWornObjects())
+				TakeIn(w);
 		}
 
 		public DHRoomPosition GetRoomPosForApp(string app)

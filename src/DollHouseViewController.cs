@@ -220,13 +220,19 @@ namespace BriroVia
 					return;
 				finger.Dragging = true;
 				finger.Pulling = view.Object.Animator_method.IsEqualToString("swing") || view.Object.StringValue("fixed_side") != null;
+				// The object keeps its place under the finger; one taken from the panel comes
+				// in under it.
+				var from = finger.Start;
 				if (finger.Pulling)
 					view.Object.StartMoving();
 				else if (view.ForFetcher)
+				{
 					finger.View = view = TakeFromFetcher(view, touch);
+					from = p;
+				}
 				if (!finger.Pulling)
 					view.StartMoving();
-				finger.Offset = view.Center - view.superview.ConvertPointFromView(finger.Start, Window);
+				finger.Offset = view.Center - view.superview.ConvertPointFromView(from, Window);
 			}
 			var at = view.superview.ConvertPointFromView(touch.LocationOnScreen, null);
 			if (finger.Pulling)

@@ -44,8 +44,8 @@ namespace BriroVia.Tests
 			var from = OnScreen(InPanel("girl1"));
 
 			game.App.TouchBegan(1, from.X, from.Y);
-			game.Slide(1, from.X, from.Y, 400, 500);
-			game.App.TouchEnded(1, 400, 500);
+			game.Slide(1, from.X, from.Y, 100, 400);
+			game.App.TouchEnded(1, 100, 400);
 			game.Frames(0.5f);
 			Assert.Same(kitchen.Room, girl.Room);
 			Assert.NotNull(kitchen.FindObjectView(girl));

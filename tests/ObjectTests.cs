@@ -159,6 +159,32 @@ namespace BriroVia.Tests
 		}
 
 		[Fact]
+		public void ACarMadeFromItsDataRollsWhenThrown()
+		{
+			var game = Game.InRoom(1, 0);
+			var car = game.View("car");
+			var wheel = game.View("car wheel 1");
+			Assert.Same(car.Object, wheel.Object.Held_by);
+			float x = car.Object.Center.X;
+
+			game.App.TouchBegan(1, 700, 520);
+			for (int i = 1; i <= 6; i++)
+			{
+				game.App.TouchMoved(1, 700 + 15 * i, 520);
+				game.App.Frame(1 / 60f);
+				System.Threading.Thread.Sleep(16);
+			}
+			game.App.TouchEnded(1, 790, 520);
+			game.Frames(0.2f);
+			Assert.False(game.View("brake light").Hidden);
+			game.Frames(3);
+
+			Assert.InRange(car.Object.Center.X, x + 120, x + 400);
+			Assert.NotEqual(0, wheel.Rotation);
+			Assert.True(game.View("brake light").Hidden);
+		}
+
+		[Fact]
 		public void AHatGoesOnTheHead()
 		{
 			var game = Game.Playing();

@@ -26,6 +26,11 @@ namespace BriroVia.Tests
 			var game = Game.Playing();
 			var apple = Apple(game);
 			apple.Object.PlaceAt(new CCPoint(300, 400));
+			return Leave(game);
+		}
+
+		static Game Leave(Game game)
+		{
 			game.Back();
 			game.Back();
 			for (int i = 0; i < 100 && !File.Exists(SaveFile(game, "d24.plist")); i++)
@@ -58,6 +63,24 @@ namespace BriroVia.Tests
 			Assert.Equal(300, apple.Center.X);
 			Assert.Equal(485, apple.Center.Y);
 			Assert.Same(game.Controller.CurrentRoomView.Room, apple.Room);
+		}
+
+		[Fact]
+		public void WhatIsHeldOrWornComesBackInItsRoom()
+		{
+			var game = Game.Playing();
+			var girl = game.View("girl1");
+			girl.Wear(game.View("dress"));
+			girl.Sit(game.View("sofa"));
+			Leave(game);
+
+			game = Game.Playing(freshData: false);
+			var room = game.Controller.CurrentRoomView.Room;
+			var sofa = game.View("sofa").Object;
+			var sitter = sofa.GetObjectOn("seat");
+			Assert.Equal("girl1", sitter.Name);
+			Assert.Same(room, sitter.Room);
+			Assert.All(sitter.AllWornObjects(), w => Assert.Same(room, ((DHObject)w).Room));
 		}
 
 		[Fact]
