@@ -3,12 +3,15 @@ using CocosSharp;
 namespace BriroVia
 {
 	/// <summary>
-	/// A line of text.
+	/// A line of text, shown by the engine's label at its centre.
 	/// </summary>
 	public class DHLabel : DHView
 	{
+		readonly CCLabel label = new CCLabel("", "Arial", 12, CCLabelFormat.SystemFont);
+
 		public DHLabel(CGRect frame) : base(frame)
 		{
+			AddChild(label);
 		}
 
 		public string Text { get; private set; }
@@ -24,6 +27,7 @@ namespace BriroVia
 		public void SetText(string text)
 		{
 			Text = text;
+			label.Text = text;
 		}
 	}
 }

@@ -14,7 +14,6 @@ namespace BriroVia
 	/// </summary>
 	public class DollHouseViewController
 	{
-		readonly Dictionary<DHRoom, RoomView> roomViews = new Dictionary<DHRoom, RoomView>();
 		readonly Dictionary<int, DHButton> pressed = new Dictionary<int, DHButton>();
 		readonly Dictionary<int, Finger> fingers = new Dictionary<int, Finger>();
 
@@ -95,7 +94,6 @@ namespace BriroVia
 				CurrentRoomView.RemoveFromSuperview();
 				CurrentRoomView = null;
 			}
-			roomViews.Clear();
 			bool reset = Utils.GetBoolPref("force_reset");
 			if (!restore || reset || !DHHouse.RestoreHouse())
 			{
@@ -121,7 +119,8 @@ namespace BriroVia
 
 		/// <summary>
 		/// Shows the room, the screen at offset across it (a room may be more than one screen
-		/// wide), and stops what moved in the room left.
+		/// wide), and stops what moved in the room left. A room come into is shown afresh, its
+		/// objects' inits run again; the one left stops animating.
 		/// </summary>
 		public void GotoRoomOffset(DHRoom room, int offset)
 		{
@@ -133,13 +132,13 @@ namespace BriroVia
 				StopAllMovement(old);
 				old.Animating = false;
 				if (old.Room != room)
+				{
 					old.RemoveFromSuperview();
+					foreach (var v in old.AllSubViews.OfType<ObjectView>())
+						Animator.SharedAnimator.StopAnimating(v);
+				}
 			}
-			if (!roomViews.TryGetValue(room, out var view))
-			{
-				view = new RoomView(room);
-				roomViews[room] = view;
-			}
+			var view = old != null && old.Room == room ? old : new RoomView(room);
 			if (view.superview != Stage)
 				Stage.AddSubview(view);
 			view.Center = new CCPoint(-offset * 1024, 0);
@@ -177,11 +176,12 @@ namespace BriroVia
 		}
 
 		/// <summary>
-		/// Rooms of the other apps of the family are locked here; this tells the user why.
+		/// A room of another app of the family that is installed at another version stays
+		/// locked; an alert tells the user why.
 		/// </summary>
 		public static void ShowUpdateMessage()
 		{
-			Utils.Log("This room comes with another app of the family: get it to open the room.");
+			new Android.App.AlertDialog.Builder(DHHouse.Activity).SetMessage("Update all the apps of the family to open this room.").Show();
 		}
 
 		CCPoint OnWindow(CCTouch touch)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Android.App;
 using Android.Content.PM;
 using BriroVia;
 using CocosSharp;
@@ -39,7 +40,7 @@ namespace BriroVia.Tests
 			var house = DHHouse.SharedDHHouse();
 			game.Controller.GotoRoomOffset(house.GetRoomAtPositionLeftHeight(1, 0), 0);
 			var kitchen = game.Controller.CurrentRoomView;
-			Assert.Equal("icon", kitchen.FindObjectViewWithName("stores arrow").Object.State);
+			Assert.Equal("icon", kitchen.FindObjectViewWithName("entrance arrow").Object.State);
 
 			game.Tap(970, 450);
 			game.Frames(0.5f);
@@ -48,6 +49,48 @@ namespace BriroVia.Tests
 			var advert = kitchen.FindObjectViewWithName("advert");
 			Assert.False(advert.Hidden);
 			Assert.Equal(1, advert.Alpha);
+
+			// A tap on the advert hides it and brings the arrow back.
+			game.Tap(500, 350);
+			game.Frames(0.5f);
+			Assert.True(advert.Hidden);
+			Assert.Equal(1, kitchen.FindObjectViewWithName("entrance arrow").Alpha);
+		}
+
+		[Fact]
+		public void ARoomComeIntoAgainIsShownAsAtItsFirstShowing()
+		{
+			var game = Game.Playing();
+			var house = DHHouse.SharedDHHouse();
+			game.Tap(850, 360);
+			game.Tap(830, 450);
+			game.Frames(0.3f);
+			Assert.Equal("icon", game.View("entrance arrow").Object.State);
+			game.Tap(50, 450);
+			game.Frames(0.3f);
+			Assert.Equal(1, game.View("entrance arrow").Alpha);
+
+			PackageManager.Shared.Install("com.brirovia.stores", "1.0.0.24");
+			try
+			{
+				AndroidHost.ActivityResult(game.Activity, 1, Result.Ok, null);
+				game.Tap(830, 450);
+				game.Frames(0.3f);
+				Assert.Equal("open", game.View("entrance arrow").Object.State);
+
+				// The stores room has its way back.
+				game.Tap(970, 450);
+				game.Frames(0.3f);
+				Assert.Equal(2, game.Controller.CurrentRoomView.Room.RoomNumFromLeft);
+				game.Tap(50, 450);
+				game.Frames(0.3f);
+				Assert.Equal(1, game.Controller.CurrentRoomView.Room.RoomNumFromLeft);
+			}
+			finally
+			{
+				PackageManager.Shared.Uninstall("com.brirovia.stores");
+				AndroidHost.ActivityResult(game.Activity, 1, Result.Ok, null);
+			}
 		}
 
 		[Fact]
@@ -56,25 +99,25 @@ namespace BriroVia.Tests
 			var game = Game.Playing();
 			PackageManager.Shared.Install("com.brirovia.stores", "1.0.0.23");
 			var log = new StringWriter();
-			var stdout = Console.Out;
+			var stderr = Console.Error;
 			try
 			{
-				BriroViaAppDelegate.ProviderFinished();
+				AndroidHost.ActivityResult(game.Activity, 1, Result.Ok, null);
 				Utils.SetBoolPref("show_update_warning", true);
 				var house = DHHouse.SharedDHHouse();
 				game.Controller.GotoRoomOffset(house.GetRoomAtPositionLeftHeight(1, 0), 0);
-				Assert.Equal("blocked", game.View("stores arrow").Object.State);
+				Assert.Equal("blocked", game.View("entrance arrow").Object.State);
 
-				Console.SetOut(log);
+				Console.SetError(log);
 				game.Tap(970, 450);
 			}
 			finally
 			{
-				Console.SetOut(stdout);
+				Console.SetError(stderr);
 				PackageManager.Shared.Uninstall("com.brirovia.stores");
-				BriroViaAppDelegate.ProviderFinished();
+				AndroidHost.ActivityResult(game.Activity, 1, Result.Ok, null);
 			}
-			Assert.Contains("another app of the family", log.ToString());
+			Assert.Contains("dialog: Update all the apps of the family", log.ToString());
 			Assert.Equal(1, game.Controller.CurrentRoomView.Room.RoomNumFromLeft);
 		}
 

@@ -107,4 +107,31 @@ namespace Android.App
 			Console.Error.WriteLine("Android: " + GetType().Name + " finished");
 		}
 	}
+
+	/// <summary>
+	/// A dialog is not drawn here: the host prints what it says.
+	/// </summary>
+	public class AlertDialog
+	{
+		public class Builder
+		{
+			string message;
+
+			public Builder(Context context)
+			{
+			}
+
+			public Builder SetMessage(string message)
+			{
+				this.message = message;
+				return this;
+			}
+
+			public AlertDialog Show()
+			{
+				Console.Error.WriteLine("Android: dialog: " + message);
+				return new AlertDialog();
+			}
+		}
+	}
 }

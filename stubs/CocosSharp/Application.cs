@@ -194,12 +194,7 @@ namespace CocosSharp
 		/// </summary>
 		public void KeyPressed(CCKeys key)
 		{
-			var scene = MainWindow?.RunningScene;
-			if (scene == null)
-				return;
-			var order = new List<CCNode>();
-			Collect(scene, order);
-			foreach (var node in order)
+			foreach (var node in OnScreen())
 			{
 				foreach (var listener in node.EventListeners.OfType<CCEventListenerKeyboard>().ToList())
 					listener.OnKeyPressed?.Invoke(new CCEventKeyboard { Keys = key });
@@ -216,17 +211,25 @@ namespace CocosSharp
 		/// </summary>
 		void Dispatch(CCTouch touch, Func<CCEventListenerTouchAllAtOnce, Action<List<CCTouch>, CCEvent>> handler)
 		{
-			var scene = MainWindow?.RunningScene;
-			if (scene == null)
-				return;
-			var order = new List<CCNode>();
-			Collect(scene, order);
+			var order = OnScreen();
 			order.Reverse();
 			foreach (var node in order)
 			{
 				foreach (var listener in node.EventListeners.OfType<CCEventListenerTouchAllAtOnce>().ToList())
 					handler(listener)?.Invoke(new List<CCTouch> { touch }, new CCEvent());
 			}
+		}
+
+		/// <summary>
+		/// The visible nodes of the running scene, back to front.
+		/// </summary>
+		List<CCNode> OnScreen()
+		{
+			var order = new List<CCNode>();
+			var scene = MainWindow?.RunningScene;
+			if (scene != null)
+				Collect(scene, order);
+			return order;
 		}
 
 		static void Collect(CCNode node, List<CCNode> order)
@@ -240,24 +243,22 @@ namespace CocosSharp
 
 		/// <summary>
 		/// Writes a line for each visible node that shows a picture: its picture, where it is on
-		/// the screen (origin top left, its centre) and its size there.
+		/// the screen (origin top left, its centre) and its size there; and for each text.
 		/// </summary>
 		public void DescribeScreen(TextWriter writer)
 		{
-			var scene = MainWindow?.RunningScene;
-			if (scene == null)
-				return;
-			var order = new List<CCNode>();
-			Collect(scene, order);
-			float height = MainWindow.WindowSizeInPixels.Height;
-			foreach (var node in order)
+			foreach (var node in OnScreen())
 			{
-				if (node is not CCSprite sprite || sprite.Texture == null || node.DisplayedOpacity == 0)
+				if (node.DisplayedOpacity == 0)
 					continue;
 				var t = node.AffineWorldTransform;
 				var centre = t.Transform(new CCPoint(node.ContentSize.Width / 2, node.ContentSize.Height / 2));
-				writer.WriteLine("screen: {0} at {1:0},{2:0} size {3:0}x{4:0}", sprite.Texture.Name ?? "(picture)", centre.X, height - centre.Y,
-					node.ContentSize.Width * t.ScaleX, node.ContentSize.Height * t.ScaleY);
+				float y = MainWindow.WindowSizeInPixels.Height - centre.Y;
+				if (node is CCSprite sprite && sprite.Texture != null)
+					writer.WriteLine("screen: {0} at {1:0},{2:0} size {3:0}x{4:0}", sprite.Texture.Name ?? "(picture)", centre.X, y,
+						node.ContentSize.Width * t.ScaleX, node.ContentSize.Height * t.ScaleY);
+				else if (node is CCLabel label && !string.IsNullOrEmpty(label.Text))
+					writer.WriteLine("screen: text \"{0}\" at {1:0},{2:0}", label.Text, centre.X, y);
 			}
 		}
 	}

@@ -342,6 +342,24 @@ namespace CocosSharp
 		}
 	}
 
+	public enum CCLabelFormat
+	{
+		SystemFont
+	}
+
+	/// <summary>
+	/// A line of text: nothing is drawn, the screen lists it.
+	/// </summary>
+	public class CCLabel : CCNode
+	{
+		public CCLabel(string str, string fntFile, float size, CCLabelFormat labelFormat)
+		{
+			Text = str;
+		}
+
+		public string Text { get; set; }
+	}
+
 	public class CCSprite : CCNode
 	{
 		CCSpriteFrame spriteFrame;
