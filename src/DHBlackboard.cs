@@ -1,6 +1,8 @@
 using System;
 using Claunia.PropertyList;
 using CocosSharp;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 
 namespace BriroVia
 {
@@ -85,12 +87,15 @@ namespace BriroVia
 		}
 
 		/// <summary>
-		/// The picture as it is now, as a sprite of the board's size.
+		/// The picture as it is now, as a sprite of the board's size whose texture holds the
+		/// board's pixels, the top row first.
 		/// </summary>
 		public CCSprite CGImageRef()
 		{
 			Dirty = false;
-			return new CCSprite(new CCTexture2D(width, height));
+			var texture = new Texture2D(CCApplication.XnaDeviceManager.GraphicsDevice, width, height, false, SurfaceFormat.Color);
+			texture.SetData(Array.ConvertAll(pixels, p => new Color(p.R, p.G, p.B, p.A)));
+			return new CCSprite(new CCTexture2D(texture));
 		}
 	}
 }

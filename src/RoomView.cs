@@ -271,7 +271,16 @@ namespace BriroVia
 				world.Step(dt, 8, 3);
 				foreach (var body in world.Bodies)
 				{
-					if (body.UserData is ObjectView v && body.BodyType == b2BodyType.b2_dynamicBody && v.superview != null)
+					if (body.UserData is not ObjectView v || v.superview == null)
+						continue;
+					if (v.Object.Moving)
+					{
+						// A body that a finger drags follows its view.
+						var c = ConvertPointFromView(v.Center, v.superview);
+						body.SetTransform(new b2Vec2(c.X / PointsPerMetre, (Room.Height - c.Y) / PointsPerMetre), body.Angle);
+						body.LinearVelocity = new b2Vec2();
+					}
+					else if (body.BodyType == b2BodyType.b2_dynamicBody)
 					{
 						v.Center = v.superview.ConvertPointFromView(new CCPoint(body.Position.x * PointsPerMetre, Room.Height - body.Position.y * PointsPerMetre), this);
 						v.Rotation = -body.Angle * 180 / (float)Math.PI;

@@ -43,20 +43,41 @@ namespace BriroVia.Tests
 		}
 
 		[Fact]
-		public void TheCradlesBallsSwingOnTheirStrings()
+		public void TheCradlesTapLetsItsBallsSwingOnTheirStrings()
 		{
 			var game = Game.InRoom(0, 1);
 			var ball = game.View("cradle ball");
 			var body = ball.B2Body;
+			float restX = ball.Center.X, restY = ball.Center.Y;
 
 			game.Tap(805, 510);
 			Assert.Equal(b2BodyType.b2_dynamicBody, body.BodyType);
+			// The ball pulled aside, 45 points left and 27 up, swings back on its string.
 			body.SetTransform(new b2Vec2(body.Position.x - 0.5f, body.Position.y + 0.3f), 0);
+			game.Frames(0.05f);
 			float x = ball.Center.X;
-			game.Frames(0.2f);
+			game.Frames(0.3f);
 
-			Assert.NotEqual(x, ball.Center.X);
-			Assert.True(ball.Object.Center.Y > 0);
+			Assert.InRange(ball.Center.X, x + 5, restX + 45);
+			Assert.InRange(ball.Center.Y, restY - 60, restY + 5);
+		}
+
+		[Fact]
+		public void ARopeHangsAsAChainInFrontOfTheSceneryAndItsEndIsDragged()
+		{
+			var game = Game.InRoom(1, 0);
+			game.Frames(1);
+			var room = game.Controller.CurrentRoomView;
+			var segments = room.Subviews.OfType<ObjectView>().Where(v => v.Object.Name == "rope end-seg").ToList();
+			var end = game.View("rope end");
+			Assert.Equal(8, segments.Count);
+			Assert.All(segments, s => Assert.True(s.Layer.ZPosition > game.View("curtain").Layer.ZPosition));
+			Assert.InRange(end.Center.Y, 150, 200);
+
+			game.App.TouchBegan(1, end.Center.X, end.Center.Y);
+			game.Slide(1, end.Center.X, end.Center.Y, 820, 150);
+			Assert.Equal(820, end.B2Body.Position.x * 90, 0);
+			Assert.All(segments, s => Assert.True(s.Center.X < 880));
 		}
 
 		[Fact]
@@ -88,8 +109,10 @@ namespace BriroVia.Tests
 			game.Frames(0.5f);
 
 			Assert.True(ecg.Value("time") > time);
-			Assert.False(board.Dirty);
-			Assert.NotNull(game.View("ecg").Subviews[0].Layer.Contents);
+			var picture = ((CocosSharp.CCSprite)game.View("ecg").Subviews[0].Layer.Contents).Texture.XNATexture;
+			var pixels = new Microsoft.Xna.Framework.Color[picture.Width * picture.Height];
+			picture.GetData(pixels);
+			Assert.Contains(pixels, p => p.A > 0);
 		}
 	}
 }

@@ -225,12 +225,15 @@ namespace Box2D.Dynamics
 			}
 		}
 
+		/// <summary>
+		/// The body's joints, newest first, as Box2D keeps them.
+		/// </summary>
 		public b2JointEdge JointList
 		{
 			get
 			{
 				b2JointEdge edge = null;
-				for (int i = joints.Count - 1; i >= 0; i--)
+				for (int i = 0; i < joints.Count; i++)
 					edge = new b2JointEdge { Joint = joints[i], Other = joints[i].GetBodyA() == this ? joints[i].GetBodyB() : joints[i].GetBodyA(), Next = edge };
 				return edge ?? new b2JointEdge();
 			}
