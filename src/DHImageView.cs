@@ -10,7 +10,6 @@ namespace BriroVia
 	{
 		DHImage image;
 		float animationTime;
-		int runs;
 
 		public DHImageView()
 		{
@@ -42,7 +41,7 @@ namespace BriroVia
 		public double AnimationDuration { get; set; }
 
 		/// <summary>
-		/// Runs before stopping; 0 or less runs for ever.
+		/// Runs before stopping; the game sets only -1, for ever.
 		/// </summary>
 		public int AnimationRepeatCount { get; set; }
 
@@ -54,7 +53,6 @@ namespace BriroVia
 				return;
 			IsAnimating = true;
 			animationTime = 0;
-			runs = 0;
 			Schedule(NextPicture);
 		}
 
@@ -72,14 +70,7 @@ namespace BriroVia
 			double duration = AnimationDuration > 0 ? AnimationDuration : AnimationImages.Count / 30.0;
 			animationTime += dt;
 			if (animationTime >= duration)
-			{
 				animationTime -= (float)duration;
-				if (AnimationRepeatCount > 0 && ++runs >= AnimationRepeatCount)
-				{
-					StopAnimating();
-					return;
-				}
-			}
 			int frame = (int)(animationTime / duration * AnimationImages.Count) % AnimationImages.Count;
 			Layer.Contents = AnimationImages[frame]?.CGImage;
 		}

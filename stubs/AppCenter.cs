@@ -7,11 +7,8 @@ namespace Microsoft.AppCenter
 {
 	public static class AppCenter
 	{
-		public static bool Started { get; private set; }
-
 		public static void Start(string appSecret, params Type[] services)
 		{
-			Started = true;
 			Console.Error.WriteLine("AppCenter: started " + string.Join(", ", Array.ConvertAll(services, s => s.Name)));
 		}
 	}
@@ -36,12 +33,9 @@ namespace Microsoft.AppCenter.Crashes
 
 	public class ErrorAttachmentLog
 	{
-		public string Text { get; private set; }
-		public string FileName { get; private set; }
-
 		public static ErrorAttachmentLog AttachmentWithText(string text, string fileName)
 		{
-			return new ErrorAttachmentLog { Text = text, FileName = fileName };
+			return new ErrorAttachmentLog();
 		}
 	}
 

@@ -17,10 +17,14 @@ namespace BriroVia.Tests
 
 		public Game(bool freshData = true)
 		{
+			// Each launch stands for a new process: the house starts again, once the last one's
+			// save, which runs on a thread of its own, is written.
+			var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+			for (int i = 0; i < 500 && (bool)typeof(DHHouse).GetField("_savinggame", flags).GetValue(null); i++)
+				System.Threading.Thread.Sleep(10);
 			if (freshData)
 				Environment.SetEnvironmentVariable("ANDROID_DATA", Path.Combine(Path.GetTempPath(), "brirovia-tests", Guid.NewGuid().ToString()));
-			// Each launch stands for a new process: the house starts again.
-			typeof(DHHouse).GetField("_dhhouse", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+			typeof(DHHouse).GetField("_dhhouse", flags).SetValue(null, null);
 			Activity = AndroidHost.Launch<AndroidActivity>();
 			App = CCApplication.Current;
 			Frames(3);

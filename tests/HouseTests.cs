@@ -18,6 +18,7 @@ namespace BriroVia.Tests
 		[Fact]
 		public void TheDefaultHouseLoadsItsRoomsAndObjects()
 		{
+			new Game();
 			var house = DHHouse.SharedDHHouse();
 			house.LoadRoomsFromDictionary(DefaultHouse());
 

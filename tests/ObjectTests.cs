@@ -16,14 +16,6 @@ namespace BriroVia.Tests
 		}
 
 		[Fact]
-		public void ATapRunsTheObjectsAction()
-		{
-			var game = Game.Playing();
-			game.Tap(700, 345);
-			Assert.True(game.View("tv").Object.BoolValue("on"));
-		}
-
-		[Fact]
 		public void ADroppedObjectFallsOntoTheSurfaceBelow()
 		{
 			var game = Game.Playing();

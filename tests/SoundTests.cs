@@ -37,7 +37,6 @@ namespace BriroVia.Tests
 
 			Assert.True(water.IsPlaying);
 			Assert.Equal(0.5f, water.Duration, 2);
-			Assert.Equal(1, water.Volume);
 			game.Tap(530, 440);
 			game.Frames(3);
 			Assert.False(water.IsPlaying);

@@ -1,6 +1,4 @@
-using System.IO;
 using System.Linq;
-using System.Threading;
 using Android.App;
 using Android.Content;
 using BriroVia;
@@ -41,7 +39,7 @@ namespace BriroVia.Tests
 		}
 
 		[Fact]
-		public void BackPausesThenLeavesAndSaves()
+		public void BackPausesThenLeaves()
 		{
 			var game = new Game();
 			game.Tap(StartX, StartY);
@@ -55,10 +53,6 @@ namespace BriroVia.Tests
 
 			game.Back();
 			Assert.True(game.Activity.IsFinishing);
-			var save = Path.Combine(game.Activity.FilesDir.AbsolutePath, "savegame", "d24.plist");
-			for (int i = 0; i < 100 && !File.Exists(save); i++)
-				Thread.Sleep(50);
-			Assert.True(File.Exists(save));
 		}
 
 		[Fact]

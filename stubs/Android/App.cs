@@ -45,13 +45,9 @@ namespace Android.App
 
 		public IWindowManager WindowManager { get; } = new WindowManager();
 
-		public View ContentView { get; private set; }
-
 		public bool IsFinishing { get; private set; }
 
 		public Result ResultCode { get; private set; }
-
-		public Intent ResultData { get; private set; }
 
 		protected virtual void OnCreate(Bundle savedInstanceState)
 		{
@@ -92,13 +88,11 @@ namespace Android.App
 
 		public void SetContentView(View view)
 		{
-			ContentView = view;
 		}
 
 		public void SetResult(Result resultCode, Intent data)
 		{
 			ResultCode = resultCode;
-			ResultData = data;
 		}
 
 		public void Finish()

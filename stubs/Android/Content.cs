@@ -21,7 +21,6 @@ namespace Android.Content
 	[Flags]
 	public enum PackageContextFlags
 	{
-		IncludeCode = 1,
 		IgnoreSecurity = 2
 	}
 

@@ -107,26 +107,16 @@ namespace Android.Util
 namespace Android.Graphics
 {
 	/// <summary>
-	/// A picture in memory, 2 bytes a pixel.
+	/// A picture in memory, 2 bytes a pixel; nothing here makes one.
 	/// </summary>
 	public class Bitmap
 	{
-		readonly byte[] pixels;
-
-		public Bitmap(int width, int height)
-		{
-			Width = width;
-			Height = height;
-			pixels = new byte[RowBytes * height];
-		}
-
 		public int Width { get; }
 		public int Height { get; }
 		public int RowBytes => Width * 2;
 
 		public void CopyPixelsToBuffer(Java.Nio.ByteBuffer buffer)
 		{
-			buffer.Put(pixels);
 		}
 	}
 }

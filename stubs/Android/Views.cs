@@ -29,8 +29,6 @@ namespace Android.Views
 
 	public class View
 	{
-		IOnSystemUiVisibilityChangeListener listener;
-
 		public interface IOnSystemUiVisibilityChangeListener
 		{
 			void OnSystemUiVisibilityChange(StatusBarVisibility visibility);
@@ -38,9 +36,11 @@ namespace Android.Views
 
 		public StatusBarVisibility SystemUiVisibility { get; set; }
 
+		/// <summary>
+		/// The bars never change here, so the listener is never called.
+		/// </summary>
 		public void SetOnSystemUiVisibilityChangeListener(IOnSystemUiVisibilityChangeListener l)
 		{
-			listener = l;
 		}
 	}
 

@@ -86,7 +86,6 @@ namespace Box2D.Dynamics
 	public enum b2BodyType
 	{
 		b2_staticBody,
-		b2_kinematicBody,
 		b2_dynamicBody
 	}
 
@@ -102,7 +101,6 @@ namespace Box2D.Dynamics
 	{
 		public ushort categoryBits;
 		public ushort maskBits;
-		public short groupIndex;
 	}
 
 	public class b2FixtureDef
@@ -111,7 +109,6 @@ namespace Box2D.Dynamics
 		public float density;
 		public float friction = 0.2f;
 		public float restitution;
-		public bool isSensor;
 		public b2Filter filter = new b2Filter { categoryBits = 1, maskBits = 0xFFFF };
 	}
 
@@ -124,7 +121,6 @@ namespace Box2D.Dynamics
 			Density = def.density;
 			Friction = def.friction;
 			Restitution = def.restitution;
-			IsSensor = def.isSensor;
 			FilterData = def.filter;
 		}
 
@@ -160,7 +156,6 @@ namespace Box2D.Dynamics
 	public struct b2ContactImpulse
 	{
 		public float[] normalImpulses;
-		public int count;
 	}
 
 	public abstract class b2ContactListener
@@ -379,7 +374,7 @@ namespace Box2D.Dynamics
 			}
 			foreach (var (contact, impulse) in impulses)
 			{
-				var ci = new b2ContactImpulse { normalImpulses = new[] { impulse }, count = 1 };
+				var ci = new b2ContactImpulse { normalImpulses = new[] { impulse } };
 				listener?.PostSolve(contact, ref ci);
 			}
 		}
@@ -478,7 +473,6 @@ namespace Box2D.Dynamics.Joints
 		public b2Vec2 target;
 		public float maxForce;
 		public float frequencyHz = 5;
-		public float dampingRatio = 0.7f;
 	}
 
 	public class b2RevoluteJointDef : b2JointDef

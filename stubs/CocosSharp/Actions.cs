@@ -65,8 +65,6 @@ namespace CocosSharp
 
 		public float Duration { get; }
 
-		public float Elapsed => elapsed;
-
 		public override bool IsDone => elapsed >= Duration;
 
 		public override void Step(float dt)

@@ -92,15 +92,6 @@ namespace CocosSharp
 		}
 
 		/// <summary>
-		/// Among children of the same z-order, the later arrival is drawn on top.
-		/// </summary>
-		public long OrderOfArrival
-		{
-			get => arrival;
-			set => arrival = value;
-		}
-
-		/// <summary>
 		/// The opacity shown: the node's own, times its parent's where the parent cascades it.
 		/// </summary>
 		public byte DisplayedOpacity => Parent != null && Parent.IsOpacityCascaded ? (byte)(Opacity * Parent.DisplayedOpacity / 255) : Opacity;
@@ -319,27 +310,13 @@ namespace CocosSharp
 	}
 
 	/// <summary>
-	/// Frames by name; the game adds none from sheets, so a name it lacks gives null.
+	/// Frames by name; the game adds none from sheets, so every name gives null.
 	/// </summary>
 	public class CCSpriteFrameCache
 	{
-		readonly Dictionary<string, CCSpriteFrame> frames = new Dictionary<string, CCSpriteFrame>();
-
 		public static CCSpriteFrameCache SharedSpriteFrameCache { get; } = new CCSpriteFrameCache();
 
-		public CCSpriteFrame this[string name]
-		{
-			get
-			{
-				frames.TryGetValue(name, out var frame);
-				return frame;
-			}
-		}
-
-		public void AddSpriteFrame(CCSpriteFrame frame, string name)
-		{
-			frames[name] = frame;
-		}
+		public CCSpriteFrame this[string name] => null;
 	}
 
 	public enum CCLabelFormat
@@ -438,20 +415,16 @@ namespace CocosSharp
 	}
 
 	/// <summary>
-	/// Keeps the polygons it is given; nothing is drawn.
+	/// Nothing is drawn.
 	/// </summary>
 	public class CCDrawNode : CCNode
 	{
-		public List<CCPoint[]> Polygons { get; } = new List<CCPoint[]>();
-
 		public void Clear()
 		{
-			Polygons.Clear();
 		}
 
 		public void DrawPolygon(CCPoint[] verts, int count, CCColor4F fillColor, float borderWidth, CCColor4F borderColor, bool closePolygon = true)
 		{
-			Polygons.Add(verts.Take(count).ToArray());
 		}
 	}
 

@@ -174,7 +174,7 @@ namespace CocosSharp
 	/// <summary>
 	/// A list the engine hands out; the flag (an array pool in the engine) is ignored.
 	/// </summary>
-	public class CCRawList<T> : IList<T>
+	public class CCRawList<T> : IEnumerable<T>
 	{
 		readonly List<T> list;
 
@@ -188,15 +188,7 @@ namespace CocosSharp
 			list = new List<T>(items);
 		}
 
-		public T this[int index]
-		{
-			get => list[index];
-			set => list[index] = value;
-		}
-
 		public int Count => list.Count;
-
-		public bool IsReadOnly => false;
 
 		public void Add(T item) => list.Add(item);
 
@@ -214,13 +206,6 @@ namespace CocosSharp
 			list.RemoveAt(list.Count - 1);
 		}
 
-		public void Clear() => list.Clear();
-		public bool Contains(T item) => list.Contains(item);
-		public void CopyTo(T[] array, int index) => list.CopyTo(array, index);
-		public int IndexOf(T item) => list.IndexOf(item);
-		public void Insert(int index, T item) => list.Insert(index, item);
-		public bool Remove(T item) => list.Remove(item);
-		public void RemoveAt(int index) => list.RemoveAt(index);
 		public IEnumerator<T> GetEnumerator() => list.GetEnumerator();
 		IEnumerator IEnumerable.GetEnumerator() => list.GetEnumerator();
 	}

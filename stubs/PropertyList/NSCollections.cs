@@ -9,7 +9,7 @@ using System.Text;
 
 namespace Claunia.PropertyList
 {
-	public class NSArray : NSObject, IList<NSObject>
+	public class NSArray : NSObject, IEnumerable<NSObject>
 	{
 		readonly List<NSObject> array;
 
@@ -35,8 +35,6 @@ namespace Claunia.PropertyList
 		}
 
 		public int Count => array.Count;
-
-		public bool IsReadOnly => false;
 
 		public void Add(NSObject item)
 		{
@@ -68,24 +66,9 @@ namespace Claunia.PropertyList
 			array.Clear();
 		}
 
-		public bool Contains(NSObject item)
-		{
-			return array.Contains(item);
-		}
-
 		public bool Contains(object item)
 		{
 			return array.Contains(Wrap(item));
-		}
-
-		public int IndexOf(NSObject item)
-		{
-			return array.IndexOf(item);
-		}
-
-		public void CopyTo(NSObject[] target, int index)
-		{
-			array.CopyTo(target, index);
 		}
 
 		public IEnumerator<NSObject> GetEnumerator()
@@ -141,7 +124,7 @@ namespace Claunia.PropertyList
 		}
 	}
 
-	public class NSDictionary : NSObject, IDictionary<string, NSObject>
+	public class NSDictionary : NSObject, IEnumerable<KeyValuePair<string, NSObject>>
 	{
 		readonly Dictionary<string, NSObject> dict;
 
@@ -177,11 +160,7 @@ namespace Claunia.PropertyList
 
 		public ICollection<string> Keys => dict.Keys;
 
-		public ICollection<NSObject> Values => dict.Values;
-
 		public int Count => dict.Count;
-
-		public bool IsReadOnly => false;
 
 		/// <summary>
 		/// Sets the key, replacing any value it had; the value is wrapped.
@@ -196,11 +175,6 @@ namespace Claunia.PropertyList
 			dict[key] = value;
 		}
 
-		public void Add(KeyValuePair<string, NSObject> item)
-		{
-			dict[item.Key] = item.Value;
-		}
-
 		public bool ContainsKey(string key)
 		{
 			return dict.ContainsKey(key);
@@ -211,29 +185,9 @@ namespace Claunia.PropertyList
 			return dict.Remove(key);
 		}
 
-		public bool Remove(KeyValuePair<string, NSObject> item)
-		{
-			return ((IDictionary<string, NSObject>)dict).Remove(item);
-		}
-
-		public bool TryGetValue(string key, out NSObject value)
-		{
-			return dict.TryGetValue(key, out value);
-		}
-
 		public void Clear()
 		{
 			dict.Clear();
-		}
-
-		public bool Contains(KeyValuePair<string, NSObject> item)
-		{
-			return ((IDictionary<string, NSObject>)dict).Contains(item);
-		}
-
-		public void CopyTo(KeyValuePair<string, NSObject>[] array, int index)
-		{
-			((IDictionary<string, NSObject>)dict).CopyTo(array, index);
 		}
 
 		public IEnumerator<KeyValuePair<string, NSObject>> GetEnumerator()
