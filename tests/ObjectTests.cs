@@ -177,6 +177,21 @@ namespace BriroVia.Tests
 		}
 
 		[Fact]
+		public void ABandageGoesOnAnArmOrTheHead()
+		{
+			var game = Game.Playing();
+			var bandage = game.View("bandage").Object;
+
+			Drag(game, 145, 696, 460, 500);
+			Assert.Equal("bandages", game.View("girl1").Object.WhereHolding(bandage));
+			Assert.Equal("leftarm", bandage.StringValue("bandageon"));
+
+			Drag(game, 463, 530, 560, 450);
+			Assert.Equal("bandages", game.View("boy1").Object.WhereHolding(bandage));
+			Assert.Equal("head", bandage.StringValue("bandageon"));
+		}
+
+		[Fact]
 		public void AHatGoesOnTheHead()
 		{
 			var game = Game.Playing();
