@@ -44,15 +44,19 @@ namespace BriroVia.Tests
 		}
 
 		[Fact]
-		public void AnObjectDroppedOnAHandIsHeld()
+		public void AnObjectDroppedOnAHandIsHeldAndStaysHeldWhenTheHolderSits()
 		{
 			var game = Game.Playing();
 			var apple = game.View("apple").Object;
 			var girl = game.View("girl1").Object;
 
 			Drag(game, 615, 525, 430, 520);
-
 			Assert.Same(girl, apple.Held_by);
+			Assert.Equal("lefthand", girl.WhereHolding(apple));
+			Assert.False(apple.Moving);
+
+			Drag(game, 470, 580, 250, 540);
+			Assert.Equal("seat", game.View("sofa").Object.WhereHolding(girl));
 			Assert.Equal("lefthand", girl.WhereHolding(apple));
 		}
 
@@ -97,21 +101,6 @@ namespace BriroVia.Tests
 			game.App.TouchEnded(1, 650, 680);
 			game.Frames(0.1f);
 			Assert.Equal("", girl.Object.Position_state);
-		}
-
-		[Fact]
-		public void APersonHoldingSomethingSitsDownWithIt()
-		{
-			var game = Game.Playing();
-			var apple = game.View("apple").Object;
-			var girl = game.View("girl1").Object;
-
-			Drag(game, 615, 525, 430, 520);
-			Assert.False(apple.Moving);
-			Drag(game, 470, 580, 250, 540);
-
-			Assert.Equal("seat", game.View("sofa").Object.WhereHolding(girl));
-			Assert.Equal("lefthand", girl.WhereHolding(apple));
 		}
 
 		[Fact]
