@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CocosSharp;
-using ExtensionMethods;
 
 namespace BriroVia
 {
@@ -89,20 +88,18 @@ namespace BriroVia
 		}
 
 		/// <summary>
-		/// The interaction runs with the first view it meets that is of its "for_type" or named
-		/// its "for_object", as when that view meets it in a drag: the other view first, then the
-		/// view that has the interaction.
+		/// The interaction runs with the first view it meets that it is for, as when that view
+		/// meets it in a drag: the other view first, then the view that has the interaction.
 		/// </summary>
 		static void RunInteraction(ObjectView view, DHInteraction interaction)
 		{
 			var carried = view.AllSubViews;
 			foreach (var other in view.RoomView.GetAllObjectViewsForInteraction())
 			{
-				var o = other.Object;
-				bool fits = (interaction.For_type == null && interaction.For_object == null) || (interaction.For_type != null && o.IsType(interaction.For_type)) || (interaction.For_object != null && o.Name.IsEqualToString(interaction.For_object));
-				if (other == view || carried.Contains(other) || o.Hidden || !fits)
+				if (other == view || carried.Contains(other) || other.Object.Hidden)
 					continue;
-				if (view.IntersectsWith(other) && Interactions.Invoke(interaction.Action, other, view))
+				var meeting = interaction.Subject ? view.Object.InteractsWithWhileMoving(other.Object, interaction.Moving) : other.Object.InteractsWithWhileMoving(view.Object, interaction.Moving);
+				if (meeting.Contains(interaction) && view.IntersectsWith(other) && Interactions.Invoke(interaction.Action, other, view))
 					return;
 			}
 		}

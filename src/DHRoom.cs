@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Claunia.PropertyList;
@@ -185,8 +186,8 @@ namespace BriroVia
 
 		/// <summary>
 		/// Where something dropped at the point comes to rest: the top of the nearest surface
-		/// below it in front of minz, a floor where it is, or the foot of the room. Gives the resting point and the
-		/// surface, or NSNull when it rests on none.
+		/// below it in front of minz, a floor where it is, or the foot of the room. Gives the
+		/// resting point and the surface, or NSNull when it rests on none.
 		/// </summary>
 		public NSArray FindNearestSurfaceAtPointMinZ(DHObject thing, CCPoint point, float minz)
 		{
@@ -202,7 +203,7 @@ namespace BriroVia
 				// A floor is a band whose depth is the thing's own bottom: what is let go over it
 				// rests where it is, no further back than minz.
 				if (s.BoolValue("floor"))
-					top = System.Math.Max(top, System.Math.Max(point.Y, minz));
+					top = Math.Max(top, Math.Max(point.Y, minz));
 				if (point.X < CGRect.GetMinX(r) || point.X > CGRect.GetMaxX(r) || point.Y > CGRect.GetMaxY(r) || top > CGRect.GetMaxY(r))
 					continue;
 				bool below = top >= point.Y;

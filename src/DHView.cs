@@ -59,7 +59,7 @@ namespace BriroVia
 			{
 				sprite = value;
 				if (value != null)
-					value.Position = new CCPoint((0.5f - anchor.X) * bounds.size.Width, (0.5f - anchor.Y) * bounds.size.Height);
+					value.Position = PictureCentre;
 			}
 		}
 
@@ -102,6 +102,11 @@ namespace BriroVia
 				return all;
 			}
 		}
+
+		/// <summary>
+		/// The centre of the bounds, from the anchor.
+		/// </summary>
+		CCPoint PictureCentre => new CCPoint((0.5f - anchor.X) * bounds.size.Width, (0.5f - anchor.Y) * bounds.size.Height);
 
 		CCPoint AnchorOffset => new CCPoint(anchor.X * bounds.size.Width, anchor.Y * bounds.size.Height);
 
@@ -168,7 +173,7 @@ namespace BriroVia
 			foreach (var v in subviewList)
 				v.Center = v.center;
 			if (Sprite != null && Sprite.Parent == this)
-				Sprite.Position = new CCPoint((0.5f - anchor.X) * bounds.size.Width, (0.5f - anchor.Y) * bounds.size.Height);
+				Sprite.Position = PictureCentre;
 			layer?.Relayout();
 		}
 

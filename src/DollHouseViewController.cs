@@ -225,13 +225,15 @@ namespace BriroVia
 				var from = finger.Start;
 				if (finger.Pulling)
 					view.Object.StartMoving();
-				else if (view.ForFetcher)
+				else
 				{
-					finger.View = view = TakeFromFetcher(view, touch);
-					from = p;
-				}
-				if (!finger.Pulling)
+					if (view.ForFetcher)
+					{
+						finger.View = view = TakeFromFetcher(view, touch);
+						from = p;
+					}
 					view.StartMoving();
+				}
 				finger.Offset = view.Center - view.superview.ConvertPointFromView(from, Window);
 			}
 			var at = view.superview.ConvertPointFromView(touch.LocationOnScreen, null);

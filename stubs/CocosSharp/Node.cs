@@ -282,18 +282,13 @@ namespace CocosSharp
 		}
 
 		/// <summary>
-		/// A blank texture of the given size, to be drawn into.
+		/// A blank texture of the given size, named after what was drawn into it.
 		/// </summary>
-		public CCTexture2D(int pixelsWide, int pixelsHigh, CCSurfaceFormat pixelFormat = CCSurfaceFormat.Color, bool premultipliedAlpha = true, bool mipMap = false)
+		internal CCTexture2D(int pixelsWide, int pixelsHigh, string name = null)
 		{
 			ContentSizeInPixels = new CCSize(pixelsWide, pixelsHigh);
-		}
-
-		internal CCTexture2D(int pixelsWide, int pixelsHigh, string name) : this(pixelsWide, pixelsHigh)
-		{
 			Name = name;
 		}
-
 	}
 
 	public class CCSpriteFrame
