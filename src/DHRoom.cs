@@ -193,7 +193,7 @@ namespace BriroVia
 		{
 			var carried = thing.AllHeldObjects();
 			DHObject best = null;
-			float bestTop = 0;
+			float bestTop = 0, bestRank = 0;
 			foreach (var s in objects)
 			{
 				if (!s.Surface || s == thing || s.Hidden || s.Destroyed || carried.Contains(s) || (s.Z < minz && !s.BoolValue("floor")))
@@ -208,12 +208,15 @@ namespace BriroVia
 					continue;
 				bool below = top >= point.Y;
 				bool bestBelow = best != null && bestTop >= point.Y;
+				// A floor takes the thing only when no other surface below the point does.
+				float rank = s.BoolValue("floor") ? float.MaxValue : top;
 				// A surface below the point wins over one the point is inside; among those below
 				// the nearest, and among those around the point the one in front.
-				if (best == null || (below && (!bestBelow || top < bestTop)) || (!below && !bestBelow && s.Z > best.Z))
+				if (best == null || (below && (!bestBelow || rank < bestRank)) || (!below && !bestBelow && s.Z > best.Z))
 				{
 					best = s;
 					bestTop = top;
+					bestRank = rank;
 				}
 			}
 			if (best == null)

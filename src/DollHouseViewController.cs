@@ -216,8 +216,14 @@ namespace BriroVia
 			var p = OnWindow(touch);
 			if (!finger.Dragging)
 			{
-				if (Math.Abs(p.X - finger.Start.X) + Math.Abs(p.Y - finger.Start.Y) < DragDistance || !view.Object.Movable)
+				if (Math.Abs(p.X - finger.Start.X) + Math.Abs(p.Y - finger.Start.Y) < DragDistance)
 					return;
+				// A finger gone that far is no tap, and what can't move stays.
+				if (!view.Object.Movable)
+				{
+					fingers.Remove(touch.Id);
+					return;
+				}
 				finger.Dragging = true;
 				finger.Pulling = view.Object.Animator_method.IsEqualToString("swing") || view.Object.StringValue("fixed_side") != null;
 				// The object keeps its place under the finger; one taken from the panel comes
@@ -335,7 +341,8 @@ namespace BriroVia
 
 		/// <summary>
 		/// A dragged object let go keeps the speed it was moving at; what it was dropped on may
-		/// take it, or else it is put down on the surface below. Then it stops moving, held or not.
+		/// take it, or else it is put down on the surface below; either way the room is laid out
+		/// again. Then it stops moving, held or not, and shows its resting picture.
 		/// </summary>
 		void Release(ObjectView view)
 		{
@@ -346,7 +353,10 @@ namespace BriroVia
 			thing.Vector_y = (float)(direction.dy * speed);
 			if (!view.DoInteractions(false))
 				view.PutDown();
+			else
+				CurrentRoomView.ContentsNeedLayout();
 			thing.StopMoving();
+			view.UpdateImage();
 		}
 	}
 }

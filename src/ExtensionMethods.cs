@@ -135,8 +135,6 @@ namespace ExtensionMethods
 
 		public static NSDictionary Copy(this NSDictionary d)
 		{
-			if (d == null)
-				return null;
 			var copy = new NSDictionary();
 			copy.AddEntriesFromDictionary(d);
 			return copy;

@@ -72,12 +72,13 @@ namespace BriroVia
 		}
 
 		/// <summary>
-		/// The tray takes the item onto itself.
+		/// The tray takes the item where it came to rest, on its top.
 		/// </summary>
 		public static bool Hold_on_tray(ObjectView item, ObjectView tray)
 		{
 			if (item == null || tray == null)
 				return false;
+			item.Center = item.Object.Center;
 			tray.Hold(item, "tray");
 			return true;
 		}

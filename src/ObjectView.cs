@@ -637,6 +637,7 @@ namespace BriroVia
 				image = (DHImage)DHHouse.initImage(CurrentImage);
 				if (Object.IsType("person")) {
 					NSDictionary clothing = Object.Wearing.Copy();
+					Clothing = null;
 					if (!fetcher) {
 						// Clothes being tried on are merged over the worn ones, but not in the
 						// fetcher.

@@ -41,6 +41,9 @@ namespace BriroVia.Tests
 
 			Assert.Equal(before, table.Center);
 			Assert.False(table.Object.Moving);
+			// A swipe across the TV is no tap: it stays off.
+			Drag(game, 700, 345, 300, 150);
+			Assert.False(game.View("tv").Object.BoolValue("on"));
 		}
 
 		[Fact]
@@ -71,6 +74,9 @@ namespace BriroVia.Tests
 			game.Frames(0.05f);
 			game.Slide(1, 880, 590, 470, 520);
 			Assert.Same(girl, game.View("dress").InteractingWith);
+			// She wears nothing yet; the dress shows on her.
+			game.Frames(0.05f);
+			Assert.Equal("girl1.png+dress-girl.png", girl.Sprite.Texture.Name);
 			game.App.TouchEnded(1, 470, 520);
 			game.Frames(0.05f);
 
@@ -90,6 +96,7 @@ namespace BriroVia.Tests
 			game.Slide(1, 470, 520, 200, 700);
 			game.App.TouchEnded(1, 200, 700);
 			game.Frames(0.5f);
+			Assert.Equal("girl1.png", girl.Sprite.Texture.Name);
 			Assert.Empty(girl.TryWearing);
 			Assert.Equal(1, dress.Alpha);
 			Assert.DoesNotContain(dress.Object, girl.Object.AllWornObjects());
@@ -107,13 +114,23 @@ namespace BriroVia.Tests
 		public void AThingLetGoOverTheFloorRestsWhereItIsInFrontOfWhatIsBehind()
 		{
 			var game = Game.Playing();
-			var cookie = game.View("cookie").Object;
+			var mug = game.View("mug");
 			var hat = game.View("hat").Object;
 
-			Drag(game, 712, 527, 400, 700);
-			Assert.Equal(400, cookie.Center.X, 0);
-			Assert.Equal(700, cookie.Center.Y, 0);
-			Assert.Equal("", cookie.Position_state);
+			Drag(game, 660, 530, 400, 700);
+			Assert.Equal(400, mug.Object.Center.X, 0);
+			Assert.Equal(700, mug.Object.Center.Y, 0);
+			Assert.Equal("", mug.Object.Position_state);
+			Assert.Equal("mug.png", mug.Sprite.Texture.Name);
+
+			// A tray lying on the floor takes what is let go above it, on its top.
+			var tray = game.View("tray");
+			Drag(game, 840, 706, 480, 700);
+			Drag(game, 710, 719, 480, 450);
+			var plate = game.View("plate");
+			Assert.Same(tray.Object, plate.Object.Held_by);
+			game.Frames(0.5f);
+			Assert.Equal(690, plate.superview.ConvertPointToView(plate.Center, game.Controller.CurrentRoomView).Y, 0);
 
 			// Over the sofa's foot the hat is put just in front of the sofa.
 			Drag(game, 970, 605, 250, 615);
@@ -211,6 +228,8 @@ namespace BriroVia.Tests
 
 			Drag(game, 712, 527, 470, 600);
 			Assert.Equal("eaten1", cookie.State);
+			// Taken by the interaction, it is no longer drawn in front of everything.
+			Assert.Equal(cookie.Z * 200, game.View("cookie").Layer.ZPosition);
 			Assert.Equal(70, game.View("girl1").Object.NumberValue("hunger"), 0);
 
 			// An always-interaction runs alone: the sweet at her hand is eaten, not held.
