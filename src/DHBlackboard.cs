@@ -17,6 +17,7 @@ namespace BriroVia
 		readonly bool chalk;
 		readonly CCColor4B[] pixels;
 		CCColor4B colour = new CCColor4B(255, 255, 255, 255);
+		CCTexture2D texture;
 
 		public DHBlackboard(int width, int height, bool chalk = true)
 		{
@@ -87,15 +88,25 @@ namespace BriroVia
 		}
 
 		/// <summary>
-		/// The picture as it is now, as a sprite of the board's size whose texture holds the
-		/// board's pixels, the top row first.
+		/// The picture as it is now, as a sprite whose texture holds the board's pixels. The
+		/// board's y runs up, so its row y is the texture's row height-1-y. The board keeps one
+		/// texture and puts its pixels into it each time.
 		/// </summary>
 		public CCSprite CGImageRef()
 		{
 			Dirty = false;
-			var texture = new Texture2D(CCApplication.XnaDeviceManager.GraphicsDevice, width, height, false, SurfaceFormat.Color);
-			texture.SetData(Array.ConvertAll(pixels, p => new Color(p.R, p.G, p.B, p.A)));
-			return new CCSprite(new CCTexture2D(texture));
+			texture ??= new CCTexture2D(new Texture2D(CCApplication.XnaDeviceManager.GraphicsDevice, width, height, false, SurfaceFormat.Color));
+			var data = new Color[pixels.Length];
+			for (int y = 0; y < height; y++)
+			{
+				for (int x = 0; x < width; x++)
+				{
+					var p = pixels[y * width + x];
+					data[(height - 1 - y) * width + x] = new Color(p.R, p.G, p.B, p.A);
+				}
+			}
+			texture.XNATexture.SetData(data);
+			return new CCSprite(texture);
 		}
 	}
 }

@@ -112,7 +112,13 @@ namespace BriroVia.Tests
 			var picture = ((CocosSharp.CCSprite)game.View("ecg").Subviews[0].Layer.Contents).Texture.XNATexture;
 			var pixels = new Microsoft.Xna.Framework.Color[picture.Width * picture.Height];
 			picture.GetData(pixels);
-			Assert.Contains(pixels, p => p.A > 0);
+			// The baseline lies low in the picture, the beats' spikes above it.
+			var rows = Enumerable.Range(0, pixels.Length).Where(i => pixels[i].A > 0).Select(i => i / picture.Width).OrderBy(r => r).ToList();
+			Assert.True(rows[rows.Count / 2] > picture.Height / 2);
+			Assert.True(rows[0] < rows[rows.Count / 2] - 5);
+			// Each picture goes into the board's one texture.
+			game.Frames(0.5f);
+			Assert.Same(picture, ((CocosSharp.CCSprite)game.View("ecg").Subviews[0].Layer.Contents).Texture.XNATexture);
 		}
 	}
 }
