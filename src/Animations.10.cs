@@ -138,7 +138,7 @@ namespace BriroVia
 					ObjectView stallhead = null;
 					// This walks the stack from index 1 and stops at the held straw. The last
 					// other straw seen before it becomes the new top and is made touchable. If no
-					// such straw exists, stallhead stays null.
+					// such straw exists, stallhead stays null and the others stay as they are.
 					for(int i=1; i<straws.Count; i++)
 					{
 						var p = straws[i] as DHObject;
@@ -149,7 +149,8 @@ namespace BriroVia
 						else
 							i = (int)straws.Count;
 					}
-					stallhead.UserInteractionEnabled = true;
+					if(stallhead!=null)
+						stallhead.UserInteractionEnabled = true;
 
 					// Straws with this name are ordered oldest first by "last_time". The oldest
 					// are faded and destroyed until only seven remain, which keeps the room from
@@ -583,7 +584,8 @@ namespace BriroVia
 						else
 							i = (int)cups.Count;
 					}
-					cuphead.UserInteractionEnabled = true;
+					if(cuphead!=null)
+						cuphead.UserInteractionEnabled = true;
 
 					// The holder jumps up 10 points and then animates back down over 0.2 s, which
 					// gives a small bounce.

@@ -954,7 +954,7 @@ namespace BriroVia
 		public static void Iv_bag_drip(ObjectView bag)
 		{
 			// drip level defines the volume of whats left
-			if (!bag.Object.Held_by.Held)
+			if (bag.Object.Held_by?.Held != true)
 				return;
 
 			string bed = (string)bag.Object.Held_by.Held_by.String("bed");

@@ -106,7 +106,7 @@ namespace BriroVia
 					heart.Alpha = 0.4f;
 				} else {
 					// time between heart beats
-					bedinterval += (int)hostpitalBed.Value ("heartoffset");
+					bedinterval = (int)bed.Object.Value ("beatinterval") + (int)hostpitalBed.Value ("heartoffset");
 					// The beat pattern by phase: a spike of 60 to 69 at 0, a dip of 0 to 4 at 3, a
 					// bump of 30 to 39 at 11, and baseline noise of 10 to 19 otherwise.
 					if (lifetime % bedinterval == 0) { // spike up, spike down
@@ -124,7 +124,9 @@ namespace BriroVia
 						heart.Alpha -= 0.05f;
 					}
 				}
-				graph [t] = v;
+				// Only device types above 0 keep the graph; type 0 clears the board instead.
+				if (graph != null)
+					graph [t] = v;
 				view.Object.ValueValue ("last", v);
 				view.Object.ValueValue ("time", time + 1);
 				if (DHHouse.DeviceType () == 0) {
@@ -473,7 +475,7 @@ namespace BriroVia
 			// + w/2 to w/2. Camera X from 320 to 590 slides Y the same way. For example, with w =
 			// 400, a width of 100 and Y = 407.5, the factor is 0.5 and X = -150 + 200 = 50.
 			img.Center = new CCPoint ((1 - (cam.Object.Center.Y - 390) / 35) * -(w - xray.Object.Width) + w / 2, (cam.Object.Center.X - 320) / 270 * -(h - xray.Object.Height) + h / 2);
-			xray.Alpha = 0.85f + (Utils.arc4random () % 15) / 10f;
+			xray.Alpha = 0.85f + (Utils.arc4random () % 15) / 100f;
 		}
 
 		public static void _setXrayScreenTo (ObjectView screen, string img)

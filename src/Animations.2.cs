@@ -865,9 +865,10 @@ namespace BriroVia
 			// Explode
 
 			if (co > 0) {
-				// o, and p below, drain 0.1 per frame, each taking 0.1 from the fill.
+				// o, and p below, drain 0.1 per frame, each taking 0.1 from the fill, from what the
+				// reactions above left.
 				view.Object.BoolValue("smoking", true);
-				dict["o"] = NSObject.Wrap(co - .1);
+				dict["o"] = NSObject.Wrap(dict["o"].DoubleValue() - .1);
 				fromFireSource = fromFireSource - .1f;
 				view.Object.NumberValue("full", fromFireSource);
 			} else {
@@ -905,7 +906,7 @@ namespace BriroVia
 			// Fume
 			if (cp > 0) {
 				view.Object.BoolValue("fuming", true);
-				dict["p"] = NSObject.Wrap(cp - .1);
+				dict["p"] = NSObject.Wrap(dict["p"].DoubleValue() - .1);
 				fromFireSource = fromFireSource - .1f;
 				view.Object.NumberValue("full", fromFireSource);
 			} else {

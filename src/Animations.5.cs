@@ -500,7 +500,7 @@ internal partial class Animations {
 				} else {
 					objectView.Object.BoolValue("bouncing", false);
 				}
-			} else {
+			} else if (view.Object.IsType("pointblock")) {
 				objectView.Object.BoolValue("bouncing", false);
 			}
 		}
@@ -567,7 +567,7 @@ internal partial class Animations {
 		} else {
 			// Air space
 			
-			obj.Vector_y += (float)Math.Pow(1.3, modra);
+			obj.Vector_y += 1.3f * (float)modra;
 		}
 		
 		// Touch sides of room
@@ -824,6 +824,9 @@ internal partial class Animations {
 			}
 		}
 
+		if (emitter == null) {
+			return;
+		}
 		if (!emitter.Stopped()) {
 			emitter.Stop();
 			objectView.Object.BoolValue("on", false);
@@ -837,8 +840,7 @@ internal partial class Animations {
 		
 		ObjectView objectView = view;
 
-		// Device type 0 gets no slurpee emitter, so Ic_slurpee would fail there with no emitter to
-		// stop.
+		// Device type 0 gets no slurpee emitter, and Ic_slurpee then has nothing to stop.
 		if (DHHouse.DeviceType() == 0) {
 			// View is more poor, cannot afford Slurpees
 			return;
@@ -1056,7 +1058,10 @@ internal partial class Animations {
 			}
 		}
 
-		// Stove assumes Stoveinit made the emitter; on device type 0 it does not.
+		// Stoveinit makes no emitter on device type 0, and then there is no flame to turn.
+		if (emitter == null) {
+			return;
+		}
 		if (!emitter.Stopped()) {
 			emitter.Stop();
 			objectView.Object.BoolValue("on", false);

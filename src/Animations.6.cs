@@ -1124,8 +1124,8 @@ namespace BriroVia
 				float y = (rope_end.Object.Room.Height - holderLocationInRoom.Y) / 90f;
 				b2Vec2 vec = new b2Vec2(x, y);
 				// Teleports the top body onto its holder each frame, using the rotation of the
-				// holder's own superview.
-				rope_start.B2Body.SetTransform(vec, rope_start.Superview.Superview.Rotation);
+				// holder's own superview: view degrees clockwise, Box2D radians anticlockwise.
+				rope_start.B2Body.SetTransform(vec, (float)((-rope_start.Superview.Superview.Rotation / 180d) * 3.141592653589793));
 			}
 
 			if(rope_end.Object.Held && !rope_end.Object.Moving) // rope end is held

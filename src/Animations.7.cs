@@ -997,6 +997,7 @@ namespace BriroVia
 			if (box.Object.Name.IsEqualToString("syringe box"))
 			{
 				pencil.Object.StartMoving();
+				pencil.Object.ObjectValue("last_time", DateTime.Now);
 				Init_pencil_box((ObjectView)pencil.Superview);
 				List<DHObject> allpencils = pencil.RoomView.Room.FindObjectsWithName(pencil.Object.Name).OrderBy(a =>
 				{

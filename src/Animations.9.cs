@@ -100,7 +100,6 @@ namespace BriroVia
 			{
 				floorPoint = o.Value("ground_point");
 			}
-			floorPoint = o.Value("ground_point");
 			o.Center = savedCenter;
 			const float bounciness = 0.5f;
 			bool didBounce = false;

@@ -749,7 +749,7 @@ namespace BriroVia
 				}
 				else
 				{
-					objectView.Layer.Mask = null;
+					objectView?.Layer.Mask = null;
 				}
 			}
 		}
@@ -779,6 +779,7 @@ namespace BriroVia
 			{
 				data = file.ReadBytes((int)afd.Length);
 			}
+			afd.Close();
 			H264bsdDecoder decoder = new H264bsdDecoder();
 			tv.Object.NumberValue("vidloaded", afd.Length);
 			int count = 0;
@@ -788,7 +789,7 @@ namespace BriroVia
 			// just past the first frame.
 			do
 			{
-				status = decoder.Decode(data, offset, data.Length, out count);
+				status = decoder.Decode(data, offset, data.Length - offset, out count);
 				offset += count;
 			} while (status != H264bsd.Status.H264bsdStatusPictureReady && status != H264bsd.Status.H264bsdStatusError);
 			if (status == H264bsd.Status.H264bsdStatusError)
@@ -810,11 +811,11 @@ namespace BriroVia
 			tv.Object.ObjectValue("time", new NSDate(DateTime.Now));
 			tv.Object.NumberValue("frame", 0);
 			// Reuses a decoder that is already stored and only loads the video when there is none.
-			IntPtr? n = tv.Object.ObjectValue("decoder").ToObject() as IntPtr?;
+			H264bsdDecoder n = tv.Object.ObjectValue("decoder").ToObject() as H264bsdDecoder;
 			if (n == null)
 			{
 				Tv_init_video(tv);
-				n = tv.Object.ObjectValue("decoder").ToObject() as IntPtr?;
+				n = tv.Object.ObjectValue("decoder").ToObject() as H264bsdDecoder;
 			}
 			DHView vidView = new DHView(tv.Bounds);
 			tv.Object.ObjectValue("vidview", vidView);
@@ -909,13 +910,16 @@ namespace BriroVia
 				Tv_init_video(tv);
 				return;
 			}
-			Microsoft.Xna.Framework.Graphics.Texture2D texture2D = new Microsoft.Xna.Framework.Graphics.Texture2D(CocosSharp.CCApplication.XnaDeviceManager.GraphicsDevice, decoder.OutputWidth(), decoder.OutputHeight(), false, SurfaceFormat.Color);
+			// Like the buffer, the frame's textures are made once per TV and take each new picture.
+			Microsoft.Xna.Framework.Graphics.Texture2D texture2D = tv.Object.TempObject("frametexture") as Microsoft.Xna.Framework.Graphics.Texture2D ?? new Microsoft.Xna.Framework.Graphics.Texture2D(CocosSharp.CCApplication.XnaDeviceManager.GraphicsDevice, decoder.OutputWidth(), decoder.OutputHeight(), false, SurfaceFormat.Color);
+			tv.Object.TempObject("frametexture", texture2D);
 			texture2D.SetData<int>(buff);
 			if (croppingParams.CroppingFlag)
 			{
 				// Copies the top-left crop region into a smaller texture.
 				texture2D.GetData<int>(0, new Microsoft.Xna.Framework.Rectangle(0, 0, croppingParams.Width, croppingParams.Height), buff, 0, croppingParams.Width * croppingParams.Height);
-				Microsoft.Xna.Framework.Graphics.Texture2D texture2D2 = new Microsoft.Xna.Framework.Graphics.Texture2D(CocosSharp.CCApplication.XnaDeviceManager.GraphicsDevice, croppingParams.Width, croppingParams.Height, false, SurfaceFormat.Color);
+				Microsoft.Xna.Framework.Graphics.Texture2D texture2D2 = tv.Object.TempObject("croptexture") as Microsoft.Xna.Framework.Graphics.Texture2D ?? new Microsoft.Xna.Framework.Graphics.Texture2D(CocosSharp.CCApplication.XnaDeviceManager.GraphicsDevice, croppingParams.Width, croppingParams.Height, false, SurfaceFormat.Color);
+				tv.Object.TempObject("croptexture", texture2D2);
 				texture2D2.SetData(buff, 0, croppingParams.Width * croppingParams.Height);
 				vidView.Layer.Contents = texture2D2;
 				// Enlarges the cropped picture by output/crop size, so it fills the same area as

@@ -54,6 +54,7 @@ namespace BriroVia
 				mp [i].SetDataSource (afd.FileDescriptor, afd.StartOffset, afd.Length);
 				mp [i].Prepare ();
 				mp [i].SetOnCompletionListener (this);
+				mp [i].SetVolume (vol, vol);
 			}
 			// Only 0→1→2 is linked at first; OnCompletion adds the next link each time a player
 			// finishes.
@@ -71,6 +72,7 @@ namespace BriroVia
 			for (int i = 0; i < this.mp.Length; i++) {
 				mp [i] = MediaPlayer.Create (context, resourceId);
 				mp [i].SetOnCompletionListener (this);
+				mp [i].SetVolume (vol, vol);
 			}
 			mp [0].SetNextMediaPlayer (mp [1]);
 			mp [1].SetNextMediaPlayer (mp [2]);
@@ -118,9 +120,8 @@ namespace BriroVia
 		{
 			this.vol = vol;
 			for (int i = 0; i < this.mp.Length; i++) {
-				// Paused or not yet started players are skipped here; OnCompletion applies the
-				// stored vol to them later.
-				if (mp [i] != null && mp[i].IsPlaying)
+				// Paused and waiting players take it too, so a resumed or next player keeps it.
+				if (mp [i] != null)
 				{
 					mp [i].SetVolume (vol, vol);
 				}

@@ -317,6 +317,8 @@ namespace BriroVia
 				var f = new Java.IO.FileReader(fd);
 				var btr = new Java.IO.BufferedReader(f);
 				String st = btr.ReadLine();
+				btr.Close();
+				file.Close();
 				Utils.Log("date = "+st);
 				res = DateTime.Parse(st);
 			} catch(Exception ex) { Utils.Log(ex.Message); }
@@ -901,7 +903,7 @@ namespace BriroVia
 			string path = Activity.FilesDir.AbsolutePath+"/savegame";
 			Directory.CreateDirectory(path);
 			string filename = Path.Combine(path, "family.plist");
-			var data = System.Text.Encoding.ASCII.GetBytes(plist);
+			var data = System.Text.Encoding.UTF8.GetBytes(plist);
 			using (FileStream fs = new System.IO.FileStream(filename, FileMode.Create))
             {
                 using (GZipStream zipStream = new GZipStream(fs, CompressionMode.Compress, false))
@@ -979,7 +981,7 @@ namespace BriroVia
 				// reusing the old time.
 				lck = null;
 				try {
-					Stream stream = Activity.ContentResolver.OpenInputStream(u);
+					using Stream stream = Activity.ContentResolver.OpenInputStream(u);
 					
 					var result = new ByteArrayOutputStream();
 					byte[] buffer = new byte[1024];
@@ -1045,9 +1047,8 @@ namespace BriroVia
             }		
 				
 			NSDictionary tdict = Plist ( house.Plist () ) as NSDictionary;
-			// ASCII encoding turns any non-ASCII character in names or strings into '?'.
-			// RestoreHouse reads the file back as ASCII as well.
-			var data = System.Text.Encoding.ASCII.GetBytes( tdict.ToXmlPropertyList() );
+			// UTF-8 keeps every character of names and strings; RestoreHouse reads it back so.
+			var data = System.Text.Encoding.UTF8.GetBytes( tdict.ToXmlPropertyList() );
 			Utils.Log("data size is "+data.Length+" bytes");
 
 			Utils.Log("writing to disk");
@@ -1118,9 +1119,9 @@ namespace BriroVia
 				return false;
 			}
 			
-			// The decompressed text is turned back into bytes for the parser, using the same ASCII
+			// The decompressed text is turned back into bytes for the parser, using the same UTF-8
 			// encoding that StoreHouse writes with.
-			var bytes = System.Text.Encoding.ASCII.GetBytes(text);
+			var bytes = System.Text.Encoding.UTF8.GetBytes(text);
 			Utils.Log("got bytes");
 
 			NSDictionary dic = (NSDictionary)PropertyListParser.Parse(bytes);
@@ -1284,6 +1285,8 @@ namespace BriroVia
                                     else
                                         record.Release();
                                 }
+                                else
+                                    record.Release();
                             }
                         }
                         catch (System.Exception e)
@@ -1363,12 +1366,11 @@ namespace BriroVia
                             else
                             {
                                 MicSamples = audRecorder.Read(p2, 0, buffer);
-                                for (int x = 0; x < MicSamples * audRecorder.ChannelCount; x++)
+                                for (int x = 0; x < MicSamples; x++)
                                 {
                                     // AudioRecord.Read on shorts returns the total count of
-                                    // values, interleaved for stereo. Multiplying by ChannelCount
-                                    // here reads past the values actually returned; MicSamples is
-                                    // divided afterwards to give frames.
+                                    // values, interleaved for stereo; MicSamples is divided
+                                    // afterwards to give frames.
                                     MicData[x] = p2[x] / 32768.0f;
                                     sum += MicData[x] * MicData[x];
                                 }

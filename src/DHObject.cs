@@ -759,13 +759,16 @@ namespace BriroVia
 			}
 
 			values.AddEntriesFromDictionary(values1);
-			foreach (string key in values1.Keys)
+			if (values1 != null)
 			{
-				var s = values1[key]?.ToString();
-				// A value sent as the string "<null>" deletes that key instead of storing it.
-				if (s != null && s.IsEqualToString("<null>"))
+				foreach (string key in values1.Keys)
 				{
-					values.Remove(key);
+					var s = values1[key]?.ToString();
+					// A value sent as the string "<null>" deletes that key instead of storing it.
+					if (s != null && s.IsEqualToString("<null>"))
+					{
+						values.Remove(key);
+					}
 				}
 			}
 
@@ -809,7 +812,8 @@ namespace BriroVia
 				{
 					if (newob.holding == null) newob.holding = new NSDictionary();
 					newob.holding[key] = new NSArray();
-					foreach (DHObject ob in (NSArray)holding[key])
+					// A part with an anchor rect holds one thing, not an array.
+					foreach (DHObject ob in holding[key] as NSArray ?? new NSArray(holding[key]))
 					{
 						var cop = ob.Copy();
 						newob.HoldOn(cop, key);
@@ -1021,9 +1025,8 @@ namespace BriroVia
 
 		public void NumberValue(string key, double val)
 		{
-			// The stored value is cast to float before comparing, so values that differ only
-			// beyond float precision count as unchanged.
-			if (val == (float)NumberValue(key))
+			// A value that is already stored is left as it is and not reported.
+			if (val == NumberValue(key))
 				return;
 
 			StoreState();
@@ -1377,7 +1380,7 @@ namespace BriroVia
 
 			var o = holding.ObjectForKey(part);
 			if (o is NSArray)
-				return (DHObject)((NSArray)o)[0];
+				return ((NSArray)o).Count > 0 ? (DHObject)((NSArray)o)[0] : null;
 			if (o is DHObject)
 				return (DHObject)o;
 
@@ -1766,8 +1769,8 @@ namespace BriroVia
 		public float GetHunger()
 		{
 			var percHungry = (float)NumberValue("hunger");
-			// Hunger rises by the milliseconds since eating and is capped at 100.
-			var timeSinceEat = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - (float)NumberValue("lastate");
+			// Hunger rises by the seconds since eating and is capped at 100.
+			var timeSinceEat = (float)((DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - NumberValue("lastate")) / 1000);
 			percHungry += timeSinceEat;
 			if (percHungry > 100f)
 				percHungry = 100f;
@@ -1972,9 +1975,12 @@ namespace BriroVia
 				weight += ow;
 			}
 
+			// AllHeldObjects goes all the way down, and each thing's TotalWeight takes in what it
+			// holds, so only what this object holds itself is added.
 			foreach (DHObject o in (NSArray)AllHeldObjects())
 			{
-				weight += o.TotalWeight();
+				if (o.held_by == this)
+					weight += o.TotalWeight();
 			}
 
 			return weight;

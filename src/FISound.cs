@@ -72,9 +72,9 @@ namespace BriroVia
 				if (current == null) {
 					return;
 				}
-				// Pitch is stored as a ratio; log maps 1 to 0 and e to 1, clamped to the -1..1
-				// octave range. Play applies it unclamped.
-				float pi = (float) Math.Log(value);
+				// Pitch is stored as a ratio; log2 maps 1 to 0 and 2 (an octave up) to 1, clamped
+				// to the -1..1 octave range, as Play applies it.
+				float pi = (float) Math.Log2(value);
 				if (pi < -1) {
 					pi = -1;
 				} else if (pi > 1) {
@@ -86,7 +86,9 @@ namespace BriroVia
 
 		public static FISound LoadSoundNamedMaxPolyphony(string file, int max)
 		{
-			return LoadSoundNamed(file, max > 1);
+			FISound player = LoadSoundNamed(file, max > 1);
+			player.sounds.Capacity = Math.Max(max, 1);
+			return player;
 		}
 
 		public static FISound LoadSoundNamed(string file, bool polyphonic = true)
@@ -140,7 +142,7 @@ namespace BriroVia
             SoundEffect.MasterVolume = 1.0f;
 			current.IsLooped = loop;
 			current.Volume = gain;
-			current.Pitch = (float) Math.Log(pitch);
+			current.Pitch = Math.Clamp((float) Math.Log2(pitch), -1, 1);
 			try {
 				if (current != null) {
 					current.Play();
@@ -180,6 +182,7 @@ namespace BriroVia
 					sounds[i].Dispose();
 				}
 				sounds.Clear();
+				source?.Dispose();
 			}
 		}
 
@@ -202,7 +205,7 @@ namespace BriroVia
 						int length = br.ReadInt32();
 						byte cachedChannels = br.ReadByte();
 						byte[] data = new byte[length];
-						br.Read(data, 0, length);
+						br.BaseStream.ReadExactly(data, 0, length);
 
 						effect = new SoundEffect(data, cachedRate, cachedChannels == 1 ? AudioChannels.Mono : AudioChannels.Stereo);
 					}
@@ -253,9 +256,9 @@ namespace BriroVia
 				decomp = new byte[estSampleCount * 2];
 				for (long idx = 0; idx < estSampleCount; idx++)
 				{
-					// Float samples are scaled to signed 16-bit little-endian; 1.0 * 32768 wraps
-					// on the short cast.
-					var shot = (short)(floatbuffer[idx] * 32768f);
+					// Float samples are scaled to signed 16-bit little-endian; full scale is held at
+					// the 16-bit limits.
+					var shot = (short)Math.Clamp(floatbuffer[idx] * 32768f, -32768f, 32767f);
 					var bytes = BitConverter.GetBytes(shot);
 					decomp[(idx * 2) + 1] = bytes[1];
 					decomp[idx * 2] = bytes[0];

@@ -186,7 +186,9 @@ public class Holders
 			view.Superview.SendSubviewToBack(view);
 		}
 
-        view.UserInteractionEnabled = true;
+        // A tray stack down to its first tray has none laid out to take touches.
+        if (view != null)
+            view.UserInteractionEnabled = true;
 	}
 
 	public static void Platestack( ObjectView trayholder )
@@ -337,7 +339,7 @@ public class Holders
 		foreach( var view in trolley.Subviews )
 		{
 			ObjectView child;
-			child = (ObjectView)view;
+			child = view as ObjectView;
 			if( child != null )
 			{                
                 // Depth is set from the bottom edge of each item (centre y plus half height), so
@@ -356,7 +358,7 @@ public class Holders
 		foreach( var view in bucket.Subviews )
 		{
 			ObjectView child;
-			child = (ObjectView)view;
+			child = view as ObjectView;
             if ((child != null) && ((NSArray)bucket.Object.Holding.ObjectForKey("bucket")).Contains(child.Object))
             {
                 child.Object.Center = new CCPoint(bucket.Object.Width/2+3, 0);
@@ -383,7 +385,7 @@ public class Holders
         foreach (var view in crib.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if ((child != null) && ((NSArray)crib.Object.Holding.ObjectForKey("cribholder")).Contains(child.Object))
             {
                 child.Center = new CCPoint(84, 23);
@@ -400,7 +402,7 @@ public class Holders
         foreach (var view in crib.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if ((child != null) && ((NSArray)crib.Object.Holding.ObjectForKey("cribshelf")).Contains(child.Object))
             {
                 child.Center = new CCPoint(84, 110);
@@ -417,7 +419,7 @@ public class Holders
         foreach (var view in bucket.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if ((child != null) && ((NSArray)bucket.Object.Holding.ObjectForKey("stash")).Contains(child.Object))
             {
                 child.Hidden = true;
@@ -857,7 +859,7 @@ public class Holders
         foreach (var view in stethoscope.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if (child != null)
             {
                 // The cable is parked well below the view so it drops out of sight.
@@ -882,7 +884,7 @@ public class Holders
         foreach (var view in surface.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if (child != null)
             {
                 DHView.Animate(0.1, () => {
@@ -917,7 +919,7 @@ public class Holders
         foreach (var view in surface.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if (child != null)
             {
                 child.Object.Position_state = "";
@@ -1218,7 +1220,7 @@ public class Holders
         foreach (var view in surface.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if (child != null)
             {
                 child.Scale = 0.85f;
@@ -1244,7 +1246,7 @@ public class Holders
         foreach (var view in tray.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if (child != null)
             {
                 if (child.Object.IsType("cutlery"))
@@ -1277,7 +1279,7 @@ public class Holders
         foreach (var view in tray.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if (child.Object.Movable)
             {
                 child.Layer.ZPosition = 15;
@@ -1342,7 +1344,7 @@ public class Holders
         foreach (var view in trolley.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if (child != null)
             {
                 // Same bottom-edge depth as Conveyer, shifted down by 105.
@@ -1356,7 +1358,7 @@ public class Holders
         foreach (var view in trolley.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if (child != null)
             {
                 child.Scale = 0.9f;
@@ -1369,7 +1371,7 @@ public class Holders
         foreach (var view in bucket.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if (child != null)
             {
                 child.Object.Center = new CCPoint(60, 10);
@@ -1385,7 +1387,7 @@ public class Holders
         foreach (var view in pan.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if (child != null)
             {
                 child.Object.Center = new CCPoint(26, 17);
@@ -1407,7 +1409,7 @@ public class Holders
         foreach (var view in toaster.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if (child != null)
             {
                 if (child.Object.Name.IsEqualToString("toaster layer"))
@@ -1441,7 +1443,7 @@ public class Holders
         foreach (var view in toaster.Subviews)
         {
             ObjectView child;
-            child = (ObjectView)view;
+            child = view as ObjectView;
             if (child != null)
             {
                 child.Layer.ZPosition = 5;

@@ -638,6 +638,7 @@ namespace BriroVia
 				if (Object.IsType("person")) {
 					NSDictionary clothing = Object.Wearing.Copy();
 					Clothing = null;
+					var worn = new List<CCSprite>();
 					if (!fetcher) {
 						// Clothes being tried on are merged over the worn ones, but not in the
 						// fetcher.
@@ -664,6 +665,7 @@ namespace BriroVia
 									DHImage clothing_dhimage = (DHImage)DHHouse.initImage(clothing_image); // Get the (possibly cached) image first.
 									Clothing = clothing_dhimage.CGImage;
 									Clothing.Position = new CCPoint(0.5f + Clothing.ContentSize.Width / 2, 0.5f + Clothing.ContentSize.Height / 2);
+									worn.Add(Clothing);
 								}
 							}
 						}
@@ -677,8 +679,9 @@ namespace BriroVia
 						rt.BeginWithClear(0, 0, 0, 0);
 						personSprite.Position = new CCPoint(0.5f + personSprite.ContentSize.Width / 2, 0.5f + personSprite.ContentSize.Height / 2);
 						personSprite.Visit();
-						if (Clothing != null) {
-							Clothing.Visit();
+						// Each type worn is drawn over the body.
+						foreach (var piece in worn) {
+							piece.Visit();
 						}
 						rt.End();
 						rt.ForceRender();
@@ -723,13 +726,13 @@ namespace BriroVia
 				foreach(var frame in (NSArray)Object.ObjectValue("frames")) {
 					DHImage sublayerimage = (DHImage)DHHouse.initImage(frame.ToString());
 					var nextimage = new DHLayer();
-					nextimage.Contents = image.CGImage;
+					nextimage.Contents = sublayerimage.CGImage;
 					nextimage.Bounds = Bounds;
 					if (Object.BoolValue("nofilter")) {
 						nextimage.Alias = true;
 					}
-					sublayer.Hidden = true;
-					Layer.AddSublayer(sublayer);
+					nextimage.Hidden = true;
+					Layer.AddSublayer(nextimage);
 				}
 			}
 			
@@ -737,9 +740,9 @@ namespace BriroVia
 			if (mask != null) {
 				var layer = new DHLayer();
 				var maskimage = (DHImage)DHHouse.initImage(mask);
-				layer.Frame = CGRect.Make(0, 0, maskimage.Size.Width, maskimage.Size.Height);
 				// Only an image with a nonzero width becomes the mask.
 				if (maskimage != null  && maskimage.Size.Width > 0) {
+					layer.Frame = CGRect.Make(0, 0, maskimage.Size.Width, maskimage.Size.Height);
 					layer.Contents = maskimage.CGImage;
 					Layer.Mask = layer;
 				}
@@ -976,6 +979,7 @@ namespace BriroVia
 				BackgroundSound.Play();
 				return BackgroundSound;
 			}
+			BackgroundSound?.Release();
 			BackgroundSoundFile = file;
 			AVAudioPlayer sound = new AVAudioPlayer();
 			sound.LoadFile(file);
@@ -1264,14 +1268,18 @@ namespace BriroVia
 							huggingview.RemoveUuidSuffix();
 							if (huggingview.Hidden) {
 								ObjectView realview = thingview.RoomView.FindObjectView(hugging);
-								realview.Ghost.GhostOf = null;
-								realview.Ghost.RemoveFromSuperview();
-								realview.Ghost = null;
+								if (realview.Ghost != null) {
+									realview.Ghost.GhostOf = null;
+									realview.Ghost.RemoveFromSuperview();
+									realview.Ghost = null;
+								}
 							}
 							huggingview.Center = hugging.Center;
-							huggingview.Ghost.GhostOf = null;
-							huggingview.Ghost.RemoveFromSuperview();
-							huggingview.Ghost = null;
+							if (huggingview.Ghost != null) {
+								huggingview.Ghost.GhostOf = null;
+								huggingview.Ghost.RemoveFromSuperview();
+								huggingview.Ghost = null;
+							}
 							huggingview.Hidden = false;
 							huggingview.UserInteractionEnabled = true;
 						}
@@ -2114,7 +2122,7 @@ namespace BriroVia
 			if (seatView.Object.NumberValue("ghost_holding_z") != 0) {
 				CreateHoldingGhostViews();
 				// We want them to stay behind!
-				for (int i = 110; i < subviews.Count; i++) {
+				for (int i = 0; i < subviews.Count; i++) {
 					var holderview = subviews[i] as ObjectView;
 					if (holderview != null) {
 						if (holderview.Ghost != null) {

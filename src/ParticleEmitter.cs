@@ -203,16 +203,16 @@ namespace BriroVia
 				}
 				rate_counter--;
 			}
-      // This cast assumes Superview is an ObjectView.
-      var parent = (ObjectView)Superview;
+      // The sound plays through the ObjectView the emitter sits in; without one it stays silent.
+      var parent = Superview as ObjectView;
 
       // With no particles left the tick unschedules itself and silences the sound.
       if (this.spriteBatchNode.ChildrenCount == 0) {
 				this.Unschedule (this.UpdateParticles);
-				if (parent.BackgroundSound != null) {
+				if (parent?.BackgroundSound != null) {
 					parent.StopBackgroundSound();
 				}
-			} else {
+			} else if (parent != null) {
 				if (parent.BackgroundSound == default(AVAudioPlayer)
 					&& this.Sound != default(string)
 					) {
@@ -231,7 +231,7 @@ namespace BriroVia
 			}
 		}
 
-		private void RemoveFromSuperview()
+		public override void RemoveFromSuperview()
 		{
 			this.Unschedule (this.UpdateParticles);
 			base.RemoveFromSuperview ();

@@ -94,7 +94,7 @@ namespace BriroVia
 
 		public override CCFiniteTimeAction Reverse ()
 		{
-			return new DHNullAction ();
+			return new DHNullAction (Duration);
 		}
 	}
 

@@ -100,6 +100,11 @@ namespace Java.IO
 		{
 			return input.reader.ReadLine();
 		}
+
+		public void Close()
+		{
+			input.reader.Dispose();
+		}
 	}
 }
 

@@ -91,6 +91,13 @@ namespace Android.Content.Res
 		public Java.IO.FileDescriptor FileDescriptor { get; internal set; }
 		public long StartOffset { get; internal set; }
 		public long Length { get; internal set; }
+
+		/// <summary>
+		/// The descriptor here holds no open file, so there is nothing to let go.
+		/// </summary>
+		public void Close()
+		{
+		}
 	}
 
 	/// <summary>
