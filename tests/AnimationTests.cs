@@ -96,6 +96,16 @@ namespace BriroVia.Tests
 			var frame = ((CocosSharp.CCSprite)picture.Layer.Contents).Texture.XNATexture;
 			Assert.Equal(64, frame.Width);
 			Assert.Equal(48, frame.Height);
+			// Each frame goes into the TV's one texture, and the video loaded stays for the next
+			// time the room is shown.
+			game.Frames(0.5f, true);
+			Assert.Same(frame, ((CocosSharp.CCSprite)picture.Layer.Contents).Texture.XNATexture);
+			var decoder = tv.Object.ObjectValue("decoder");
+			game.Controller.GotoRoomOffset(DHHouse.SharedDHHouse().GetRoomAtPositionLeftHeight(0, 1), 0);
+			game.Frames(0.5f);
+			game.Controller.GotoRoomOffset(DHHouse.SharedDHHouse().GetRoomAtPositionLeftHeight(0, 0), 0);
+			game.Frames(0.5f);
+			Assert.Same(decoder, tv.Object.ObjectValue("decoder"));
 		}
 
 		[Fact]
@@ -119,6 +129,20 @@ namespace BriroVia.Tests
 			// Each picture goes into the board's one texture.
 			game.Frames(0.5f);
 			Assert.Same(picture, ((CocosSharp.CCSprite)game.View("ecg").Subviews[0].Layer.Contents).Texture.XNATexture);
+
+			// The patient's heart offset sets the beat, and every sample is drawn; taken off the
+			// bed, the trace goes on flat.
+			var bed = game.View("hospital bed");
+			var patient = bed.Object.GetObjectOn("hospitalbed");
+			patient.ValueValue("heartoffset", -4);
+			time = ecg.Value("time");
+			game.Frames(1);
+			Assert.True(ecg.Value("time") - time >= 50);
+			bed.Drop(bed.FindObjectView(patient));
+			time = ecg.Value("time");
+			game.Frames(1);
+			Assert.Null(bed.Object.GetObjectOn("hospitalbed"));
+			Assert.True(ecg.Value("time") - time >= 50);
 		}
 	}
 }

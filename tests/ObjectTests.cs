@@ -1,4 +1,5 @@
 using BriroVia;
+using ExtensionMethods;
 using CocosSharp;
 using Xunit;
 
@@ -61,6 +62,8 @@ namespace BriroVia.Tests
 			Drag(game, 470, 580, 250, 540);
 			Assert.Equal("seat", game.View("sofa").Object.WhereHolding(girl));
 			Assert.Equal("lefthand", girl.WhereHolding(apple));
+			// A copy of her holds a copy of the apple in the same hand.
+			Assert.Equal("apple", girl.Copy().GetObjectOn("lefthand").Name);
 		}
 
 		[Fact]
@@ -81,6 +84,17 @@ namespace BriroVia.Tests
 			game.Frames(0.05f);
 
 			Assert.Contains(dress, girl.Object.AllWornObjects());
+
+			// Each type she wears is drawn on her.
+			var shoes = dress.Copy();
+			var clothes = ((Claunia.PropertyList.NSDictionary)dress.ObjectValue("clothes")).MutableDeepCopy();
+			clothes["type"] = new Claunia.PropertyList.NSString("shoes");
+			((Claunia.PropertyList.NSDictionary)clothes["states"])["default"] = new Claunia.PropertyList.NSString("hat.png");
+			shoes.ObjectValue("clothes", clothes);
+			girl.Object.Wear(shoes);
+			girl.DrawRect();
+			Assert.Contains("dress-girl.png", girl.Sprite.Texture.Name);
+			Assert.Contains("hat.png", girl.Sprite.Texture.Name);
 		}
 
 		[Fact]
@@ -136,6 +150,12 @@ namespace BriroVia.Tests
 			Drag(game, 970, 605, 250, 615);
 			Assert.Equal(250, hat.Center.X, 0);
 			Assert.InRange(hat.Z, game.View("sofa").Object.Z, game.View("sofa").Object.Z + 30);
+
+			// What a holder holds weighs once, however deep it is held.
+			var girl = game.View("girl1").Object;
+			float weight = girl.TotalWeight();
+			girl.HoldOn(tray.Object, "lefthand");
+			Assert.Equal(weight + tray.Object.TotalWeight(), girl.TotalWeight(), 3);
 		}
 
 		[Fact]
@@ -231,6 +251,9 @@ namespace BriroVia.Tests
 			// Taken by the interaction, it is no longer drawn in front of everything.
 			Assert.Equal(cookie.Z * 200, game.View("cookie").Layer.ZPosition);
 			Assert.Equal(70, game.View("girl1").Object.NumberValue("hunger"), 0);
+			// Ten seconds on she is ten hungrier.
+			game.View("girl1").Object.NumberValue("lastate", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 10000);
+			Assert.InRange(game.View("girl1").Object.GetHunger(), 80, 81);
 
 			// An always-interaction runs alone: the sweet at her hand is eaten, not held.
 			var sweet = game.View("sweet");

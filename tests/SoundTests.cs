@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using Microsoft.Xna.Framework.Audio;
 using System.Threading;
 using Android.App;
 using Android.OS;
@@ -21,6 +23,9 @@ namespace BriroVia.Tests
 
 			Assert.True(sound.IsPlaying);
 			Assert.True(File.Exists(Path.Combine(new Android.Content.ContextWrapper(game.Activity).CacheDir.AbsolutePath, "tvsound.ogg.zip")));
+			// A pitch ratio of 2 plays an octave up.
+			sound.Pitch = 2;
+			Assert.Equal(1, ((SoundEffectInstance)typeof(FISound).GetField("current", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sound)).Pitch, 3);
 			tv.ChangeSound("silence");
 			Assert.Null(tv.PlaySound());
 		}
@@ -39,6 +44,11 @@ namespace BriroVia.Tests
 			Assert.Equal(0.5f, water.Duration, 2);
 			game.Tap(530, 440);
 			game.Frames(3);
+			Assert.False(water.IsPlaying);
+
+			// Another file in its place lets the first go.
+			water = sink.PlayBackgroundSound("water.wav");
+			sink.PlayBackgroundSound("tap-squeak.ogg");
 			Assert.False(water.IsPlaying);
 		}
 
