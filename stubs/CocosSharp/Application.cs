@@ -19,10 +19,6 @@ namespace CocosSharp
 		public virtual void ApplicationDidEnterBackground(CCApplication application)
 		{
 		}
-
-		public virtual void ApplicationWillEnterForeground(CCApplication application)
-		{
-		}
 	}
 
 	public class CCWindow
