@@ -561,9 +561,10 @@
 			{
 				DHView result;
 
-				// Only the current set's children and the buttons accept touches; set_views must
-				// be built before this runs.
-				foreach (DHView v in set_views[current_set].Subviews) {
+				// Only the current set's children and the buttons accept touches; until DrawRect
+				// has built set_views for the loaded house (before the load, after Reset) only the
+				// buttons do.
+				foreach (DHView v in (set_views?.Count > current_set) ? set_views [current_set].Subviews : new List<DHView> ()) {
 					result = v.HitTest (v.ConvertPointFromView (point, this));
 					if (result != null) {
 						return result;

@@ -101,7 +101,12 @@ namespace BriroVia.Tests
 			game.Back();
 			game.Frames(1);
 
-			game.Tap(964, 30);
+			// A second finger comes down on the panel as the first lifts off the button.
+			game.App.TouchBegan(1, 964, 30);
+			game.Frames(0.1f);
+			game.App.TouchEnded(1, 964, 30);
+			game.App.TouchBegan(2, 900, 700);
+			game.App.TouchEnded(2, 900, 700);
 			game.Frames(0.5f);
 
 			Assert.False(Utils.GetBoolPref("force_reset"));
