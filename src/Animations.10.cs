@@ -123,7 +123,7 @@ namespace BriroVia
 			{
 				straw.Object.StartMoving();
 				var strawholder = holder.Object;
-				int r = (int)(Utils.arc4random()%4);
+				int r = Utils.arc4random()%4;
 				if(r==1)
 					straw.Object.State = "yellow";
 				else if(r==2)
@@ -147,7 +147,7 @@ namespace BriroVia
 							stallhead = holder.FindObjectView(p);
 						}
 						else
-							i = (int)straws.Count;
+							i = straws.Count;
 					}
 					if(stallhead!=null)
 						stallhead.UserInteractionEnabled = true;
@@ -257,8 +257,8 @@ namespace BriroVia
 				// the lights come on at staggered times.
 				for(int i=0; i<6; i++)
 				{
-					counts.Add(Claunia.PropertyList.NSObject.Wrap((long)(Utils.arc4random()%45)));
-					states.Add(Claunia.PropertyList.NSObject.Wrap((long)3));
+					counts.Add(Claunia.PropertyList.NSObject.Wrap(Utils.arc4random()%45));
+					states.Add(Claunia.PropertyList.NSObject.Wrap(3));
 				}
 			}
 		}
@@ -318,24 +318,24 @@ namespace BriroVia
 							state--;
 							if(state==2)
 							{
-								count = 5 + (int)Utils.arc4random()%10;
+								count = 5 + Utils.arc4random()%10;
 								darkness.PlaySound();
 							}
 							else if(state==1)
-								count = (int)(Utils.arc4random()%45+25);
+								count = Utils.arc4random()%45+25;
 							else if(state==0)
 							{
 								darkness.PlaySound();
 							}
-							states[i] = Claunia.PropertyList.NSObject.Wrap((long)state);
+							states[i] = Claunia.PropertyList.NSObject.Wrap(state);
 						}
-						counts[i] = Claunia.PropertyList.NSObject.Wrap((long)count);
+						counts[i] = Claunia.PropertyList.NSObject.Wrap(count);
 					}
 				}
 				// With six tubes, the alpha is 1 - unlit/12. Once every tube is lit the alpha is
 				// 0, and the arrays are cleared so that later calls leave the overlay at 0
 				// straight away.
-				darkness.Alpha = 1 - (float)unlit/(counts.Count*2.0f);
+				darkness.Alpha = 1 - unlit/(counts.Count*2.0f);
 				if(darkness.Alpha == 0.0f)
 				{
 					objectView.Object.ObjectValue("lightcounts", null);
@@ -546,7 +546,7 @@ namespace BriroVia
 							stallhead = holder.FindObjectView(p);
 						}
 						else
-							i = (int)stands.Count;
+							i = stands.Count;
 					}
 					if(stallhead!=null)
 					{
@@ -582,7 +582,7 @@ namespace BriroVia
 							cuphead = holder.FindObjectView(p);
 						}
 						else
-							i = (int)cups.Count;
+							i = cups.Count;
 					}
 					if(cuphead!=null)
 						cuphead.UserInteractionEnabled = true;
@@ -729,7 +729,7 @@ namespace BriroVia
 			firstview.UserInteractionEnabled = false;
 			ObjectView firstview2 = null;
 			// The basket is topped up with hidden copies of its first item until it holds 8 items.
-			for(int i=(int)list.Count; i<8; i++)
+			for(int i=list.Count; i<8; i++)
 			{
 				var next = first.Copy();
 				firstview2 = new ObjectView(next);

@@ -74,14 +74,14 @@ namespace BriroVia
             // 
             float totalVel = 0;
             float angle1 = 4;
-            DHObject theHouse = (DHObject)objectView.Object;
+            DHObject theHouse = objectView.Object;
             //
             float x1 = 0f;
             float x2 = theHouse.Width;
             //
             foreach (ObjectView item in objectView.Subviews)
             {
-                if (item != (object)objectView && !item.Object.Moving)
+                if (item != objectView && !item.Object.Moving)
                 {
                     if (item.Object.Center.X + item.Object.Width / 2 > x1
                         && item.Object.Center.X + item.Object.Width / 2 < x2)

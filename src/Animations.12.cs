@@ -118,7 +118,7 @@ namespace BriroVia
 			if (scope.Object.Moving)
 				return;
 
-			ObjectView holder = (ObjectView)scope.RoomView.FindObjectViewWithName("otoscope holder");
+			ObjectView holder = scope.RoomView.FindObjectViewWithName("otoscope holder");
 			holder.Hold(scope, "default");
 		}
 
@@ -391,12 +391,12 @@ namespace BriroVia
 			{
 				if (Utils.arc4random() % 10 > 6)
 				{
-					balloon.B2Body.ApplyForce(new b2Vec2((float)(Utils.arc4random() % 40) / 5.0f, 0), balloon.B2Body.WorldCenter);
+					balloon.B2Body.ApplyForce(new b2Vec2((Utils.arc4random() % 40) / 5.0f, 0), balloon.B2Body.WorldCenter);
 				}
 			}
 			else if (end.Object.Held && (Utils.arc4random() % 10 > 4))
 			{
-					balloon.B2Body.ApplyForce(new b2Vec2((float)(Utils.arc4random() % 40) / 30.0f, 0), balloon.B2Body.WorldCenter);
+					balloon.B2Body.ApplyForce(new b2Vec2((Utils.arc4random() % 40) / 30.0f, 0), balloon.B2Body.WorldCenter);
 			}
 
 			Rope(balloon);
@@ -482,7 +482,7 @@ namespace BriroVia
 			};
 
 			// Picks one of five tones; arc4random modulo the list count keeps the index in range.
-			string snd = "dtmf" + tones[(int)(Utils.arc4random() % tones.Count)];
+			string snd = "dtmf" + tones[Utils.arc4random() % tones.Count];
 
 			view.RoomView.PlaySoundMustFinish(snd, false).Gain = 0.1f;
 
@@ -576,7 +576,7 @@ namespace BriroVia
             {
 				// Tenths of a second within the current minute; the light is on when the tenth
 				// digit is 6 to 9, giving a blink four tenths long each second.
-				int toggle = (int) (((float)DateTime.Now.Second + ((float)DateTime.Now.Millisecond / 1000.0f)) * 10);
+				int toggle = (int) ((DateTime.Now.Second + DateTime.Now.Millisecond / 1000.0f) * 10);
 				if ((toggle % 10) > 5)
 				{
 					printer.Object.State = "on";
@@ -690,7 +690,7 @@ namespace BriroVia
 			
 			if (holder == null) 
 			{
-				holder = (ObjectView)view.RoomView.FindObjectViewWithName("coffee surface");
+				holder = view.RoomView.FindObjectViewWithName("coffee surface");
 				view.Object.ObjectValue("coffee_value", holder);
 			}
 			
@@ -957,7 +957,7 @@ namespace BriroVia
 			if (bag.Object.Held_by?.Held != true)
 				return;
 
-			string bed = (string)bag.Object.Held_by.Held_by.String("bed");
+			string bed = bag.Object.Held_by.Held_by.String("bed");
 			if (bed == null)
 				return;
 			ObjectView bed2 = bag.RoomView.FindObjectViewWithName(bed);
@@ -988,7 +988,7 @@ namespace BriroVia
 		{
 			drop.Hidden = true;
 
-			string bed = (string)drop.Object.String("bed");
+			string bed = drop.Object.String("bed");
 			if (bed == null)
 				return;
 
@@ -1000,7 +1000,7 @@ namespace BriroVia
 			if (bed2.Object.GetObjectOn("hospitalbed") == null)
 				return;
 
-			string uid = (string)drop.Object.String("drip");
+			string uid = drop.Object.String("drip");
 			if (uid == null)
 				return;
 

@@ -477,7 +477,7 @@ namespace BriroVia
 					yOffset = .5f;
 				}
 
-				thisObject.Center = new CCPoint((float)Math.Floor((double)(thisObject.Center.X)) + xOffset, (float)Math.Floor((double)(thisObject.Center.Y)) + yOffset);
+				thisObject.Center = new CCPoint((float)Math.Floor(thisObject.Center.X) + xOffset, (float)Math.Floor(thisObject.Center.Y) + yOffset);
 			}
 
 			var isMoving = thisObject.Moving;                

@@ -459,7 +459,7 @@ namespace BriroVia
 				return;
 			// The slat height factor runs from 0.5 with the top blind at 0 to 1 with it at the
 			// full object height; halfway gives 0.75.
-			float blindsFactor=((float)top.Center.Y/(float)blinds.Object.Height)/2+0.5f;
+			float blindsFactor=(top.Center.Y/(float)blinds.Object.Height)/2+0.5f;
 			uint slatCount=(uint)(blinds.Subviews.Count-1);
 			uint slatIndex=0;
 			foreach(ObjectView view in blinds.Subviews)

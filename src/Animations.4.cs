@@ -74,7 +74,7 @@ internal partial class Animations {
 
 			}
 		}
-		bool left = (bool)car.Object.Bool ("left");
+		bool left = car.Object.Bool ("left");
 		if (left) {
 			// A negative ScaleX mirrors the car to face left. ScaleY is then set to the positive
 			// magnitude so the car is not flipped upside down.
@@ -489,7 +489,7 @@ internal partial class Animations {
 		
 		DHObject person = null;
 		if (sleephover is ObjectView) {
-			person = ((ObjectView)sleephover).Object.GetObjectOn ("ambulance");
+			person = sleephover.Object.GetObjectOn ("ambulance");
 		}
 		// The blanket is shown only when a patient who is not a baby lies on the bed.
 		blanket.Hidden = (person == null || person.PersonType.IsEqualToString ("baby"));
@@ -583,7 +583,7 @@ internal partial class Animations {
 				}
 			}
 		}
-		bool left = (bool)car.Object.Bool ("left");
+		bool left = car.Object.Bool ("left");
 		if (left) {
 			car.ScaleX = -Math.Abs (car.ScaleX);
 			car.ScaleY = -car.ScaleX;
@@ -736,7 +736,7 @@ internal partial class Animations {
 		view.AddSubview (pe);
 		// The emitter is primed with the smoke particle type and then stopped, leaving it idle
 		// until it is started again.
-		pe.StartAtParticle (new CCPoint (1024, 768), typeof(ExhaustSmokeParticle), (int)(5), 0.4f, null, null);
+		pe.StartAtParticle (new CCPoint (1024, 768), typeof(ExhaustSmokeParticle), 5, 0.4f, null, null);
 		pe.Stop ();
 		// Both vehicles are looked up by their fixed UIDs and linked to this view.
 		DHObject o = DHHouse.GetObjectWithUID("car");

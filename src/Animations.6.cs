@@ -229,10 +229,10 @@ namespace BriroVia
 				int frame = (int)flag.Object.Value("frame");
 				// Re-rolls until the new frame differs, so the flag always changes. This relies on
 				// there being more than one possible frame.
-				int newFrame = (int)(Utils.arc4random() % 4);
+				int newFrame = Utils.arc4random() % 4;
 				while(newFrame == frame)
 				{
-					newFrame = (int)(Utils.arc4random() % 4);
+					newFrame = Utils.arc4random() % 4;
 				}
 				flag.Object.ValueValue("frame", newFrame);
 				// The frame is held for 15 updates before the next change.
@@ -700,7 +700,7 @@ namespace BriroVia
 			if((DateTime)objectView.Object.ObjectValue("until").ToObject() < DateTime.Now)
 			{
 				sound.Gain = 0.3f;
-				sound.Pitch = 0.5f + ((float)(Utils.arc4random() % 50)/50f);
+				sound.Pitch = 0.5f + (Utils.arc4random() % 50)/50f;
 			}
 			else{
 				sound.Gain = 1f;
@@ -741,10 +741,10 @@ namespace BriroVia
 				// pick a new frame
 				int frame = (int)candle.Object.Value("frame");
 				// Candle frames are 1 to 4, unlike the flag and fire frames, which are 0 to 3.
-				int newFrame = (int)((Utils.arc4random() % 4) + 1);
+				int newFrame = Utils.arc4random() % 4 + 1;
 				while(newFrame == frame)
 				{
-					newFrame = (int)((Utils.arc4random() % 4) + 1);
+					newFrame = Utils.arc4random() % 4 + 1;
 				}
 				candle.Object.ValueValue("frame", newFrame);
 				candle.Object.ValueValue("frameselapsed", 5);
@@ -971,10 +971,10 @@ namespace BriroVia
 			{
 				// pick a new frame
 				int frame = (int)fire.Object.Value("frame");
-				int newFrame = (int)(Utils.arc4random() % 4);
+				int newFrame = Utils.arc4random() % 4;
 				while(newFrame == frame)
 				{
-					newFrame = (int)(Utils.arc4random() % 4);
+					newFrame = Utils.arc4random() % 4;
 				}
 				fire.Object.ValueValue("frame", newFrame);
 				fire.Object.ValueValue("frameselapsed", 5);

@@ -416,7 +416,7 @@ namespace BriroVia
 
 			if (!(door.Object.Open))
 			{
-				if (((String)oven_light.Object.State).IsEqualToString("on"))
+				if (oven_light.Object.State.IsEqualToString("on"))
 				{
 					// Two puffs with different rise speeds. The second keeps its full speed.
 					CreateSmokePuff(oven_light).Vector_y /= 1.5f;
@@ -432,7 +432,7 @@ namespace BriroVia
 			{
 				ObjectView microwave = view.RoomView.FindObjectViewWithName("microwave");
 				microwave.StopSound();
-				if (((String)view.Object.State).IsEqualToString("on"))
+				if (view.Object.State.IsEqualToString("on"))
 				{
 					view.Object.State = "";
 					ObjectView inside = view.RoomView.FindObjectViewWithName("microwave inside");

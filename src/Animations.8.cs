@@ -174,7 +174,7 @@ namespace BriroVia
 			var notes = new List<string>{ "PianoNoteA3", "PianoNoteE3", "PianoNoteG3", "PianoNoteC3", "PianoNoteD3" };
 			// Picks one of the five notes at random. The cast to int comes before the modulo, so
 			// the index depends on the sign of that int.
-			FISound fiSound = piano.RoomView.PlaySoundMustFinish (notes[(int)Utils.arc4random () % notes.Count], false);
+			FISound fiSound = piano.RoomView.PlaySoundMustFinish (notes[Utils.arc4random () % notes.Count], false);
 			fiSound.Gain = 0.35f;
 		}
 
@@ -546,11 +546,11 @@ namespace BriroVia
 			// Refills up to 8 items, each a random prototype placed off the top at y = -20 with an
 			// x offset in the range -25..24.
 			for (int i = basket.Count; i < 8; i++) {
-				var item = protobasket[(int)Utils.arc4random () % protobasket.Count] as DHObject;
+				var item = protobasket[Utils.arc4random () % protobasket.Count] as DHObject;
 				var itemObject = item.Copy ();
 				itemView2 = new ObjectView (itemObject);
 				view.Hold (itemView2, "basket");
-				itemView2.Object.Center = new CCPoint (view.Object.Width / 2 + (int)Utils.arc4random () % 50 - 25, -20);
+				itemView2.Object.Center = new CCPoint (view.Object.Width / 2 + Utils.arc4random () % 50 - 25, -20);
 				itemView2.Center = itemView2.Object.Center;
 				itemObject.Position_state = "invisible";
 				itemView2.UpdateImage ();
@@ -735,11 +735,11 @@ namespace BriroVia
 			ObjectView itemView2 = null;
 			var basket = view.Object.GetObjectsOn ("basket") as NSArray;
 			for (int i = basket.Count; i < 8; i++) {
-				var item = protobasket[(int)Utils.arc4random () % protobasket.Count] as DHObject;
+				var item = protobasket[Utils.arc4random () % protobasket.Count] as DHObject;
 				var itemObject = item.Copy ();
 				itemView2 = new ObjectView (itemObject);
 				view.Hold (itemView2, "basket");
-				itemView2.Object.Center = new CCPoint (view.Object.Width / 2 + (int)Utils.arc4random () % 20 - 10, -20);
+				itemView2.Object.Center = new CCPoint (view.Object.Width / 2 + Utils.arc4random () % 20 - 10, -20);
 				itemView2.Center = itemView2.Object.Center;
 				itemObject.Position_state = "invisible";
 				itemView2.UpdateImage ();

@@ -302,8 +302,8 @@ namespace BriroVia
 			FISound sound = keyboard.PlaySound();
 			// Gain ranges over 0.25–0.70 and pitch over 1.000–1.045, so repeated key presses sound
 			// slightly different from each other.
-			sound.Gain = (float)(Utils.arc4random() % 10) / 20.0f + 0.25f;
-			sound.Pitch = (float)(Utils.arc4random() % 10) / 200.0f + 1.0f;
+			sound.Gain = (Utils.arc4random() % 10) / 20.0f + 0.25f;
+			sound.Pitch = (Utils.arc4random() % 10) / 200.0f + 1.0f;
 		}
 
 		public static void Change_monitor(ObjectView view)
@@ -715,7 +715,7 @@ namespace BriroVia
 				footprintsDict.SetObjectForKey("footprint2.png", "image");
 			footprintsDict.SetObjectForKey("init_footprint", "animation");
 			footprintsDict.SetValueForKey(NSObject.Wrap(0L), "x");
-			footprintsDict.SetValueForKey(NSObject.Wrap((long)(580 + Utils.arc4random() % 160)), "y"); // 580..739
+			footprintsDict.SetValueForKey(NSObject.Wrap(580 + Utils.arc4random() % 160), "y"); // 580..739
 			footprintsDict.SetValueForKey(NSObject.Wrap(1L), "z");
 			footprintsDict.SetValueForKey(NSObject.Wrap(0.07), "alpha");
 			// Values 5–9 mirror the print, which is half of the outcomes.

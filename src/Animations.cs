@@ -349,7 +349,7 @@ namespace BriroVia
 				{
 					if (objectView.Object.Movable && objectView.GhostOf == null)
 					{
-						people.Add((DHView)objectView);
+						people.Add(objectView);
 						torem.Add(objectView.Object);
 					}
 				}
@@ -371,7 +371,7 @@ namespace BriroVia
 			foreach (DHObject o in torem)
 			{
 				ObjectView tp = new ObjectView(o, false, "mirror");
-				mirror.AddSubview((DHView)tp);
+				mirror.AddSubview(tp);
 				tp.UserInteractionEnabled = false;
 				tp.InteractionsDisabled = true;
 				tp.AnimationsDisabled = true;
@@ -533,7 +533,7 @@ namespace BriroVia
 				{
 					// Sways as cos(1.5·t) with an amplitude of 0.1 rad, converted to degrees for
 					// SkewX (about ±5.7°).
-					float num = (float)Math.Cos((double)DateTime.Now.Ticks / 10000000.0 * 1.5) * 0.1f;
+					float num = (float)Math.Cos(DateTime.Now.Ticks / 10000000.0 * 1.5) * 0.1f;
 					plant.SkewX = (float)(num * 180f / Math.PI);
 				}
 			}
@@ -924,8 +924,8 @@ namespace BriroVia
 				vidView.Layer.Contents = texture2D2;
 				// Enlarges the cropped picture by output/crop size, so it fills the same area as
 				// an uncropped frame.
-				vidView.ScaleX = tv.Object.ValueValue("vs") * decoder.OutputWidth() / (float)croppingParams.Width;
-				vidView.ScaleY = tv.Object.ValueValue("vs") * decoder.OutputHeight() / (float)croppingParams.Height;
+				vidView.ScaleX = tv.Object.ValueValue("vs") * decoder.OutputWidth() / croppingParams.Width;
+				vidView.ScaleY = tv.Object.ValueValue("vs") * decoder.OutputHeight() / croppingParams.Height;
 			}
 			else
 			{
