@@ -354,7 +354,7 @@ namespace BriroVia
 				if (balloon.Center.Y < 0 && !outside)
 				{
 					balloon.Object.Center = new CCPoint(balloon.Center.X, 100);
-					balloon.B2Body.SetTransform(new b2Vec2(balloon.Center.X / 90f, (balloon.Object.Room.Height - 100) / 90f), 0);
+					balloon.B2Body.SetTransform(new b2Vec2(balloon.Center.X / RoomView.PointsPerMetre, (balloon.Object.Room.Height - 100) / RoomView.PointsPerMetre), 0);
 				}
 				// Outside, a rope end that drops below 0 returns the balloon to the helium tank
 				// and takes both views off screen.

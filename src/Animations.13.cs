@@ -154,7 +154,7 @@ namespace BriroVia
 			view.Subviews [0].Layer.Contents = board.CGImageRef ();
 		}
 
-		public static bool _return_to_mask_holderHolder (ObjectView mask, string holder)
+		public static bool ReturnMaskToHolder (ObjectView mask, string holder)
 		{
 			// Returns false on every path, and a mask being dragged is left alone.
 			if (mask.Object.Moving) {
@@ -188,12 +188,12 @@ namespace BriroVia
 
 		public static void Return_to_mask_holder (ObjectView mask)
 		{
-			_return_to_mask_holderHolder (mask, "oxygen mask holder");
+			ReturnMaskToHolder (mask, "oxygen mask holder");
 		}
 
 		public static void Return_to_mask_holder2 (ObjectView mask)
 		{
-			_return_to_mask_holderHolder (mask, "oxygen mask holder 2");
+			ReturnMaskToHolder (mask, "oxygen mask holder 2");
 		}
 
 		public static void Opthalmoscope (ObjectView scope)
@@ -455,11 +455,11 @@ namespace BriroVia
 						img.superview.Hidden = true;
 					}
 				} else if (patient.PersonType.IsEqualToString ("boy") || patient.PersonType.IsEqualToString ("girl")) {
-					_setXrayScreenTo (xray, "hospital-xray-body-screen-child.png");
+					SetXrayScreenTo (xray, "hospital-xray-body-screen-child.png");
 				} else if (patient.PersonType.IsEqualToString ("mummy") && (patient.Wearing ["outfit"] as DHObject).BoolValue ("pregnancy")) {
-					_setXrayScreenTo (xray, "hospital-xray-body-screen-pregnant.png");
+					SetXrayScreenTo (xray, "hospital-xray-body-screen-pregnant.png");
 				} else {
-					_setXrayScreenTo (xray, "hospital-xray-body-screen.png");
+					SetXrayScreenTo (xray, "hospital-xray-body-screen.png");
 				}
 				img = xray.Object.TempObject ("ximg") as DHImageView;
 			}
@@ -478,7 +478,7 @@ namespace BriroVia
 			xray.Alpha = 0.85f + (Utils.arc4random () % 15) / 100f;
 		}
 
-		public static void _setXrayScreenTo (ObjectView screen, string img)
+		public static void SetXrayScreenTo (ObjectView screen, string img)
 		{
 			// The image is rebuilt only when its name changes. Init clears "xrayimg" so the first
 			// call always loads.

@@ -989,7 +989,7 @@ namespace BriroVia
 			CCPoint o=tank.Superview.ConvertPointToView(tank.Center, tank.RoomView);
 			// Room pixels become Box2D units at 90 per unit, with y flipped against the room
 			// height; for example, point (180,100) in a 768-high room gives (2, 7.42).
-			Box2D.Common.b2Vec2 target=new Box2D.Common.b2Vec2(o.X/90,(tank.Object.Room.Height-o.Y)/90);
+			Box2D.Common.b2Vec2 target=new Box2D.Common.b2Vec2(o.X/RoomView.PointsPerMetre,(tank.Object.Room.Height-o.Y)/RoomView.PointsPerMetre);
 			mousejoint.SetTarget(target);
 
 		}

@@ -740,9 +740,9 @@ internal partial class Animations {
 		pe.Stop ();
 		// Both vehicles are looked up by their fixed UIDs and linked to this view.
 		DHObject o = DHHouse.GetObjectWithUID("car");
-		_find_vehicleView (o, view);
+		FindVehicleView (o, view);
 		o = DHHouse.GetObjectWithUID("ambulance");
-		_find_vehicleView (o, view);
+		FindVehicleView (o, view);
 	}
 }
 }

@@ -9,7 +9,7 @@ using ExtensionMethods;
 namespace BriroVia {
 internal partial class Animations {
 	
-	public static void _find_vehicleView(DHObject car, ObjectView view) {
+	public static void FindVehicleView(DHObject car, ObjectView view) {
 
 		// On a connected client this returns early, so cars change rooms only on the host.
 		MPCHandler handler = MPCHandler.Singleton();
@@ -871,19 +871,19 @@ internal partial class Animations {
 	}
 
 	// Fill the cups that are under the machine
-	public static void Ic_slurpee_fill(ObjectView shower) {
+	public static void Ic_slurpee_fill(ObjectView machine) {
 		
-		if (shower.Object.Bool("on") == false) {
+		if (machine.Object.Bool("on") == false) {
 			return;
 		}
 		
-		foreach (var view in shower.RoomView.Subviews) {
-			if (shower==view) {
+		foreach (var view in machine.RoomView.Subviews) {
+			if (machine==view) {
 				continue;
 			}
 			
 			ObjectView actionSubject = (ObjectView)view;
-			ObjectView actionObject = shower;
+			ObjectView actionObject = machine;
 			
 			if (actionSubject.Object.Movable == false) {
 				continue;

@@ -67,26 +67,26 @@ namespace BriroVia
 		}
 
 
-		public static void Frozen_meal_cook(ObjectView egg)
+		public static void Frozen_meal_cook(ObjectView meal)
 		{
-			Cook(egg);
+			Cook(meal);
 
-			float cooked = egg.Object.Value("cooked");
+			float cooked = meal.Object.Value("cooked");
 
 			// The image switches only once, and while the state is already "cooked" the else
 			// branch keeps adding to the counter.
-			if(cooked >= 70 && !egg.Object.State.IsEqualToString("cooked"))
+			if(cooked >= 70 && !meal.Object.State.IsEqualToString("cooked"))
 			{
-				egg.Object.State = "cooked";
-				egg.UpdateImage();
+				meal.Object.State = "cooked";
+				meal.UpdateImage();
 			}
 			else
 			{
-				float heat = egg.Object.Value("heat");
+				float heat = meal.Object.Value("heat");
 				if(heat == 300)
 				{
 					cooked++;
-					egg.Object.ValueValue("cooked", cooked);
+					meal.Object.ValueValue("cooked", cooked);
 				}
 			}
 
@@ -281,12 +281,12 @@ namespace BriroVia
 		}
 
 
-		public static void Wateringcangrow(ObjectView shower)
+		public static void Wateringcangrow(ObjectView can)
 		{
-			if(!shower.Object.Bool("on")) return;
+			if(!can.Object.Bool("on")) return;
 
 			ParticleEmitter e = null;
-			foreach(DHView v in shower.Subviews)
+			foreach(DHView v in can.Subviews)
 			{
 				if(v is ParticleEmitter)
 				{
@@ -295,10 +295,10 @@ namespace BriroVia
 			}
 			if(e == null)
 				return;
-			var me = shower;
-			foreach(DHView v in shower.RoomView.Subviews)
+			var me = can;
+			foreach(DHView v in can.RoomView.Subviews)
 			{
-				if(shower == v)
+				if(can == v)
 					continue;
 				ObjectView otherView = (ObjectView)v;
 				// Only hanging plants under the can get "grow" set to 100. The cast assumes every
@@ -760,13 +760,13 @@ namespace BriroVia
 
 		}
 
-		public static void Candle_toggle(ObjectView flag)
+		public static void Candle_toggle(ObjectView candle)
 		{
-			flag.Object.BoolValue("on", !flag.Object.Bool("on"));
-			if(flag.Object.Held)
+			candle.Object.BoolValue("on", !candle.Object.Bool("on"));
+			if(candle.Object.Held)
 			{
 				// A held candle mirrors its on state onto its holder.
-				flag.Object.Held_by.BoolValue( "on", flag.Object.Bool("on") );
+				candle.Object.Held_by.BoolValue( "on", candle.Object.Bool("on") );
 			}
 		}
 
@@ -1120,8 +1120,8 @@ namespace BriroVia
 				// Room points become Box2D metres at 90 points per metre, with Y flipped because
 				// Box2D's Y axis points up. For example, a room 768 high with the holder at (180,
 				// 588) gives (2, 2).
-				float x = holderLocationInRoom.X / 90f;
-				float y = (rope_end.Object.Room.Height - holderLocationInRoom.Y) / 90f;
+				float x = holderLocationInRoom.X / RoomView.PointsPerMetre;
+				float y = (rope_end.Object.Room.Height - holderLocationInRoom.Y) / RoomView.PointsPerMetre;
 				b2Vec2 vec = new b2Vec2(x, y);
 				// Teleports the top body onto its holder each frame, using the rotation of the
 				// holder's own superview: view degrees clockwise, Box2D radians anticlockwise.
@@ -1148,8 +1148,8 @@ namespace BriroVia
 				b2MouseJoint m = (b2MouseJoint)rope_end.Object.TempObject("mousejoint");
 				if(m != null)
 				{
-					float x = ropeEndHolderLocationInRoom.X / 90f;
-					float y = (rope_end.Object.Room.Height - ropeEndHolderLocationInRoom.Y) / 90f;
+					float x = ropeEndHolderLocationInRoom.X / RoomView.PointsPerMetre;
+					float y = (rope_end.Object.Room.Height - ropeEndHolderLocationInRoom.Y) / RoomView.PointsPerMetre;
 					b2Vec2 vec = new b2Vec2(x, y);
 					m.SetTarget(vec);
 					// Raises the pull strength to at least 300 but never lowers a higher value
@@ -1247,10 +1247,10 @@ namespace BriroVia
 				{
 					clampToGround = true;
 
-					float x = bottomLocationInRoom.X / 90f;
+					float x = bottomLocationInRoom.X / RoomView.PointsPerMetre;
 					// Pulls the end toward a target 100 points above "ground" at a gentler force
 					// of 60.
-					float y = (rope_end.Object.Room.Height - (rope_end.Object.Value ("ground") -100)) / 90f;
+					float y = (rope_end.Object.Room.Height - (rope_end.Object.Value ("ground") -100)) / RoomView.PointsPerMetre;
 					b2Vec2 vec = new b2Vec2(x, y);
 					m.SetTarget(vec);
 					m.SetMaxForce(60);

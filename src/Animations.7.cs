@@ -200,8 +200,8 @@ namespace BriroVia
 				// Each anchor sits 1.5 units inside the end of its body, so neighbours overlap
 				// slightly. Example: height 20 gives (20-3)/2 = 8.5, and 8.5/90 ≈ 0.094. B hangs
 				// below the previous link, A is at the top of the new one.
-				revoluteJointDef.localAnchorB.Set (0, -(lastRopeView.Object.Height - 3) / 2 / 90f);
-				revoluteJointDef.localAnchorA.Set (0, (segmentView.Object.Height - 3) / 2 / 90f);
+				revoluteJointDef.localAnchorB.Set (0, -(lastRopeView.Object.Height - 3) / 2 / RoomView.PointsPerMetre);
+				revoluteJointDef.localAnchorA.Set (0, (segmentView.Object.Height - 3) / 2 / RoomView.PointsPerMetre);
 				// With no motor speed set, the enabled motor resists swinging up to "torque",
 				// which acts as friction in the joint.
 				revoluteJointDef.enableMotor = true;
@@ -230,7 +230,7 @@ namespace BriroVia
 			hookRevoluteJointDef.BodyA = rope_end.B2Body;
 			hookRevoluteJointDef.BodyB = lastRopeView.B2Body;
 			hookRevoluteJointDef.CollideConnected = false;
-			hookRevoluteJointDef.localAnchorB.Set (0, -(lastRopeView.Object.Height - 3) / 2 / 90f);
+			hookRevoluteJointDef.localAnchorB.Set (0, -(lastRopeView.Object.Height - 3) / 2 / RoomView.PointsPerMetre);
 			float ropejoinx = rope_end.Object.Value("ropejoinx");
 			float ropejoiny = rope_end.Object.Value("ropejoiny");
 			// Only ropejoiny is tested, so a ropejoinx set alongside a zero ropejoiny is replaced.
@@ -239,7 +239,7 @@ namespace BriroVia
 				ropejoinx = (rope_end.Object.Width - 3) / 2;
 				ropejoiny = (rope_end.Object.Height - 12) / 2;
 			}
-			hookRevoluteJointDef.localAnchorA.Set (-ropejoinx/90f, -ropejoiny/90f);
+			hookRevoluteJointDef.localAnchorA.Set (-ropejoinx/RoomView.PointsPerMetre, -ropejoiny/RoomView.PointsPerMetre);
 			hookRevoluteJointDef.enableMotor = true;
 			hookRevoluteJointDef.maxMotorTorque = ropeForce;
 			rope_start.B2Body.World.CreateJoint (hookRevoluteJointDef);
@@ -831,7 +831,7 @@ namespace BriroVia
 
 		}
 
-		public static void Waterfall(ObjectView fire)
+		public static void Waterfall(ObjectView waterfall)
 		{
 			// Not on these guys
 			if (DHHouse.DeviceType() == 0)
@@ -843,25 +843,25 @@ namespace BriroVia
 			// A new frame is picked on every sixth call: the counter is set to 5, counts down to
 			// 0, and the next call picks again. The loop keeps drawing until the frame differs
 			// from the current one.
-			if (fire.Object.Value("frameselapsed") < 1)
+			if (waterfall.Object.Value("frameselapsed") < 1)
 			{
-				int oldframe = (int)fire.Object.Value("frame");
+				int oldframe = (int)waterfall.Object.Value("frame");
 				randnum = Utils.arc4random() % 4;
 				while (randnum == oldframe)
 				{
 					randnum = Utils.arc4random() % 4;
 				}
 
-				fire.Object.ValueValue("frame", randnum);
-				fire.Object.ValueValue("frameselapsed", 5);
+				waterfall.Object.ValueValue("frame", randnum);
+				waterfall.Object.ValueValue("frameselapsed", 5);
 			}
 			else
 			{
-				fire.Object.ValueValue("frameselapsed", fire.Object.Value("frameselapsed") - 1);
+				waterfall.Object.ValueValue("frameselapsed", waterfall.Object.Value("frameselapsed") - 1);
 				return;
 			}
-			fire.Object.State = randnum.ToString();
-			fire.UpdateImage();
+			waterfall.Object.State = randnum.ToString();
+			waterfall.UpdateImage();
 		}
 		public static void Bbq_smoke_init(ObjectView view)
 		{
@@ -987,27 +987,27 @@ namespace BriroVia
 				}
 			}
 		}
-		public static void Take_syringe(ObjectView pencil)
+		public static void Take_syringe(ObjectView syringe)
 		{
-			if (!(pencil.Object.Held))
+			if (!(syringe.Object.Held))
 			{
 				return;
 			}
-			ObjectView box = (ObjectView)pencil.Superview;
+			ObjectView box = (ObjectView)syringe.Superview;
 			if (box.Object.Name.IsEqualToString("syringe box"))
 			{
-				pencil.Object.StartMoving();
-				pencil.Object.ObjectValue("last_time", DateTime.Now);
-				Init_pencil_box((ObjectView)pencil.Superview);
-				List<DHObject> allpencils = pencil.RoomView.Room.FindObjectsWithName(pencil.Object.Name).OrderBy(a =>
+				syringe.Object.StartMoving();
+				syringe.Object.ObjectValue("last_time", DateTime.Now);
+				Init_pencil_box((ObjectView)syringe.Superview);
+				List<DHObject> allsyringes = syringe.RoomView.Room.FindObjectsWithName(syringe.Object.Name).OrderBy(a =>
 				{
 					return a.ObjectValue("last_time").ToObject();
 				}).ToList();
 				// The same cap as for pencils, but here at 7.
-				while (allpencils.Count > 7)
+				while (allsyringes.Count > 7)
 				{
-					DHObject objectToClear = allpencils[0];
-					ObjectView deadcarrotview = pencil.RoomView.FindObjectView(objectToClear);
+					DHObject objectToClear = allsyringes[0];
+					ObjectView deadcarrotview = syringe.RoomView.FindObjectView(objectToClear);
 					if (deadcarrotview != null)
 					{
 						DHView.Animate(.5, () => { deadcarrotview.Alpha = 0; deadcarrotview.Object.Destroyed = true; }, (bool c) => { deadcarrotview.Destroy(); });
@@ -1017,7 +1017,7 @@ namespace BriroVia
 						objectToClear.Destroy();
 					}
 
-					allpencils.RemoveAt(0);
+					allsyringes.RemoveAt(0);
 				}
 			}
 		}

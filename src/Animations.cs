@@ -218,7 +218,7 @@ namespace BriroVia
 				// -55/90 ≈ -0.61 m and ball 1 is at -36.65/90 ≈ -0.41 m. Strings and balls are
 				// paired by list index, so both lists must be in the same order and hold at least
 				// as many balls as strings.
-				float ballx = (-(cradle.Object.Width / 2f) + i * spacing) / 90f;
+				float ballx = (-(cradle.Object.Width / 2f) + i * spacing) / RoomView.PointsPerMetre;
 				ObjectView bv = cradle.RoomView.FindObjectView(cradleBalls[i]);
 				ObjectView sv = cradle.RoomView.FindObjectView(cradleStrings[i]);
 
@@ -234,7 +234,7 @@ namespace BriroVia
 				jointDef.BodyB = cradle.B2Body;
 				jointDef.CollideConnected = false;
 				// Set the local anchor points of the two bodies
-				jointDef.localAnchorA.Set(0, (float)sv.Object.Height / 2f / 90f);
+				jointDef.localAnchorA.Set(0, (float)sv.Object.Height / 2f / RoomView.PointsPerMetre);
 				jointDef.localAnchorB.Set(ballx, 0);
 				// Set the joint limits
 				jointDef.enableLimit = true;
@@ -277,22 +277,22 @@ namespace BriroVia
 			}
 		}
 
-        public static ObjectView Newtons_cradle_create(ObjectView cradle, ObjectView ball, ObjectView String)
+        public static ObjectView Newtons_cradle_create(ObjectView cradle, ObjectView ball, ObjectView stringView)
         {
             // make the string
-            cradle.RoomView.AddPhysicalBodyForView(String);
+            cradle.RoomView.AddPhysicalBodyForView(stringView);
 
             b2BodyDef def = new b2BodyDef();
             def.type = b2BodyType.b2_dynamicBody;
 
             CCPoint c = ball.Center;
             // Box2D's y axis runs opposite to the room's, so y is measured from the room height.
-            def.position.Set(c.X / 90.0f, (cradle.Object.Room.Height - c.Y) / 90.0f);
+            def.position.Set(c.X / RoomView.PointsPerMetre, (cradle.Object.Room.Height - c.Y) / RoomView.PointsPerMetre);
             def.userData = (ball);
-            b2Body ballBody = String.B2Body.World.CreateBody(def);
+            b2Body ballBody = stringView.B2Body.World.CreateBody(def);
 
             b2CircleShape shape = new b2CircleShape();
-            shape.Radius = ball.Object.Width / 2f / 90f;
+            shape.Radius = ball.Object.Width / 2f / RoomView.PointsPerMetre;
 
             b2FixtureDef fixtureDef = new b2FixtureDef();
             fixtureDef.shape = shape;
@@ -308,21 +308,21 @@ namespace BriroVia
 
             b2WeldJointDef jointDef = new b2WeldJointDef();
             jointDef.BodyA = ball.B2Body;
-            jointDef.BodyB = String.B2Body;
+            jointDef.BodyB = stringView.B2Body;
             jointDef.CollideConnected = false;
             jointDef.localAnchorA.Set(0, 0);
             // Welds the ball centre to the lower end of the string.
-            jointDef.localAnchorB.Set(0, -String.Object.Height / 2f / 90f);
-            String.B2Body.World.CreateJoint(jointDef);
+            jointDef.localAnchorB.Set(0, -stringView.Object.Height / 2f / RoomView.PointsPerMetre);
+            stringView.B2Body.World.CreateJoint(jointDef);
             // send the string to the back
             ball.Object.Z = 311;
-            String.Object.Z = 310;
+            stringView.Object.Z = 310;
             // The layer depth is Z × 200 (311 → 62200, 310 → 62000), which keeps the string drawn
             // just behind its ball.
             ball.Layer.ZPosition = 62200;
-            String.Layer.ZPosition = 62000;
+            stringView.Layer.ZPosition = 62000;
             
-            return String;
+            return stringView;
         }
 
 		public static void Mirror_init(ObjectView mirror)
@@ -533,8 +533,8 @@ namespace BriroVia
 				{
 					// Sways as cos(1.5·t) with an amplitude of 0.1 rad, converted to degrees for
 					// SkewX (about ±5.7°).
-					float num = (float)Math.Cos(DateTime.Now.Ticks / 10000000.0 * 1.5) * 0.1f;
-					plant.SkewX = (float)(num * 180f / Math.PI);
+					float sway = (float)Math.Cos(DateTime.Now.Ticks / 10000000.0 * 1.5) * 0.1f;
+					plant.SkewX = (float)(sway * 180f / Math.PI);
 				}
 			}
 		}
@@ -864,11 +864,11 @@ namespace BriroVia
 			byte[] data = tv.Object.TempObject("viddata") as byte[];
 			uint offset = (uint)tv.Object.NumberValue("vidoffset");
 			NSDate time = tv.Object.ObjectValue("time") as NSDate;
-			double num = -time.Date.Subtract(DateTime.Now).TotalMilliseconds / 1000;
-			// Target frame at 15 fps since playback started. After 2.5 s, num is 37.5 and
+			double seconds = -time.Date.Subtract(DateTime.Now).TotalMilliseconds / 1000;
+			// Target frame at 15 fps since playback started. After 2.5 s, seconds * 15 is 37.5 and
 			// Math.Round gives 38.
-			int num2 = (int)Math.Round(num * 15.0);
-			if (frame == num2)
+			int targetFrame = (int)Math.Round(seconds * 15.0);
+			if (frame == targetFrame)
 			{
 				return;
 			}
@@ -876,11 +876,11 @@ namespace BriroVia
 			vidView.SetMaskDirty();
 			// Decodes until playback catches up with the clock. Only completed pictures count as
 			// frames.
-			while (frame < num2)
+			while (frame < targetFrame)
 			{
-				int num3;
-				H264bsd.Status status = decoder.Decode(data, (int)offset, (int)(data.Length - offset), out num3);
-				offset += (uint)num3;
+				int consumed;
+				H264bsd.Status status = decoder.Decode(data, (int)offset, (int)(data.Length - offset), out consumed);
+				offset += (uint)consumed;
 				// Reaching the end of the data reloads the video from the start.
 				if (offset >= data.Length)
 				{
@@ -899,8 +899,7 @@ namespace BriroVia
 			// The RGBA buffer is allocated once per TV and reused for every frame.
 			if (buff == null)
 			{
-				int num4 = decoder.OutputWidth() * decoder.OutputHeight();
-				buff = new int[num4];
+				buff = new int[decoder.OutputWidth() * decoder.OutputHeight()];
 				tv.Object.TempObject("framedata", buff);
 			}
 			H264bsdDecoder.H264CroppingParams croppingParams = decoder.CroppingParams();
@@ -911,17 +910,17 @@ namespace BriroVia
 				return;
 			}
 			// Like the buffer, the frame's textures are made once per TV and take each new picture.
-			Microsoft.Xna.Framework.Graphics.Texture2D texture2D = tv.Object.TempObject("frametexture") as Microsoft.Xna.Framework.Graphics.Texture2D ?? new Microsoft.Xna.Framework.Graphics.Texture2D(CocosSharp.CCApplication.XnaDeviceManager.GraphicsDevice, decoder.OutputWidth(), decoder.OutputHeight(), false, SurfaceFormat.Color);
-			tv.Object.TempObject("frametexture", texture2D);
-			texture2D.SetData<int>(buff);
+			Texture2D frameTexture = tv.Object.TempObject("frametexture") as Texture2D ?? new Texture2D(CocosSharp.CCApplication.XnaDeviceManager.GraphicsDevice, decoder.OutputWidth(), decoder.OutputHeight(), false, SurfaceFormat.Color);
+			tv.Object.TempObject("frametexture", frameTexture);
+			frameTexture.SetData<int>(buff);
 			if (croppingParams.CroppingFlag)
 			{
 				// Copies the top-left crop region into a smaller texture.
-				texture2D.GetData<int>(0, new Microsoft.Xna.Framework.Rectangle(0, 0, croppingParams.Width, croppingParams.Height), buff, 0, croppingParams.Width * croppingParams.Height);
-				Microsoft.Xna.Framework.Graphics.Texture2D texture2D2 = tv.Object.TempObject("croptexture") as Microsoft.Xna.Framework.Graphics.Texture2D ?? new Microsoft.Xna.Framework.Graphics.Texture2D(CocosSharp.CCApplication.XnaDeviceManager.GraphicsDevice, croppingParams.Width, croppingParams.Height, false, SurfaceFormat.Color);
-				tv.Object.TempObject("croptexture", texture2D2);
-				texture2D2.SetData(buff, 0, croppingParams.Width * croppingParams.Height);
-				vidView.Layer.Contents = texture2D2;
+				frameTexture.GetData<int>(0, new Rectangle(0, 0, croppingParams.Width, croppingParams.Height), buff, 0, croppingParams.Width * croppingParams.Height);
+				Texture2D cropTexture = tv.Object.TempObject("croptexture") as Texture2D ?? new Texture2D(CocosSharp.CCApplication.XnaDeviceManager.GraphicsDevice, croppingParams.Width, croppingParams.Height, false, SurfaceFormat.Color);
+				tv.Object.TempObject("croptexture", cropTexture);
+				cropTexture.SetData(buff, 0, croppingParams.Width * croppingParams.Height);
+				vidView.Layer.Contents = cropTexture;
 				// Enlarges the cropped picture by output/crop size, so it fills the same area as
 				// an uncropped frame.
 				vidView.ScaleX = tv.Object.ValueValue("vs") * decoder.OutputWidth() / croppingParams.Width;
@@ -929,7 +928,7 @@ namespace BriroVia
 			}
 			else
 			{
-				vidView.Layer.Contents = texture2D;
+				vidView.Layer.Contents = frameTexture;
 			}
 			vidView.ZOrder = -1000;
 		}

@@ -19,7 +19,7 @@ namespace BriroVia
 		/// <summary>
 		/// Box2D works in metres; the room has 90 points to the metre, and y grows upward there.
 		/// </summary>
-		const float PointsPerMetre = 90;
+		internal const float PointsPerMetre = 90;
 
 		readonly Dictionary<string, FISound> sounds = new Dictionary<string, FISound>();
 		readonly List<ObjectView> interacting = new List<ObjectView>();
