@@ -1091,7 +1091,6 @@ namespace BriroVia
 			if(rope_end == null) return;
 
 
-			bool firstUpdate = false;
 			// all b2 objects must be made within an update, because the box2d world won't let you mutate itself, apparently
 			if(rope_end.B2Body == null)
 			{
@@ -1099,7 +1098,6 @@ namespace BriroVia
 				{
 					return;
 				}
-				firstUpdate = true;
 			}
 
 			if(rope_start.B2Body == null) return;
@@ -1192,7 +1190,7 @@ namespace BriroVia
 						// frame, so recovery is twice as fast as build-up.
 						if(countervar > 5 && countervar <= 30)
 						{
-							FISound stretch = rope_end.RoomView.PlaySoundMustFinish("stretch", true);
+							rope_end.RoomView.PlaySoundMustFinish("stretch", true);
 						}
 
 						if(countervar > 30)
@@ -1260,7 +1258,6 @@ namespace BriroVia
 			}
 
 
-			MPCHandler mpc = MPCHandler.Singleton();
 
 			rope_end.B2Body.SetType(b2BodyType.b2_dynamicBody);
 			// clamp the rope to the ground (to stop it clipping through floors)

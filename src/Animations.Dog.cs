@@ -18,7 +18,6 @@ static Dictionary<string, Action<ObjectView>> DelegateCache = new Dictionary<str
 
 public static void Dog(ObjectView dog)
 {
-    DHHouse house = DHHouse.SharedDHHouse();
     
     // Fractional part of the current second, in 0..1. Multiplying it by n and taking the parity
     // gives an n-per-second toggle used to alternate animation frames, e.g. t=0.4 gives

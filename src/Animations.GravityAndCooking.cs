@@ -23,14 +23,11 @@ namespace BriroVia
 
 			ObjectView wheelchairview = null;
 
-			bool iswheelchair = false;
-
 			bool pushedoff = false;
 
 			if (objectView.Object.IsType("wheelchair"))
 			{
 				wheelchairview = objectView;
-				iswheelchair = true;
 
 				var seat = wheelchairview.Object.GetObjectOn("seat");
 

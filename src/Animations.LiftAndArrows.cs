@@ -814,8 +814,6 @@ namespace BriroVia
 		//books show your writings when they are open
 		public static void Book_write(ObjectView book)
 		{
-			bool justCreated = false;
-
 			DHView v;
 			// Any closed position only hides the writing. The views are kept for the next time the
 			// book opens.
@@ -835,7 +833,6 @@ namespace BriroVia
 			}
 			if(book.Subviews.Count == 0)
 			{
-				justCreated = true;
 				// The holder is created on first open and the writing image goes inside it. Later
 				// calls expect exactly this shape, with the writing as the first subview of the
 				// first subview.

@@ -1024,8 +1024,6 @@ namespace BriroVia
 
 		public static void Ic_init_cone_stack(ObjectView view)
 		{
-			MPCHandler handler = MPCHandler.Singleton();
-
 			// The first held object is the prototype. It stays hidden and cannot be touched, and
 			// copies fill the holder to 5 including it.
 			NSArray cones = view.Object.GetObjectsOn("coneholder") as NSArray;
@@ -1043,8 +1041,6 @@ namespace BriroVia
 		}
 		public static void Ic_init_cup_stack(ObjectView view)
 		{
-			MPCHandler handler = MPCHandler.Singleton();
-
 			NSArray cups = view.Object.GetObjectsOn("cupholder") as NSArray;
 			DHObject proto = cups[0] as DHObject;
 			ObjectView protoView = view.FindObjectView(proto);
@@ -1070,8 +1066,6 @@ namespace BriroVia
 		}
 		public static void Ic_init_straws(ObjectView view)
 		{
-			MPCHandler handler = MPCHandler.Singleton();
-
 			NSArray straws = view.Object.GetObjectsOn("straws") as NSArray;
 			DHObject proto = straws[0] as DHObject;
 			ObjectView protoView = view.FindObjectView(proto);

@@ -11,7 +11,6 @@ namespace BriroVia
 	{
 		public static void Init_pencil_box(ObjectView view)
 		{
-			var mpc = MPCHandler.Singleton ();
 			var pencils = view.Object.GetObjectsOn ("pencils") as NSArray;
 			// The first held pencil acts as the template; it stays hidden and untouchable, and
 			// only copies are shown.
@@ -352,7 +351,6 @@ namespace BriroVia
 
 		public static void Init_tray_stack(ObjectView view)
 		{
-			var mpc = MPCHandler.Singleton ();
 			var trays = view.Object.GetObjectsOn ("traystack") as NSArray;
 			var protoTray = (DHObject)trays [0];
 			var tray = view.FindObjectView (protoTray);
@@ -373,7 +371,6 @@ namespace BriroVia
 
 		public static void Init_plate_stack(ObjectView view)
 		{
-			var mpc = MPCHandler.Singleton ();
 			var plates = view.Object.GetObjectsOn ("platestack") as NSArray;
 			var protoPlate = (DHObject)plates [0];
 			var plate = view.FindObjectView (protoPlate);
@@ -392,7 +389,6 @@ namespace BriroVia
 
 		public static void Init_cup_stack(ObjectView view)
 		{
-			var mpc = MPCHandler.Singleton ();
 			var cups = view.Object.GetObjectsOn ("cupstack") as NSArray;
 			var protoCup = (DHObject)cups [0];
 			var cup = view.FindObjectView (protoCup);
@@ -412,7 +408,6 @@ namespace BriroVia
 
 		public static void Init_fork_stack(ObjectView view)
 		{
-			var mpc = MPCHandler.Singleton ();
 			var forks = view.Object.GetObjectsOn ("forkstack") as NSArray;
 			var protoFork = (DHObject)forks [0];
 			var fork = view.FindObjectView (protoFork);
@@ -531,7 +526,6 @@ namespace BriroVia
 
 		public static void Canteen_init_basket(ObjectView view)
 		{
-			var mpc = MPCHandler.Singleton ();
 			var protobasket = view.Object.GetObjectsOn ("protobasket") as NSArray;
 			if (protobasket.Count == 0)
 				return;

@@ -265,7 +265,6 @@ namespace BriroVia
 		
 		public static void Flourescent(ObjectView objectView)
 		{
-			var house = DHHouse.SharedDHHouse();
 			
 			float dv = DHHouse.Darkness;
 			if(DHHouse.Day)
