@@ -51,7 +51,7 @@ namespace BriroVia
                 newUiOptions |= (int)SystemUiFlags.LowProfile;
                 // The immersive flags are applied only for SDK 19 through 27. Lower levels get
                 // only LowProfile.
-                if ((int)Android.OS.Build.VERSION.SdkInt >= 19 && ((int)Android.OS.Build.VERSION.SdkInt < 28))
+                if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat && (Android.OS.Build.VERSION.SdkInt < BuildVersionCodes.P))
                 {
                     newUiOptions |= (int)SystemUiFlags.Fullscreen;
                     newUiOptions |= (int)SystemUiFlags.HideNavigation;
@@ -134,7 +134,7 @@ namespace BriroVia
             if (!PackageManager.HasSystemFeature("org.chromium.arc.device_management"))
             {
                 newUiOptions |= (int)SystemUiFlags.LowProfile;
-                if ((int)Android.OS.Build.VERSION.SdkInt >= 19 && ((int)Android.OS.Build.VERSION.SdkInt < 28))
+                if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat && (Android.OS.Build.VERSION.SdkInt < BuildVersionCodes.P))
                 {
                     newUiOptions |= (int)SystemUiFlags.Fullscreen;
                     newUiOptions |= (int)SystemUiFlags.HideNavigation;
@@ -189,7 +189,7 @@ namespace BriroVia
             if (PackageManager.HasSystemFeature("org.chromium.arc.device_management")) {
                 return;
             }
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 19 && ((int)Android.OS.Build.VERSION.SdkInt < 28))
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat && (Android.OS.Build.VERSION.SdkInt < BuildVersionCodes.P))
             {
                 // This assigns the whole flag set, so LowProfile set earlier is replaced rather
                 // than combined.

@@ -74,13 +74,13 @@ namespace BriroVia
 				}
 				// Pitch is stored as a ratio; log2 maps 1 to 0 and 2 (an octave up) to 1, clamped
 				// to the -1..1 octave range, as Play applies it.
-				float pi = (float) Math.Log2(value);
-				if (pi < -1) {
-					pi = -1;
-				} else if (pi > 1) {
-					pi = 1;
+				float octaves = (float) Math.Log2(value);
+				if (octaves < -1) {
+					octaves = -1;
+				} else if (octaves > 1) {
+					octaves = 1;
 				}
-				current.Pitch = pi;
+				current.Pitch = octaves;
 			}
 		}
 
@@ -214,7 +214,6 @@ namespace BriroVia
 			} catch {}
 
 			MemoryStream oggs = new MemoryStream();
-			BinaryWriter bw = new BinaryWriter(oggs);
 
 			try {
 				// Missing asset returns null, so Play does nothing for this sound.
@@ -235,11 +234,9 @@ namespace BriroVia
 			using (VorbisReader reader = new VorbisReader(oggs, true)) {
 				channels = reader.Channels;
 				rate = reader.SampleRate;
-				TimeSpan totalTime = reader.TotalTime;
 				long estSampleCount = reader.TotalSamples * reader.Channels;
 				float[] floatbuffer = new float[estSampleCount];
 
-				TimeSpan myTime = TimeSpan.Zero;
 				// Reads a fifth of a second per call: 2 channels at 44100 Hz gives 17640 floats.
 				int cnt, offset = 0, count = reader.Channels * reader.SampleRate / 5;
 				if (count > estSampleCount) {
@@ -258,8 +255,8 @@ namespace BriroVia
 				{
 					// Float samples are scaled to signed 16-bit little-endian; full scale is held at
 					// the 16-bit limits.
-					var shot = (short)Math.Clamp(floatbuffer[idx] * 32768f, -32768f, 32767f);
-					var bytes = BitConverter.GetBytes(shot);
+					var sample = (short)Math.Clamp(floatbuffer[idx] * 32768f, -32768f, 32767f);
+					var bytes = BitConverter.GetBytes(sample);
 					decomp[(idx * 2) + 1] = bytes[1];
 					decomp[idx * 2] = bytes[0];
 				}

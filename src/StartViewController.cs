@@ -153,16 +153,15 @@ namespace BriroVia
 
 			// background
 			bg = new DHImageView(DHImage.ImageNamed ("start_bg_wide.jpg"));
-			DHImageView bgView = bg;
 			dhrootview.AddSubview (bg);
-			bgView.Center = new CocosSharp.CCPoint (w / 2, h / 2);
+			bg.Center = new CocosSharp.CCPoint (w / 2, h / 2);
 
 			// assume landscape rotation so image can stretch fully across at least
-			bgView.Scale = w / bgView.Bounds.size.Width;
+			bg.Scale = w / bg.Bounds.size.Width;
 			// Scaling fills the width of a wider layout but never shrinks the background below its
 			// own size.
-			if (bgView.Scale < 1)
-				bgView.Scale = 1;
+			if (bg.Scale < 1)
+				bg.Scale = 1;
 
 			// setup app view
 			Appview = new DHView (new CGRect (0, 0, 1024, 768));
@@ -187,45 +186,45 @@ namespace BriroVia
 			logo.Center = new CocosSharp.CCPoint (40 + startlogo.Size.Width / 2, 20 + startlogo.Size.Height / 2);
 
 			// add the DAD
-			var startdaddy = DHImage.ImageNamed ("start_daddy1.png");
-			daddy = new DHImageView (startdaddy);
+			var startimage = DHImage.ImageNamed ("start_daddy1.png");
+			daddy = new DHImageView (startimage);
 			dhrootview.AddSubview(daddy);
-			daddy.Frame = new CGRect (0, 0, startdaddy.Size.Width, startdaddy.Size.Height);
-			daddy.Center = new CocosSharp.CCPoint (230, h - startdaddy.Size.Height + 150);
+			daddy.Frame = new CGRect (0, 0, startimage.Size.Width, startimage.Size.Height);
+			daddy.Center = new CocosSharp.CCPoint (230, h - startimage.Size.Height + 150);
 			// The anchor is set so the rotations in DoAnimations pivot there rather than at the
 			// centre.
 			daddy.Layer.AnchorPoint = new CocosSharp.CCPoint (0.5f, 0);
 
 			// add the MUMMY
-			startdaddy = DHImage.ImageNamed ("start_mummy1.png");
-			mummy = new DHImageView (startdaddy);
+			startimage = DHImage.ImageNamed ("start_mummy1.png");
+			mummy = new DHImageView (startimage);
 			dhrootview.AddSubview(mummy);
-			mummy.Frame = new CGRect (0, 0, startdaddy.Size.Width, startdaddy.Size.Height);
-			mummy.Center = new CocosSharp.CCPoint (405, h - startdaddy.Size.Height + 170);
+			mummy.Frame = new CGRect (0, 0, startimage.Size.Width, startimage.Size.Height);
+			mummy.Center = new CocosSharp.CCPoint (405, h - startimage.Size.Height + 170);
 			mummy.Layer.AnchorPoint = new CocosSharp.CCPoint (0.5f, 0);
 
 			// add the BOY
-			startdaddy = DHImage.ImageNamed ("start_boy1.png");
-			boy = new DHImageView (startdaddy);
+			startimage = DHImage.ImageNamed ("start_boy1.png");
+			boy = new DHImageView (startimage);
 			dhrootview.AddSubview(boy);
-			boy.Frame = new CGRect (0, 0, startdaddy.Size.Width, startdaddy.Size.Height);
+			boy.Frame = new CGRect (0, 0, startimage.Size.Width, startimage.Size.Height);
 			boy.Center = new CocosSharp.CCPoint (400, h + 110);
 			boy.Layer.AnchorPoint = new CocosSharp.CCPoint (0.5f, 1f);
 
 			// add the GIRL
-			startdaddy = DHImage.ImageNamed ("start_girl1.png");
-			girl = new DHImageView (startdaddy);
+			startimage = DHImage.ImageNamed ("start_girl1.png");
+			girl = new DHImageView (startimage);
 			dhrootview.AddSubview(girl);
-			girl.Frame = new CGRect (0, 0, startdaddy.Size.Width, startdaddy.Size.Height);
+			girl.Frame = new CGRect (0, 0, startimage.Size.Width, startimage.Size.Height);
 			girl.Center = new CocosSharp.CCPoint (200, h + 110);
 			girl.Layer.AnchorPoint = new CocosSharp.CCPoint (0.5f, 1f);
 
 			// add the BABY
-			startdaddy = DHImage.ImageNamed ("start_baby1.png");
-			baby = new DHImageView (startdaddy);
+			startimage = DHImage.ImageNamed ("start_baby1.png");
+			baby = new DHImageView (startimage);
 			dhrootview.AddSubview(baby);
-			baby.Frame = new CGRect (0, 0, startdaddy.Size.Width, startdaddy.Size.Height);
-			baby.Center = new CocosSharp.CCPoint (335, h - startdaddy.Size.Height / 2 + 100);
+			baby.Frame = new CGRect (0, 0, startimage.Size.Width, startimage.Size.Height);
+			baby.Center = new CocosSharp.CCPoint (335, h - startimage.Size.Height / 2 + 100);
 
 			// Appview is added last and given a high ZOrder so it draws over the family.
 			dhrootview.AddSubview (Appview);
@@ -270,7 +269,7 @@ namespace BriroVia
 			startButton.Alpha = 0;
 			resetButton.Alpha = 0;
 			CCRotateBy action = new CCRotateBy(0.5f,-90);
-			CCRepeatForever action1 = new CCRepeatForever((CCFiniteTimeAction) action);
+			CCRepeatForever action1 = new CCRepeatForever(action);
 			spinner.RunAction(action1);
 		}
 
@@ -548,7 +547,7 @@ namespace BriroVia
 				DHView.Animate (0.72, 0, UIViewAnimationOption.Repeat | UIViewAnimationOption.AllowUserInteraction | UIViewAnimationOption.Autoreverse, () => {
 					baby.Center = new CocosSharp.CCPoint (baby.Center.X, baby.Center.Y - 5);
 					baby.Rotation = 0.05729578f;
-				}, (bool finiisshed) => {
+				}, (bool f) => {
 				});
 
 			});
@@ -654,7 +653,7 @@ namespace BriroVia
 
 			// GetPackageInfo throws PackageManager.NameNotFoundException if no installed package
 			// has this name.
-			String versionName = (DHHouse.Activity as Context).PackageManager.GetPackageInfo("com.brirovia.lite", 0).VersionName;
+			String versionName = DHHouse.Activity.PackageManager.GetPackageInfo("com.brirovia.lite", 0).VersionName;
 			DHLabel version = new DHLabel (new CGRect (0, 0, 100, 20));
 			View.AddSubview (version);
 			Utils.Log("setting version font");
