@@ -154,8 +154,8 @@ namespace BriroVia
 				// then big-endian width at 16..19 and height at 20..23. Only the low two bytes of
 				// each are read, so sizes above 65535 wrap. Example: bytes 18..19 = 0x04 0x00
 				// gives width 1024.
-				uint w = (uint)buffer[ 19 ] + (uint)( buffer[ 18 ] << 8 );
-				uint h = (uint)buffer[ 23 ] + (uint)( buffer[ 22 ] << 8 );
+				uint w = buffer[ 19 ] + (uint)( buffer[ 18 ] << 8 );
+				uint h = buffer[ 23 ] + (uint)( buffer[ 22 ] << 8 );
 				result = new CCSize( w, h );
 				_imageSizes[ file ] = result;
 				return result;
@@ -163,8 +163,8 @@ namespace BriroVia
 			// Reached when "IHDR" sits at offset 28 instead of 12, so a 16-byte chunk comes before
 			// it; width ends at byte 35 and height at byte 39. Again only the low two bytes are
 			// read.
-			uint w2 = (uint)buffer[ 35 ] + (uint)( buffer[ 34 ] << 8 );
-			uint h2 = (uint)buffer[ 39 ] + (uint)( buffer[ 38 ] << 8 );
+			uint w2 = buffer[ 35 ] + (uint)( buffer[ 34 ] << 8 );
+			uint h2 = buffer[ 39 ] + (uint)( buffer[ 38 ] << 8 );
 			result = new CCSize( w2, h2 );
             _imageSizes[ file ] = result;
 			return result;
@@ -195,8 +195,7 @@ namespace BriroVia
 
 		public static DHImage initImage(string file)
 		{
-			DHImage image = DHImage.ImageNamed(file);
-			return image;
+			return DHImage.ImageNamed(file);
 		}
  		
 		public static int DeviceType()
@@ -454,7 +453,7 @@ namespace BriroVia
 					ob.initHeldObjects ();
 			}
 
-            LastDrawTime = new NSDate((DateTime)DateTime.MinValue);
+            LastDrawTime = new NSDate(DateTime.MinValue);
             LoadDefaultFamily();
 			ChangeFamilyToDefault();
 
@@ -561,7 +560,7 @@ namespace BriroVia
 			}
 
             removed.Clear();
-            LastDrawTime = new NSDate((DateTime)DateTime.MinValue);
+            LastDrawTime = new NSDate(DateTime.MinValue);
             LoadDefaultFamily();
 			ChangeFamilyToDefault();
 			
@@ -720,9 +719,9 @@ namespace BriroVia
 						Utils.Log("No read method for "+className);
 						return null;
 					}
-                    NSObject obj1 = (NSObject)Activator.CreateInstance(t);
-					method.Invoke(obj1, new object[] { nsd });
-					return obj1;
+                    NSObject instance = (NSObject)Activator.CreateInstance(t);
+					method.Invoke(instance, new object[] { nsd });
+					return instance;
 				} else {
 					NSDictionary res = new NSDictionary();
 					foreach (string key in nsd.Keys) {
@@ -1154,8 +1153,8 @@ namespace BriroVia
             DisplayMetrics metrics = new DisplayMetrics();
             // Real metrics, which include system bars, are used from KitKat up to but not
             // including P, except on ARC devices. Other cases use the app window metrics.
-            if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.Kitkat
-                     && (int)Build.VERSION.SdkInt < (int)BuildVersionCodes.P
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat
+                     && Build.VERSION.SdkInt < BuildVersionCodes.P
                      && !Activity.PackageManager.HasSystemFeature("org.chromium.arc.device_management"))
             {
                 display.GetRealMetrics(metrics);
@@ -1192,10 +1191,8 @@ namespace BriroVia
 
         public static string GetLastUsedApp(int idx=0)
         {
-            string myPackage = "com.brirovia.lite";
             List<string> savepackages = new List<string>() { "mybriroviahouse", "mybriroviaschool", "mybriroviastores", "mybriroviahospital" };
             List<string> appdirectories = new List<string>() { "com.brirovia", "com.brirovia.school", "com.brirovia.stores", "com.brirovia.hospital" };
-            DateTime? lastTime = null;
             var saveTimes = new List<Tuple<string, DateTime>>();
             for (int i = 0; i < savepackages.Count; i++)
             {
@@ -1335,10 +1332,10 @@ namespace BriroVia
                 ThreadPool.QueueUserWorkItem( state => {
                         // Each read asks for about 1/60 second of data. Example: 44100*1/60 = 735
                         // values, which fits within the 8192-entry buffers.
-                        int buffer = audRecorder.SampleRate*audRecorder.ChannelCount/60;
+                        int readSize = audRecorder.SampleRate*audRecorder.ChannelCount/60;
                         bool stereo = audRecorder.ChannelCount == 2;
-                        var p1 = new byte[8192];
-                        var p2 = new short[8192];
+                        var pcm8 = new byte[8192];
+                        var pcm16 = new short[8192];
                         // The loop only stops when audRecorder becomes null. MicLevel and the
                         // other fields are written from this pool thread without locking.
                         while (audRecorder != null)
@@ -1346,12 +1343,12 @@ namespace BriroVia
                             double sum = 0;
                             if (audRecorder.AudioFormat == Android.Media.Encoding.Pcm8bit)
                             {
-                                MicSamples = audRecorder.Read(p1, 0, buffer);
+                                MicSamples = audRecorder.Read(pcm8, 0, readSize);
                                 for (int x = 0; x < MicSamples; x++)
                                 {
                                     // 8-bit PCM is unsigned and centred on 128, so it is mapped to
                                     // about -1..1. Example: 192 -> 0.5.
-                                    MicData[x] = (p1[x] - 128f) / 128f;
+                                    MicData[x] = (pcm8[x] - 128f) / 128f;
                                     sum += MicData[x] * MicData[x];
                                 }
                                 sum /= MicSamples;
@@ -1365,13 +1362,13 @@ namespace BriroVia
                             }
                             else
                             {
-                                MicSamples = audRecorder.Read(p2, 0, buffer);
+                                MicSamples = audRecorder.Read(pcm16, 0, readSize);
                                 for (int x = 0; x < MicSamples; x++)
                                 {
                                     // AudioRecord.Read on shorts returns the total count of
                                     // values, interleaved for stereo; MicSamples is divided
                                     // afterwards to give frames.
-                                    MicData[x] = p2[x] / 32768.0f;
+                                    MicData[x] = pcm16[x] / 32768.0f;
                                     sum += MicData[x] * MicData[x];
                                 }
                                 // RMS of the block. Example: every value 0.5 gives sqrt(0.25) =

@@ -735,18 +735,18 @@ namespace BriroVia
 			if (obDict["sync"] != null)
 				ObjectSyncVal = obDict["sync"].IntValue();
 
-			var values1 = DHHouse.LoadPlist(obDict["values"]) as NSDictionary;
+			var sentValues = DHHouse.LoadPlist(obDict["values"]) as NSDictionary;
 
-			if (values1 != null)
+			if (sentValues != null)
 			{
-				if (values1["w"] != null)
+				if (sentValues["w"] != null)
 				{
-					width = values1["w"].FloatValue();
+					width = sentValues["w"].FloatValue();
 				}
 
-				if (values1["h"] != null)
+				if (sentValues["h"] != null)
 				{
-					height = values1["h"].FloatValue();
+					height = sentValues["h"].FloatValue();
 
 					// The center is recomputed from "x" and "y" only when the stored values have
 					// no "w", matching the "nif" flag in Plist.
@@ -758,12 +758,12 @@ namespace BriroVia
 				}
 			}
 
-			values.AddEntriesFromDictionary(values1);
-			if (values1 != null)
+			values.AddEntriesFromDictionary(sentValues);
+			if (sentValues != null)
 			{
-				foreach (string key in values1.Keys)
+				foreach (string key in sentValues.Keys)
 				{
-					var s = values1[key]?.ToString();
+					var s = sentValues[key]?.ToString();
 					// A value sent as the string "<null>" deletes that key instead of storing it.
 					if (s != null && s.IsEqualToString("<null>"))
 					{
@@ -901,7 +901,6 @@ namespace BriroVia
 			if (height == 0) height = 1;
 
 			MPCHandler.ObjectChanged(this);
-			var c = Center;
 			Center = new CCPoint(Center.X, Center.Y + (h - Height) / 2);
 		}
 
@@ -1247,7 +1246,7 @@ namespace BriroVia
 
 			}
 
-			var rec = new NSArray(new DHPoint(p), NSObject.Wrap((object)ObjectTime()), NSObject.Wrap(speed), NSObject.Wrap(Xunit), NSObject.Wrap(Yunit));
+			var rec = new NSArray(new DHPoint(p), NSObject.Wrap(ObjectTime()), NSObject.Wrap(speed), NSObject.Wrap(Xunit), NSObject.Wrap(Yunit));
 			positionTrail.Add(rec);
 			// Only the last 5 samples are kept, so the speed and vector are averages over recent
 			// motion.
@@ -1758,7 +1757,7 @@ namespace BriroVia
 		{
 			var percHungry = GetHunger();
 
-			NumberValue("lastate", (double)(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
+			NumberValue("lastate", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 			// Eating lowers hunger by 30 from the current level, which includes time passed, and
 			// resets the clock.
 			percHungry -= 30;
@@ -1842,7 +1841,6 @@ namespace BriroVia
 
 		public NSDictionary Plist()
 		{
-			var drr = GetOriginalRoom();
 			if (Width > 1)
 			{
 				NumberValue("w", width);
@@ -1977,7 +1975,7 @@ namespace BriroVia
 
 			// AllHeldObjects goes all the way down, and each thing's TotalWeight takes in what it
 			// holds, so only what this object holds itself is added.
-			foreach (DHObject o in (NSArray)AllHeldObjects())
+			foreach (DHObject o in AllHeldObjects())
 			{
 				if (o.held_by == this)
 					weight += o.TotalWeight();
@@ -1998,7 +1996,7 @@ namespace BriroVia
 				speed += rec[2].FloatValue();
 			}
 
-			speed /= ((float)positionTrail.Count);
+			speed /= positionTrail.Count;
 			positionTrailSpeed = speed;
 			positionTrailFlag = true;
 			return speed;
@@ -2017,8 +2015,8 @@ namespace BriroVia
 
 			}
 
-			positionTrailVector.dx = x / ((float)positionTrail.Count);
-			positionTrailVector.dy = y / ((float)positionTrail.Count);
+			positionTrailVector.dx = x / positionTrail.Count;
+			positionTrailVector.dy = y / positionTrail.Count;
 			return positionTrailVector;
 		}
 
@@ -2057,7 +2055,7 @@ namespace BriroVia
 
 		public override bool Equals(NSObject obj)
 		{
-			return (object)this == (object)obj;
+			return this == obj;
 		}
 	}
 }
