@@ -62,11 +62,11 @@ namespace BriroVia
 
             if (viewB != null)
             {
-                foreach (var interaction2 in viewB.Object.Interactions)
+                foreach (var interaction in viewB.Object.Interactions)
                 {
-                    if (interaction2.Collision)
+                    if (interaction.Collision)
                     {
-                        var methodInfo = typeof(Interactions).GetMethod(interaction2.Action.Substring(0, 1).ToUpper() + interaction2.Action.Substring(1));
+                        var methodInfo = typeof(Interactions).GetMethod(interaction.Action.Substring(0, 1).ToUpper() + interaction.Action.Substring(1));
                         methodInfo?.Invoke(null, new object[] { viewB, contact, maxPointImpulse });
                     }
                 }

@@ -114,7 +114,7 @@ public class Holders
         // In that case layout starts at index 0 and shifts down 7 more; otherwise index 0 is
         // skipped and left where it is.
         bool conestack = ! coneholder.Object.Bool("conestack");
-        for( int i = conestack ? 0 : 1; i<(int)view_array.Count; i++ )
+        for( int i = conestack ? 0 : 1; i<view_array.Count; i++ )
 		{
 			DHObject obj;
 			obj = (DHObject)view_array[i];
@@ -172,7 +172,7 @@ public class Holders
         }
 		ObjectView view = null;
         bool conestack = ! trayholder.Object.Bool("traystack");
-        for (int i = conestack ? 0 : 1; i < (int)view_array.Count; i++)
+        for (int i = conestack ? 0 : 1; i < view_array.Count; i++)
 		{
             DHObject obj = (DHObject)view_array[i];
             view = trayholder.FindObjectView( obj );
@@ -208,7 +208,7 @@ public class Holders
         }
 		ObjectView view = null;
 		
-		for(int i=0; i<(int)view_array.Count; i++ )
+		for(int i=0; i<view_array.Count; i++ )
 		{
 			DHObject obj;
 			obj = (DHObject)view_array[i];
@@ -246,7 +246,7 @@ public class Holders
         }
 		ObjectView view = null;
 		
-		for(int i=0; i<(int)view_array.Count; i++ )
+		for(int i=0; i<view_array.Count; i++ )
 		{
 			DHObject obj;
 			obj = (DHObject)view_array[i];
@@ -281,7 +281,7 @@ public class Holders
         }
         ObjectView view = null;
 
-        for (int i = 0; i < (int)view_array.Count; i++)
+        for (int i = 0; i < view_array.Count; i++)
         {
             DHObject obj;
             obj = (DHObject)view_array[i];
@@ -315,7 +315,7 @@ public class Holders
 		int last_i;
 		last_i = 1;
 		ObjectView view = null;
-		for(i=1; i<(int)view_array.Count; i++ )
+		for(i=1; i<view_array.Count; i++ )
 		{
             DHObject obj = (DHObject)view_array[i];
             if (!obj.Moving)
@@ -1487,7 +1487,7 @@ public class Holders
 
         ObjectView view = null;
         // Index 0 is skipped; the rest are centred behind the cup.
-        for (int i = 1; i < (int)drink.Count; i++)
+        for (int i = 1; i < drink.Count; i++)
         {
             DHObject obj;
             obj = (DHObject)drink[i];

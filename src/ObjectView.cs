@@ -101,7 +101,7 @@ namespace BriroVia
 			set { 
 				// Assigning directly clears the interaction action and runs the stop handler of
 				// the previous interaction.
-				InteractingWithInteraction(value, (DHInteraction)null); 
+				InteractingWithInteraction(value, null); 
 			}
 		}
 		
@@ -634,7 +634,7 @@ namespace BriroVia
 			}
 			DHImage image = null;
 			if (Object.ImageFile != null) {
-				image = (DHImage)DHHouse.initImage(CurrentImage);
+				image = DHHouse.initImage(CurrentImage);
 				if (Object.IsType("person")) {
 					NSDictionary clothing = Object.Wearing.Copy();
 					Clothing = null;
@@ -662,7 +662,7 @@ namespace BriroVia
 										clothing_image = states.ObjectForKey("default").ToString();
 									}
 									clothing_image = clothing_image.Replace("{type}", Object.PersonType);
-									DHImage clothing_dhimage = (DHImage)DHHouse.initImage(clothing_image); // Get the (possibly cached) image first.
+									DHImage clothing_dhimage = DHHouse.initImage(clothing_image); // Get the (possibly cached) image first.
 									Clothing = clothing_dhimage.CGImage;
 									Clothing.Position = new CCPoint(0.5f + Clothing.ContentSize.Width / 2, 0.5f + Clothing.ContentSize.Height / 2);
 									worn.Add(Clothing);
@@ -724,7 +724,7 @@ namespace BriroVia
 					sublayer.Alias = true;
 				}
 				foreach(var frame in (NSArray)Object.ObjectValue("frames")) {
-					DHImage sublayerimage = (DHImage)DHHouse.initImage(frame.ToString());
+					DHImage sublayerimage = DHHouse.initImage(frame.ToString());
 					var nextimage = new DHLayer();
 					nextimage.Contents = sublayerimage.CGImage;
 					nextimage.Bounds = Bounds;
@@ -739,7 +739,7 @@ namespace BriroVia
 			var mask = Object.StringValue("mask");
 			if (mask != null) {
 				var layer = new DHLayer();
-				var maskimage = (DHImage)DHHouse.initImage(mask);
+				var maskimage = DHHouse.initImage(mask);
 				// Only an image with a nonzero width becomes the mask.
 				if (maskimage != null  && maskimage.Size.Width > 0) {
 					layer.Frame = CGRect.Make(0, 0, maskimage.Size.Width, maskimage.Size.Height);
@@ -914,8 +914,6 @@ namespace BriroVia
 		}
 
 		public FISound PlaySound() {
-			MPCHandler mpc = MPCHandler.Singleton();
-			
 			if (sound == null && finishingSound == null) {
 				if (SoundFile == null) {
 					return null;
@@ -1401,21 +1399,20 @@ namespace BriroVia
 				if (image.ContentSize.Width == 0) {
 					return false;
 				}
-				var a = (CCSprite)image;
-				if ((( CCSprite)image).Texture.XNATexture == null)
+				if (image.Texture.XNATexture == null)
 				{
 					return false;
 				}
-				Microsoft.Xna.Framework.Color[] pixelData = new Microsoft.Xna.Framework.Color[a.Texture.PixelsHigh * a.Texture.PixelsWide];
+				Microsoft.Xna.Framework.Color[] pixelData = new Microsoft.Xna.Framework.Color[image.Texture.PixelsHigh * image.Texture.PixelsWide];
 				
 				TransparencyData = new bool[width*height];
-				a.Texture.XNATexture.GetData(pixelData);
+				image.Texture.XNATexture.GetData(pixelData);
 				
 				int yLow = 0;
-				for (uint y = 0; yLow < a.Texture.PixelsHigh && y < height; y++, yLow += 4) {
+				for (uint y = 0; yLow < image.Texture.PixelsHigh && y < height; y++, yLow += 4) {
 					int xLow = 0;
-					for (uint x = 0; xLow < a.Texture.PixelsWide && x < width; x++, xLow += 4) {
-						Microsoft.Xna.Framework.Color c = pixelData[(yLow * a.Texture.PixelsWide + xLow)];
+					for (uint x = 0; xLow < image.Texture.PixelsWide && x < width; x++, xLow += 4) {
+						Microsoft.Xna.Framework.Color c = pixelData[(yLow * image.Texture.PixelsWide + xLow)];
 						// Alpha above 128 counts as solid.
 						if (c.A > 128) {
 							TransparencyData[y * width + x] = true;
@@ -1760,12 +1757,12 @@ namespace BriroVia
 			if (superview != roomview) {
 				movedFrame = superview.ConvertRectToView(Frame, roomview);
 			}
-			foreach (ObjectView tmpview in allObjectViews) {
-				DHObject tmp = tmpview.Object;
-				if (tmp.Hidden) {
+			foreach (ObjectView otherView in allObjectViews) {
+				DHObject other = otherView.Object;
+				if (other.Hidden) {
 					continue;
 				}
-				onView = tmpview;
+				onView = otherView;
 				offView = moved;
 				var interactions = onView.Object.InteractsWithWhileMoving(offView.Object, moving);
 				bool stillPossible = false;
@@ -1887,7 +1884,7 @@ namespace BriroVia
 									if (headRect != null) {
 										headRect = CGRect.Make(headRect.origin.X, headRect.origin.Y + 20, CGRect.GetWidth(headRect), CGRect.GetHeight(headRect));
 										CGRect offFrame = offView.superview.ConvertRectToView(offView.Frame, onView);
-										if (CGRect.IntersectsRect(headRect, offFrame) && onView.RoomView.IsPartVisibleRectExclude(onView, onView.ConvertRectToView(headRect, onView.RoomView), (ObjectView)offView)) {
+										if (CGRect.IntersectsRect(headRect, offFrame) && onView.RoomView.IsPartVisibleRectExclude(onView, onView.ConvertRectToView(headRect, onView.RoomView), offView)) {
 											if (onView.Object.HasPart("head") && offView.Object.Hat) {
 												onView.Hold(offView, "head");
 												moved.InteractingWith = null;

@@ -223,7 +223,7 @@ namespace BriroVia
 					parent.BackgroundSound.Play ();
 					// Volume tracks how full the emitter is, for example 15 of 30 particles gives
 					// 0.5.
-					float newv = (float)this.spriteBatchNode.ChildrenCount / (float)this.max_particles;
+					float newv = (float)this.spriteBatchNode.ChildrenCount / this.max_particles;
 					if (newv != parent.BackgroundSound.Volume) {
 						parent.BackgroundSound.Volume = newv;
 					}
@@ -240,7 +240,7 @@ namespace BriroVia
 		public RoomView RoomView()
 		{
 			// Walks up the view chain to the nearest RoomView; gives null when there is none.
-			for (DHView v  = this; v != null; v = (DHView)v.Superview) {
+			for (DHView v  = this; v != null; v = v.Superview) {
 				if (v is BriroVia.RoomView) {
 					return (RoomView)v;
 				}

@@ -37,9 +37,9 @@ namespace BriroVia
 			set{
 				// Clamped to 0..1 before the byte conversion, so the value can't wrap around.
 				if (value > 1)
-					value = (float)1;
+					value = 1;
 				else if (value < 0)
-					value = (float)0;
+					value = 0;
 
 				Opacity = (byte)(value * 255);
 			} 

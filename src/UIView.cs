@@ -21,39 +21,39 @@ namespace BriroVia
 
 		public static CCColor4B ClearColor()
 		{
-			return new CCColor4B ((byte)(0), (byte)(0), (byte)(0), (byte)(0));
+			return new CCColor4B (0, 0, 0, 0);
 		}
 
 		public static CCColor4B BlackColor()
 		{
-			return new CCColor4B ((byte)(0), (byte)(0), (byte)(0), (byte)(255));
+			return new CCColor4B (0, 0, 0, 255);
 		}
 
 		public static CCColor4B DarkGrayColor()
 		{
 			// 255 / 3 is 85 in integer division.
-			return new CCColor4B ((byte)(255 / 3), (byte)(255 / 3), (byte)(255 / 3), (byte)(255));
+			return new CCColor4B (255 / 3, 255 / 3, 255 / 3, 255);
 		}
 
 		public static CCColor4B WhiteColor()
 		{
-			return new CCColor4B ((byte)(255), (byte)(255), (byte)(255), (byte)(255));
+			return new CCColor4B (255, 255, 255, 255);
 		}
 
 		public static CCColor4B RedColor()
 		{
-			return new CCColor4B ((byte)(255), (byte)(0), (byte)(0), (byte)(255));
+			return new CCColor4B (255, 0, 0, 255);
 		}
 
 		public static CCColor4B GreenColor()
 		{
-			return new CCColor4B ((byte)(0), (byte)(255), (byte)(0), (byte)(255));
+			return new CCColor4B (0, 255, 0, 255);
 		}
 
 		public static CCColor4B GrayColor()
 		{
 			// The division runs first: 255 / 3 * 2 = 85 * 2 = 170.
-			return new CCColor4B ((byte)(255 / 3 * 2), (byte)(255 / 3 * 2), (byte)(255 / 3 * 2), (byte)(255));
+			return new CCColor4B (255 / 3 * 2, 255 / 3 * 2, 255 / 3 * 2, 255);
 		}
 	}
 
