@@ -191,11 +191,11 @@ public class Holders
             view.UserInteractionEnabled = true;
 	}
 
-	public static void Platestack( ObjectView trayholder )
+	public static void Platestack( ObjectView plateholder )
 	{
-		NSArray view_array = ((NSArray)trayholder.Object.GetObjectsOn("platestack")).Copy();
+		NSArray view_array = ((NSArray)plateholder.Object.GetObjectsOn("platestack")).Copy();
 
-		foreach( DHObject plate in (NSArray)trayholder.Object.GetObjectsOn("platestack") )
+		foreach( DHObject plate in (NSArray)plateholder.Object.GetObjectsOn("platestack") )
         {
             if( plate.Moving )
             {
@@ -212,7 +212,7 @@ public class Holders
 		{
 			DHObject obj;
 			obj = (DHObject)view_array[i];
-			view = trayholder.FindObjectView( obj );
+			view = plateholder.FindObjectView( obj );
 			// A plate is only re-jittered when its y slot changed, so plates already in place keep
 			// their random x of 28 to 30 and do not jump on every layout.
 			if( obj.Center.Y != i*-4 )
@@ -264,11 +264,11 @@ public class Holders
 		view.UserInteractionEnabled = true;
 	}
 
-    public static void Forkstack(ObjectView cupholder)
+    public static void Forkstack(ObjectView forkholder)
     {
-        NSArray view_array = ((NSArray)cupholder.Object.GetObjectsOn("forkstack")).Copy();
+        NSArray view_array = ((NSArray)forkholder.Object.GetObjectsOn("forkstack")).Copy();
 
-        foreach (DHObject fork in (NSArray)cupholder.Object.GetObjectsOn("forkstack"))
+        foreach (DHObject fork in (NSArray)forkholder.Object.GetObjectsOn("forkstack"))
         {
             if (fork.Moving)
             {
@@ -285,10 +285,10 @@ public class Holders
         {
             DHObject obj;
             obj = (DHObject)view_array[i];
-            view = cupholder.FindObjectView(obj);
+            view = forkholder.FindObjectView(obj);
             // x is half the holder width plus a value from -2 to 2, and y is 25 minus a value from
             // 0 to 6, so forks fan slightly. Rotation ranges from -15 to 14 degrees.
-            obj.Center = new CCPoint(cupholder.Object.Width / 2 + Utils.arc4random() % 5 - 2, 25-Utils.arc4random() % 7);
+            obj.Center = new CCPoint(forkholder.Object.Width / 2 + Utils.arc4random() % 5 - 2, 25-Utils.arc4random() % 7);
             // The anchor is near the bottom so the random rotation pivots the fork about its
             // handle end.
             view.Layer.AnchorPoint = new CCPoint(0.5f,0.8f);
@@ -300,10 +300,10 @@ public class Holders
         view.UserInteractionEnabled = true;
     }
     
-	public static void Cupholder( ObjectView cone )
+	public static void Cupholder( ObjectView cupholder )
 	{
 		NSArray view_array;
-        DHObject tobj = cone.Object;
+        DHObject tobj = cupholder.Object;
         view_array = (NSArray)tobj.GetObjectsOn("cupholder");
         // Index 0 is never laid out, so with fewer than 2 items there is nothing to do. Non-moving
         // items from index 1 stack 5 apart starting at y 5, with no gaps left by moving ones.
@@ -320,7 +320,7 @@ public class Holders
             DHObject obj = (DHObject)view_array[i];
             if (!obj.Moving)
             {
-                view = cone.FindObjectView(obj);
+                view = cupholder.FindObjectView(obj);
                 obj.Center = new CCPoint(12, last_i * 5);
                 view.Center = obj.Center;
                 view.Layer.ZPosition = 200 + last_i * 10;
@@ -334,9 +334,9 @@ public class Holders
 		}
 	}  
 
-	public static void Conveyer( ObjectView trolley )
+	public static void Conveyer( ObjectView conveyer )
 	{
-		foreach( var view in trolley.Subviews )
+		foreach( var view in conveyer.Subviews )
 		{
 			ObjectView child;
 			child = view as ObjectView;
@@ -431,9 +431,9 @@ public class Holders
         }
     }
 
-    public static void Bagshadow(ObjectView tray)
+    public static void Bagshadow(ObjectView shadow)
     {
-        Baghook(tray);
+        Baghook(shadow);
     }
 
     public static void Baghook(ObjectView hook)
@@ -1353,9 +1353,9 @@ public class Holders
         }
     }
 
-    public static void Copies(ObjectView trolley)
+    public static void Copies(ObjectView holder)
     {
-        foreach (var view in trolley.Subviews)
+        foreach (var view in holder.Subviews)
         {
             ObjectView child;
             child = view as ObjectView;
@@ -1438,9 +1438,9 @@ public class Holders
         Toaster(toaster);
     }
 
-    public static void Breadpacket(ObjectView toaster)
+    public static void Breadpacket(ObjectView packet)
     {
-        foreach (var view in toaster.Subviews)
+        foreach (var view in packet.Subviews)
         {
             ObjectView child;
             child = view as ObjectView;
