@@ -233,19 +233,19 @@ namespace BriroVia
 			particles.Start();
 		}
 
-		public static void Fountain_soak(ObjectView shower)
+		public static void Fountain_soak(ObjectView fountain)
 		{
-			foreach(DHView view in shower.RoomView.Subviews)
+			foreach(DHView view in fountain.RoomView.Subviews)
 			{
-				if(shower == view)
+				if(fountain == view)
 					continue;
 				ObjectView childView = (ObjectView)view;
 				// A person gets soaked only when all three hold: the person's layer depth ÷ 200 is
 				// not above the fountain's Z, and the person's bottom-centre point, converted into
 				// fountain coordinates, falls inside the fountain's bounds.
 				if(!childView.Object.IsType("person") ||
-				   childView.Layer.ZPosition / 200 > shower.Object.Z || 
-				   !CGRect.ContainsPoint(shower.Bounds, shower.ConvertPointFromView(new( 
+				   childView.Layer.ZPosition / 200 > fountain.Object.Z || 
+				   !CGRect.ContainsPoint(fountain.Bounds, fountain.ConvertPointFromView(new( 
 					                          childView.Object.Width / 2.0f, childView.Object.Height), childView)))
 				{
 					continue;

@@ -617,35 +617,35 @@ namespace BriroVia
 			}
 		}
 
-		public static void Take_plate(ObjectView tray)
+		public static void Take_plate(ObjectView plate)
 		{
-			if (!tray.Object.Held)
+			if (!plate.Object.Held)
 				return;
-			ObjectView holder = (ObjectView)tray.Superview;
+			ObjectView holder = (ObjectView)plate.Superview;
 			if (holder.Object.Name.IsEqualToString ("plate holder")) {
 				var stack = holder.Object;
-				NSArray trays = ((NSArray)stack.GetObjectsOn ("platestack")).Copy();
-				foreach (DHObject tr in (NSArray)stack.GetObjectsOn ("platestack")) {
-					if (tr.Moving)
-						trays.Remove (tr);
+				NSArray plates = ((NSArray)stack.GetObjectsOn ("platestack")).Copy();
+				foreach (DHObject pl in (NSArray)stack.GetObjectsOn ("platestack")) {
+					if (pl.Moving)
+						plates.Remove (pl);
 				}
 
 				var show_tan = true;
-				if (trays.Count > 0) {
-					var tanObject = trays[0] as DHObject;
-					var tan = ((ObjectView)tray.Superview).FindObjectView (tanObject);
+				if (plates.Count > 0) {
+					var tanObject = plates[0] as DHObject;
+					var tan = ((ObjectView)plate.Superview).FindObjectView (tanObject);
 					if (tan.Hidden)
 						show_tan = false;
 				}
-				if (trays.Count < (show_tan ? 1 : 2))
+				if (plates.Count < (show_tan ? 1 : 2))
 					return;
 				ObjectView nexttanView = null;
-				for (int i = (show_tan ? 0 : 1); i < trays.Count; i++) {
-					var tanObject = trays[i] as DHObject;
-					if (tanObject != tray.Object)
+				for (int i = (show_tan ? 0 : 1); i < plates.Count; i++) {
+					var tanObject = plates[i] as DHObject;
+					if (tanObject != plate.Object)
 						nexttanView = holder.FindObjectView (tanObject);
 					else
-						i = trays.Count;
+						i = plates.Count;
 				}
 				if (nexttanView != null)
 					nexttanView.UserInteractionEnabled = true;
