@@ -295,7 +295,6 @@ namespace BriroVia
 			}
 			if(e == null)
 				return;
-			var me = can;
 			foreach(DHView v in can.RoomView.Subviews)
 			{
 				if(can == v)
@@ -303,7 +302,7 @@ namespace BriroVia
 				ObjectView otherView = (ObjectView)v;
 				// Only hanging plants under the can get "grow" set to 100. The cast assumes every
 				// room subview is an ObjectView.
-				if(otherView.Object.IsType("plant") && otherView.Object.Position_state.IsEqualToString("hanging") && CGRect.IntersectsRect(otherView.Frame, me.Frame))
+				if(otherView.Object.IsType("plant") && otherView.Object.Position_state.IsEqualToString("hanging") && CGRect.IntersectsRect(otherView.Frame, can.Frame))
 				{
 					otherView.Object.ValueValue("grow", 100);
 				}
